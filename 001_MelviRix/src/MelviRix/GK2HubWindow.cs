@@ -342,6 +342,8 @@ namespace MelviRix
             // the window. HideFailedPages covers the tab button a spent Back can invalidate.
             if (settingsPage != null && settingsPage.ModalOpen)
             {
+                // A colour picker that is picking takes Back first and ends the picking only.
+                if (settingsPage.PickerBack()) return true;
                 settingsPage.CloseModal();
                 // Closing the modal uses the whole Back press.
                 return true;
@@ -528,6 +530,8 @@ namespace MelviRix
                 {
                     tips.Add(new LazyGameKeyTip(GameKey.NextSubTab,
                         HubStrings.Get(settingsPage.ModalOpen ? "tip_headings" : "tip_mods"), true, true, false));
+                    // The Select tip of a focused colour picker square, when there is one.
+                    if (settingsPage.PickerTip() is LazyGameKeyTip pick) tips.Add(pick);
                 }
 
                 // The scroll hint appears only when some list can actually scroll.
@@ -542,6 +546,12 @@ namespace MelviRix
 
         protected override void TestDraw()
         {
+        }
+
+        /// <summary>Prints the key tips again, for a page whose tips changed; only while shown.</summary>
+        internal void RefreshTips()
+        {
+            if (IsShown) PrintTips();
         }
 
         internal void RefreshDynamic()

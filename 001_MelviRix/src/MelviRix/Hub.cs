@@ -60,6 +60,22 @@ namespace MelviRix
             row["icon"] = icon;
         }
 
+        /// <summary>
+        /// Adds a colour switch bound to the entry, which holds "#RRGGBB": the hub shows it as a colour
+        /// picker that resets to `def` and shows `preview`'s sprite of the colour being picked. It
+        /// replaces an earlier row for the same entry, as AddSwitch does.
+        /// </summary>
+        internal static void AddColor(ConfigEntry<string> entry, string def, Func<string, Sprite> preview, Func<string> section = null)
+        {
+            var switches = Switches(Own());
+            var key = entry.Definition.Section + "/" + entry.Definition.Key;
+            switches.RemoveAll(s => (s.TryGetValue("key", out var k) ? k as string : null) == key);
+            // Like a switch row, the closures read and write the live config entry.
+            var row = new Dictionary<string, object> { ["key"] = key, ["color"] = (Func<string>)(() => entry.Value), ["setColor"] = (Action<string>)(v => entry.Value = v), ["default"] = def, ["preview"] = preview };
+            if (section != null) row["section"] = section;
+            switches.Add(row);
+        }
+
         internal static void Register()
         {
             var own = Own();
@@ -67,7 +83,7 @@ namespace MelviRix
             // switches.
             own["name"] = Kit.Name;
             own["version"] = Kit.Version;
-            own["kit"] = 20;
+            own["kit"] = 27;
         }
 
         internal static List<HubModView> All()
@@ -85,6 +101,18 @@ namespace MelviRix
 
                 foreach (var row in Switches(entry))
                 {
+                    // A colour row has a text getter and setter instead of the bool ones; its bool
+                    // side is never shown, so it reads off and ignores a set.
+                    if (row.TryGetValue("color", out var color) && color is Func<string> colorGetter
+                        && row.TryGetValue("setColor", out var setColor) && setColor is Action<string> colorSetter)
+                    {
+                        view.Switches.Add(new HubSwitchView(row.TryGetValue("key", out var colorKey) ? colorKey as string ?? "" : "", null, () => false, _ => { },
+                            section: row.TryGetValue("section", out var colorPage) ? colorPage as Func<string> : null,
+                            color: new HubColorView(colorGetter, colorSetter, row.TryGetValue("default", out var def) ? def as string ?? "" : "",
+                                row.TryGetValue("preview", out var preview) ? preview as Func<string, Sprite> : null)));
+                        continue;
+                    }
+
                     // A row without a usable getter and setter is skipped. Label, group, icon and
                     // section are optional.
                     if (!row.TryGetValue("get", out var get) || !(get is Func<bool> getter)
@@ -191,9 +219,10 @@ namespace MelviRix
         private readonly Func<Sprite> icon;
         private readonly Func<string> section;
 
-        internal HubSwitchView(string key, Func<string> label, Func<bool> get, Action<bool> set, string group = null, Func<Sprite> icon = null, Func<string> section = null)
+        internal HubSwitchView(string key, Func<string> label, Func<bool> get, Action<bool> set, string group = null, Func<Sprite> icon = null, Func<string> section = null, HubColorView color = null)
         {
             this.section = section;
+            Color = color;
             Key = key;
             this.label = label;
             this.get = get;
@@ -208,6 +237,9 @@ namespace MelviRix
 
         /// <summary>The radio group name, or null for an independent switch.</summary>
         internal string Group { get; }
+
+        /// <summary>The colour a colour switch edits, or null for an on/off switch.</summary>
+        internal HubColorView Color { get; }
 
         /// <summary>The switch's icon, or null when there is none or it could not be read.</summary>
         internal Sprite Icon()
@@ -250,6 +282,71 @@ namespace MelviRix
             catch (Exception e)
             {
                 Kit.WarnOnce("MelviRix.hub.switch", "Setting a mod's switch (" + Key + ") threw: " + e.Message);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A colour switch's value as "#RRGGBB", its reset value and an optional sample sprite, read
+    /// through the owning mod's delegates.
+    /// </summary>
+    internal sealed class HubColorView
+    {
+        private readonly Func<string> get;
+        private readonly Action<string> set;
+        private readonly Func<string, Sprite> preview;
+
+        internal HubColorView(Func<string> get, Action<string> set, string def, Func<string, Sprite> preview)
+        {
+            this.get = get;
+            this.set = set;
+            Default = def;
+            this.preview = preview;
+        }
+
+        /// <summary>The colour Reset goes back to.</summary>
+        internal string Default { get; }
+
+        internal bool HasPreview => preview != null;
+
+        internal string Get()
+        {
+            try
+            {
+                return get();
+            }
+            catch (Exception e)
+            {
+                Kit.WarnOnce("MelviRix.hub.color", "Reading a mod's colour threw: " + e.Message);
+                // A colour that cannot be read is shown as the default.
+                return Default;
+            }
+        }
+
+        internal void Set(string hex)
+        {
+            try
+            {
+                set(hex);
+            }
+            catch (Exception e)
+            {
+                Kit.WarnOnce("MelviRix.hub.color", "Setting a mod's colour threw: " + e.Message);
+            }
+        }
+
+        /// <summary>The sample sprite in the colour, or null when there is none or it could not be made.</summary>
+        internal Sprite Preview(string hex)
+        {
+            if (preview == null) return null;
+            try
+            {
+                return preview(hex);
+            }
+            catch (Exception e)
+            {
+                Kit.WarnOnce("MelviRix.hub.colorpreview", "A mod's colour sample threw: " + e.Message);
+                return null;
             }
         }
     }

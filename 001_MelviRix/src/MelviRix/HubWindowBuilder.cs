@@ -556,7 +556,7 @@ namespace MelviRix
             return rect;
         }
 
-        internal static TMP_Text Label(Transform parent, string name, string style, TMP_Text sample, TextAlignmentOptions alignment)
+        internal static TMP_Text Label(Transform parent, string name, string style, TMP_Text sample = null, TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft)
         {
             GameObject go = new GameObject(name, typeof(RectTransform));
             go.transform.SetParent(parent, false);

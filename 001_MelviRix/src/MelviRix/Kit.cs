@@ -47,7 +47,7 @@ internal static class Kit
         // "Foo_Panel".
         ModId = plugin.GetType().Assembly.GetName().Name;
 
-        log.LogInfo($"{Name} {Version} loaded (kit 20) from {Location}");
+        log.LogInfo($"{Name} {Version} loaded (kit 27) from {Location}");
 
         StartModules();
     }

@@ -538,7 +538,7 @@ internal static class UiKit
         }
     }
 
-    internal static TextMeshProUGUI CreateLabel(UnityEngine.Transform parent, string name, TextStyle style, TMP_Text sample, TextAlignmentOptions alignment = TextAlignmentOptions.Left)
+    internal static TextMeshProUGUI CreateLabel(UnityEngine.Transform parent, string name, TextStyle style, TMP_Text sample = null, TextAlignmentOptions alignment = TextAlignmentOptions.Left)
     {
         UnityEngine.GameObject holder = new UnityEngine.GameObject(Prefix + name, typeof(UnityEngine.RectTransform));
         holder.transform.SetParent(parent, false);
@@ -553,7 +553,7 @@ internal static class UiKit
 
     // Applies the given style, else the sample's style, through the game's style component; with no
     // style at all the sample's font, size and colour are copied.
-    internal static void ApplyStyle(TMP_Text label, TextStyle style, TMP_Text sample)
+    internal static void ApplyStyle(TMP_Text label, TextStyle style, TMP_Text sample = null)
     {
         // The sample's style is used only when no style is given.
         if (style == null && sample != null && sample.GetComponent<TextStyleComponent>()?.CurrentTextStyle is TextStyle current)

@@ -6,6 +6,8 @@ using UnityEngine;
 
 namespace StockLimits;
 
+// Stock.cs holds the built copy of Stock; this one stays out of the build.
+#if STOCKCOUNTER_STOCK
 /// <summary>
 /// Запас вещи на зоне: в хранилищах, в руках рабочих и в пути.
 /// </summary>
@@ -22,6 +24,7 @@ internal readonly struct Stock
         Porter = porter;
     }
 }
+#endif
 
 /// <summary>
 /// Считает запас вещей на зоне по игровым данным.

@@ -68,12 +68,12 @@ internal sealed class StockKeeper : MonoBehaviour
             || Workplaces.IsEndlessStation(workplace)) return;
 
         // The factory's bench needs its own setting and its conveyor worker; every other workplace needs a
-        // zombie worker.
+        // zombie crafter.
         var factory = Workplaces.IsFactoryBench(workplace);
 
         if (factory && !MelviRix.Safety.IsOn("KeepInStockFactory")) return;
         if (workplace.Worker is not ZombieWgoData { ZombieType: var zombieType }
-            || zombieType != (factory ? ZombieType.ConvoyerMain : ZombieType.ZombieWorker)) return;
+            || zombieType != (factory ? ZombieType.Factory : ZombieType.Crafter)) return;
         var crafts = workplace.CraftComponent;
         var key = Workplaces.KeyOf(workplace);
 

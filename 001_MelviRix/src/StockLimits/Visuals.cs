@@ -15,10 +15,10 @@ internal static class Visuals
         out PauseReason reason)
     {
         reason = default;
-        // Only unstarted entries that make an output item can be paused; anything else reports no
-        // reason.
+        // Only unstarted entries of the params type the queue gate governs (IndoorPublic, a missing
+        // one counting as IndoorPublic) can be paused; anything else reports no reason.
         if (workplace == null || element == null || element.IsStarted
-            || element.ParamsData?.craftParamsType != CraftParamsType.OutputItem)
+            || (element.ParamsData?.craftParamsType ?? CraftParamsType.IndoorPublic) != CraftParamsType.IndoorPublic)
             return false;
         // When no limit is stored for the workplace, the outputs are never looked up.
         if (!LimitStore.HasAny(Workplaces.KeyOf(workplace))) return false;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using MelviRix;
 using LazyBearTechnology;
 using UnityEngine;
-using static Almanac.Data.Scan;
 namespace Almanac.Data;
 
 /// <summary>One craft, building, town project, or alchemy formula.</summary>

@@ -211,7 +211,7 @@ namespace Almanac.Data {
                 // A grave whose definition uses a formula keeps the value TryPure left and is
                 // marked unknown.
                 if (!PureQuality(d, out item.DefQuality)) item.Unknown = true;
-                if (item.State == GraveState.Full) {
+                if (item.State == GraveState.Grave) {
                     ReadGraveItems(w, item);
                     // The decorations' sum minus the red skulls is capped above by the white
                     // skulls and below by -999. For example, base 2, decorations 5, red 3, white 1
@@ -252,7 +252,7 @@ namespace Almanac.Data {
 
         /// The grave's state by its definition id.
         private static GraveState StateOf(string id) => id switch {
-            GroundGrave => GraveState.Full,
+            GroundGrave => GraveState.Grave,
             "grave_body" => GraveState.Unburied,
             "grave_empty_place" => GraveState.Site,
             "grave_empty" => GraveState.Empty,
@@ -544,7 +544,7 @@ namespace Almanac.Data {
                         // list, is worked out directly, and 0 if that fails.
                         float gq = gi?.Quality ?? ObjectQuality(w, d, out _) ?? 0;
                         QualityPart p = (gi?.State ?? StateOf(w.id)) switch {
-                            GraveState.Full => bucket(GravesGroup, GraveText.Get("p_graves")),
+                            GraveState.Grave => bucket(GravesGroup, GraveText.Get("p_graves")),
                             GraveState.Empty => bucket("empty", Names.L("grave_empty") ?? GraveText.Get("p_empty")),
                             GraveState.Unburied => bucket("unburied", GraveText.Get("p_unburied")),
                             GraveState.Site => bucket("sites", GraveText.Get("p_sites")),

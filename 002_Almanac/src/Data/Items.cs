@@ -138,9 +138,9 @@ namespace Almanac.Data
                 case ItemShow.AlchemyProducts: return s.Potions.Contains(id) || def.isBattlePotion;
                 // A rune filter needs both a count of that colour above zero and the runes being
                 // known.
-                case ItemShow.RunesRed:   return Alchemy.RunesOf(id).Red > 0 && Alchemy.RunesKnown(id);
-                case ItemShow.RunesGreen: return Alchemy.RunesOf(id).Green > 0 && Alchemy.RunesKnown(id);
-                case ItemShow.RunesBlue:  return Alchemy.RunesOf(id).Blue > 0 && Alchemy.RunesKnown(id);
+                case ItemShow.RunesRed:   return Alchemy.RunesOf(id).r > 0 && Alchemy.RunesKnown(id);
+                case ItemShow.RunesGreen: return Alchemy.RunesOf(id).g > 0 && Alchemy.RunesKnown(id);
+                case ItemShow.RunesBlue:  return Alchemy.RunesOf(id).b > 0 && Alchemy.RunesKnown(id);
                 case ItemShow.BuildMaterials: return s.BuildMaterials.Contains(id);
                 case ItemShow.Tools:      return def.isTool || def.isWeapon;
                 case ItemShow.Fish:       return Sources.IsFish(id);

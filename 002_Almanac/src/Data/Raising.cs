@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MelviRix;
-using static Almanac.Data.Scan;
 namespace Almanac.Data;
 
 /// <summary>One body the player could raise, with what it needs from his carry.</summary>
@@ -67,7 +66,7 @@ internal static class Raising
     internal static bool Gate()
     {
         if (!Gates.InGame) return false;
-        return Recipes.StationState(Table) != Recipes.State.Missing;
+        return Recipes.StationState(Table) != Recipes.Station.Unknown;
     }
 
     internal static RaisingInfo Read(StockSnapshot stock)

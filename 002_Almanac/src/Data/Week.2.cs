@@ -913,10 +913,10 @@ internal static class Week
                     var index = new Dictionary<string, int>(english.TextEntryCount, StringComparer.Ordinal);
                     for (int i = 0; i < english.TextEntryCount; i++)
                     {
-                        string id = english.GetTextIdAt(i);
+                        string textId = english.GetTextIdAt(i);
                         // On duplicate ids the first entry wins.
-                        if (id != null && !index.ContainsKey(id))
-                            index[id] = i;
+                        if (textId != null && !index.ContainsKey(textId))
+                            index[textId] = i;
                     }
 
                     englishIndex = index;

@@ -22,7 +22,7 @@ internal sealed class BetterOrgan
     internal int Red;
     internal int White;
     internal int Count;
-    internal Place Place;
+    internal StockPlace Place;
     internal string PlaceName;
     internal bool NeedsCollar;
 }

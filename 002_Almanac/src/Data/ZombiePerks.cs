@@ -150,8 +150,8 @@ internal static class ZombiePerks
                         // disabledTalentLevelUps.
                         row.State = z.Data.disabledTalentLevelUps != null
                                     && z.Data.disabledTalentLevelUps.Contains(def.id)
-                            ? PerkState.Disabled
-                            : PerkState.Studied;
+                            ? PerkState.Inactive
+                            : PerkState.Learned;
                         break;
                     case TalentLevelUpDef.State.Unknown:
                         row.State = PerkState.Unknown;

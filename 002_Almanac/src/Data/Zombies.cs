@@ -93,7 +93,7 @@ namespace Almanac.Data
                         else idx.Unresolved.Add(id?.Id ?? "null");
                         continue;
                     }
-                    // On-scene zombies pass no holder, so Add gives them Kind Carried.
+                    // On-scene zombies pass no holder, so Add gives them Kind OnScene.
                     Add(idx, z, null);
                 }
 
@@ -218,7 +218,7 @@ namespace Almanac.Data
                 Data = z, Uid = u,
                 UidText = z.UniqueId.Id,
                 Type = z.ZombieType,
-                Holder = holder != null ? holder.Kind : Holder.Carried,
+                Holder = holder != null ? holder.Kind : Holder.OnScene,
                 HolderObjectId = holder != null ? holder.ObjectId : null
             };
 
@@ -471,7 +471,7 @@ namespace Almanac.Data
         {
             var byId = new Dictionary<string, BetterOrgan>(StringComparer.Ordinal);
             var bestCount = new Dictionary<string, int>(StringComparer.Ordinal);
-            void Take(Dictionary<string, int> counts, Place place, string placeName)
+            void Take(Dictionary<string, int> counts, StockPlace place, string placeName)
             {
                 foreach (KeyValuePair<string, int> kv in counts)
                 {
@@ -504,10 +504,10 @@ namespace Almanac.Data
                 }
             }
 
-            Take(stock.Carried, Place.Carried, null);
-            Take(stock.Here, Place.Here, stock.HereName);
+            Take(stock.Carried, StockPlace.Carried, null);
+            Take(stock.Here, StockPlace.Here, stock.HereName);
             foreach (KeyValuePair<string, Dictionary<string, int>> z2 in stock.Areas)
-                Take(z2.Value, Place.Area, z2.Key);
+                Take(z2.Value, StockPlace.Area, z2.Key);
 
             // What the collar gate admits first, then stronger, then by id.
             List<BetterOrgan> list = new List<BetterOrgan>(byId.Values);

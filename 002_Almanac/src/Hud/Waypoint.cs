@@ -271,7 +271,7 @@ namespace Almanac.Hud
             foreach (var hop in route.Hops)
                 switch (hop.Kind)
                 {
-                    case HopKind.Move:
+                    case HopKind.Door:
                         var door = hop.Uid != null ? World()?.GetWgoData(hop.Uid) : null;
                         return door != null
                             ? new WalkStep(StepKind.Door, hop.Pos, door, via)
@@ -733,10 +733,10 @@ namespace Almanac.Hud
             // off on both x and z is about 1.41 away, which counts within 1.5.
             if (distance > radius || shownFor < ArrivalDelay || routeDue) return;
             // Without a worked-out route, it counts only when no door stands in between; with
-            // one, only when the way is clear and no hop is left.
+            // one, only when the way is open and no hop is left.
             if (route == null || route.Phase == RoutePhase.Unknown
                 ? ResolveDoor(player, point, wgo) == null
-                : route.Phase == RoutePhase.Clear && route.Hops.Count == 0)
+                : route.Phase == RoutePhase.Open && route.Hops.Count == 0)
                 Clear("arrived");
         }
 

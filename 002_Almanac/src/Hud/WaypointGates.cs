@@ -212,7 +212,7 @@ namespace Almanac.Hud
                     // not blockers.
                     if (replaces)                                      kind = BlockerKind.ReplacedByDoor;
                     else if (doors.Count > 0)                          kind = BlockerKind.GatesDoor;
-                    else if (IsRubble(id))                             kind = BlockerKind.Link;
+                    else if (IsRubble(id))                             kind = BlockerKind.Geometry;
                     else if (bridgeWgos.Contains(id))                  kind = BlockerKind.Bridge;
                     else if (Array.IndexOf(RepairIds, id) >= 0)        kind = BlockerKind.Repair;
                     else if (Array.IndexOf(OtherIds, id) >= 0)         kind = BlockerKind.Other;

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using Almanac.Data;
 using BepInEx.Configuration;
 using MelviRix;
-using MelviRix.Window;
 using LazyBearTechnology;
 using UnityEngine;
 using UnityEngine.UI;
-using UsedResources.GameUI.Window.Hub.Linked;
 
 namespace Almanac.UI
 {
@@ -85,7 +83,7 @@ namespace Almanac.UI
                 listDirty = true;
             });
             searchField.Input.onSubmit.AddListener(_ => Safety.Guard("Almanac", OpenFirst));
-            searchField.ControllerStop(() => GapText.Get("a_search"));
+            searchField.ControllerStop(() => GapText.Get("a_search"), false);
 
             // The stations list is still empty here because RebuildFilter first runs in Show. The
             // saved position is clamped to the fixed five until then.

@@ -25,7 +25,7 @@ namespace Almanac.UI
 			this.name = name;
 			// The switch starts with one empty placeholder state; the real labels arrive through
 			// Set.
-			sw = ctx.W.Switch(parent, name + "Counts", new[] { "" }, 0, OnChanged, wraps: true);
+			sw = ctx.W.Switch(parent, name + "Counts", new[] { "" }, 0, OnChanged, loop: true);
 			if (sw != null)
 			{
 				HoverTip.AttachTo(sw.gameObject, TipNow);
@@ -46,7 +46,7 @@ namespace Almanac.UI
 			if (sw == null) return;
 			string[] labels = new string[items.Count];
 			for (int i = 0; i < items.Count; i++) labels[i] = items[i].label;
-			Widgets.SetSwitch(sw, labels, index, OnChanged, wraps: true);
+			Widgets.SetSwitch(sw, labels, index, OnChanged, loop: true);
 		}
 
 		void OnChanged(int i)

@@ -91,14 +91,14 @@ namespace Almanac.UI
             cardView = Widgets.Rect(area, "AlmanacGraveCard");
 
             // Over the table's own area, until the card opens, with a scroll list of its own.
-            cardView.Place(0, 0, width, height);
-            cardContent = cardView.ScrollList("AlmanacGraveCardList", 0f, 32f);
-            cardContent.parent.parent.GetComponent<ScrollRect>().FollowFocus(ctx.Nav);
+            HubWindowBuilder.Place(cardView, 0, 0, width, height);
+            cardContent = HubWindowBuilder.ScrollList(cardView, "AlmanacGraveCardList", 0f, 32f);
+            HubWindowBuilder.FollowFocus(cardContent.parent.parent.GetComponent<ScrollRect>(), ctx.Nav);
 
             // The decorations that would raise a grave, under the card: an empty box until one opens it.
             betterArea = Widgets.Rect(cardContent, "AlmanacGraveBetter");
             // A placeholder size. BetterParts places and sizes it for its rows.
-            betterArea.Place(0, 0, width, 100);
+            HubWindowBuilder.Place(betterArea, 0, 0, width, 100);
             better = new WideTable(ctx, betterArea, "gravebetter", BetterColumns(), row => {
                 // The recipe opens as an item when the item has no recipe.
                 if (row.ItemId != null) OpenRecipe(Lookup.ForItem(row.ItemId), Lookup.RecipeFor(row.ItemId) == null);
@@ -193,7 +193,7 @@ namespace Almanac.UI
 
             var icon = KeepCard(Widgets.Icon(cardContent, "GraveIcon", GraveIcon(g), IconSize));
             Widgets.Outline(icon, Widgets.GameOutline);
-            icon.rectTransform.Place(Pad, 0, IconSize, IconSize);
+            HubWindowBuilder.Place(icon.rectTransform, Pad, 0, IconSize, IconSize);
             float left = Pad + IconSize + 6;
 
             var name = KeepCard(Widgets.Label(cardContent, "GraveName", "small_font_bold-sub_header_2", TextAlignmentOptions.MidlineLeft));
@@ -273,7 +273,7 @@ namespace Almanac.UI
             // and 10 in place of 60 and 20).
             if (f + b + 12 > max) { f = find?.NeededWidth(40, max, 10) ?? 0; b = backButton?.NeededWidth(40, max, 10) ?? 0; }
             if (find != null) KeepCard(find.Rect);
-            if (find != null) find.Rect.Place(Pad, y, f, h);
+            if (find != null) HubWindowBuilder.Place(find.Rect, Pad, y, f, h);
             if (find != null)
             {
                 Func<string> ft = offer.Tip;
@@ -282,7 +282,7 @@ namespace Almanac.UI
             }
             if (backButton != null) KeepCard(backButton.Rect);
             // Back sits against the right edge, Pad from it.
-            if (backButton != null) backButton.Rect.Place(width - Pad - b, y, b, h);
+            if (backButton != null) HubWindowBuilder.Place(backButton.Rect, width - Pad - b, y, b, h);
             if (backButton != null)
             {
                 HoverTip.AttachTo(backButton.Go, () => CardText.Format("back_to", Title()), null);
@@ -389,7 +389,7 @@ namespace Almanac.UI
             float rowsH = 24 + rows.Count * 32 + 4;
             betterArea.gameObject.SetActive(true);
             betterArea.SetAsLastSibling();
-            betterArea.Place(0, boxes.Y, width, rowsH);
+            HubWindowBuilder.Place(betterArea, 0, boxes.Y, width, rowsH);
             better.SetShown(true);
             better.SetRows(rows);
             // Run again after the rows are set, because Inline reaches only the ScrollRects that
@@ -437,36 +437,36 @@ namespace Almanac.UI
             modeSwitch = ctx.W.Switch(area, "GraveMode", ModeNames(), mode, i => { mode = i; Diag.Log("Almanac graveyard: mode " + i); Render(); }, true);
 
             // The overview's and the church's own scroll list, under the switch.
-            content = area.ScrollList("AlmanacGraveyard", ButtonHeight, 32f);
+            content = HubWindowBuilder.ScrollList(area, "AlmanacGraveyard", ButtonHeight, 32f);
             // Two levels above the list's content is the object holding its ScrollRect.
             scrollRoot = (RectTransform)content.parent.parent;
-            scrollRoot.GetComponent<ScrollRect>().FollowFocus(ctx.Nav);
+            HubWindowBuilder.FollowFocus(scrollRoot.GetComponent<ScrollRect>(), ctx.Nav);
 
             // The church's prayers, below what the church column made. Shown only for the church mode.
             prayersArea = Widgets.Rect(content, "AlmanacPrayersTable");
-            prayersArea.Place(0, 0, width, 100);
+            HubWindowBuilder.Place(prayersArea, 0, 0, width, 100);
             prayers = new WideTable(ctx, prayersArea, "prayers", PrayerColumns(), row => { if (row.ItemId != null) AlmanacPage.OpenItem(row.ItemId); });
             Inline(prayersArea);
             prayersArea.gameObject.SetActive(false);
 
             // Each table below keeps the whole area: only one is shown at a time.
             gravesView = Widgets.Rect(area, "AlmanacGravesTable");
-            gravesView.Place(0, 0, width, height);
+            HubWindowBuilder.Place(gravesView, 0, 0, width, height);
             gravesCounters = new Counters(ctx, gravesView, "Graves");
             gravesNone = NoneLabel(gravesView, "GravesNone");
             gravesArea = Widgets.Rect(gravesView, "AlmanacGravesArea");
             // A first placement only. RenderGraves moves the table under its counters.
-            gravesArea.Place(0, ButtonHeight, width, height - SwitchHeight - Gap);
+            HubWindowBuilder.Place(gravesArea, 0, ButtonHeight, width, height - SwitchHeight - Gap);
             // The row's target minus the "grave:" prefix is the grave's uid.
             graves = new WideTable(ctx, gravesArea, "graves", GraveColumns(), row => { OpenCard(row.Target.Substring(GraveTarget.Length)); });
             gravesView.gameObject.SetActive(false);
 
             decorView = Widgets.Rect(area, "AlmanacDecorTable");
-            decorView.Place(0, 0, width, height);
+            HubWindowBuilder.Place(decorView, 0, 0, width, height);
             decorCounters = new Counters(ctx, decorView, "Decor");
             decorNone = NoneLabel(decorView, "DecorNone");
             decorArea = Widgets.Rect(decorView, "AlmanacDecorArea");
-            decorArea.Place(0, ButtonHeight, width, height - SwitchHeight - Gap);
+            HubWindowBuilder.Place(decorArea, 0, ButtonHeight, width, height - SwitchHeight - Gap);
             decor = new WideTable(ctx, decorArea, "decor", DecorColumns(), row => { PickDecor(row); });
             decorView.gameObject.SetActive(false);
 
@@ -501,7 +501,7 @@ namespace Almanac.UI
             // is used where it is known, never less than one line.
             float height = Lay.LineOf(label) * 3;
             try { height = Mathf.Max(Lay.LineOf(label), Mathf.Ceil(label.GetPreferredValues(text, width, 0).y)); } catch { }
-            label.rectTransform.Place(0, Lay.WrapTop(label, top, Lay.Pitch(label)), width, height + 4);
+            HubWindowBuilder.Place(label.rectTransform, 0, Lay.WrapTop(label, top, Lay.Pitch(label)), width, height + 4);
         }
 
         // ---------------------------------------------------------------------------------------------------------------------
@@ -584,13 +584,13 @@ namespace Almanac.UI
             // mode.
             Action<int> chosen = i => { mode = i; Diag.Log("Almanac graveyard: mode " + i); Render(); };
             Widgets.SetSwitch(modeSwitch, names, mode, chosen, true);
-            ((RectTransform)modeSwitch.transform).Place(0, 0, Mathf.Floor(width / 2), SwitchHeight);
+            HubWindowBuilder.Place((RectTransform)modeSwitch.transform, 0, 0, Mathf.Floor(width / 2), SwitchHeight);
             Widgets.StretchSwitch(modeSwitch, Mathf.Floor(width / 2));
             float needed = Widgets.SwitchNeededWidth(modeSwitch, names);
             // Then as wide as its names need, never under 180 and never over the area. Width 600:
             // a need of 150 gives 180, and a need of 700 gives 600.
             modeWidth = Mathf.Min(width, Mathf.Max(180, needed));
-            ((RectTransform)modeSwitch.transform).Place(0, 0, modeWidth, SwitchHeight);
+            HubWindowBuilder.Place((RectTransform)modeSwitch.transform, 0, 0, modeWidth, SwitchHeight);
             Widgets.StretchSwitch(modeSwitch, modeWidth);
         }
 
@@ -670,7 +670,7 @@ namespace Almanac.UI
             var icon = Names.Sprite(q.Icon);
             if (icon != null)
             {
-                boxes.Keep(Widgets.Icon(content, "GraveHeadIcon", icon, 24)).rectTransform.Place(0, Lay.Mid(y, hh, 24), 24, 24);
+                HubWindowBuilder.Place(boxes.Keep(Widgets.Icon(content, "GraveHeadIcon", icon, 24)).rectTransform, 0, Lay.Mid(y, hh, 24), 24, 24);
                 left = 24 + 4;
             }
             else headLabel.text = UIExtensions.FontIcon(q.Icon) + " " + head;
@@ -703,7 +703,7 @@ namespace Almanac.UI
             var rows = new List<BoxRow>();
             foreach (var l in q.Goals)
                 rows.Add(new BoxRow { Label = l.Text, Style = l.Reached ? "tiny_font-regular_text_6" : l.Next ? "small_font_bold-sub_header_2" : "small_font-regular_text_1" });
-            boxes.Box(GraveText.Get("t_goals"), rows);
+            boxes.Box(GraveText.Get("t_goals"), rows, null);
         }
 
         // What made the quality, a row per part, the bonuses, and the total. Parts with a tip become gamepad stops
@@ -793,7 +793,7 @@ namespace Almanac.UI
                     Value = numbers.Parishioners.HasValue ? N(numbers.Parishioners.Value) : "?", Style = "small_font-regular_text_1", ValueStyle = "small_font_bold-sub_header_2" });
 
             Header(boxes, q);
-            boxes.Box(null, holds);
+            boxes.Box(null, holds, null);
             string note = Names.L("tut_sermons_parishioners");
             if (note != null) { boxes.Y -= Gap; boxes.Line(note, "small_font-regular_text_3", 6, width - 2 * 6, true); boxes.Y += 6; }
             Goals(boxes, q);
@@ -810,7 +810,7 @@ namespace Almanac.UI
             float prayerH = 24 + prayerRows.Count * 32 + 4;
             prayersArea.gameObject.SetActive(true);
             prayersArea.SetAsLastSibling();
-            prayersArea.Place(0, boxes.Y, width, prayerH);
+            HubWindowBuilder.Place(prayersArea, 0, boxes.Y, width, prayerH);
             prayers.SetShown(true);
             var list = new List<WideTable.TableRow>();
             foreach (var p in prayerRows) list.Add(PrayerTableRow(p));
@@ -1009,7 +1009,7 @@ namespace Almanac.UI
             gravesNone.gameObject.SetActive(false);
             graves.SetShown(true);
             // The table takes what is left of the area under the counters.
-            gravesArea.Place(0, top, width, Mathf.Max(0, height - top));
+            HubWindowBuilder.Place(gravesArea, 0, top, width, Mathf.Max(0, height - top));
             var rows = new List<WideTable.TableRow>();
             foreach (var g in snap.Graves)
                 if (gravesFilter == null || GraveyardSnapshot.Matches(g, gravesFilter)) rows.Add(GraveRow(g));
@@ -1105,7 +1105,7 @@ namespace Almanac.UI
             if (decorRows.Count == 0) { decor.SetShown(false); ShowNone(decorNone, GraveText.Get("d_none"), top); return; }
             decorNone.gameObject.SetActive(false);
             decor.SetShown(true);
-            decorArea.Place(0, top, width, Mathf.Max(0, height - top));
+            HubWindowBuilder.Place(decorArea, 0, top, width, Mathf.Max(0, height - top));
 
             var rows = new List<WideTable.TableRow>();
             foreach (var r in decorRows) if (decorFilter == null || DecorKey(r.Def.Kind) == decorFilter) rows.Add(DecorTableRow(r));
