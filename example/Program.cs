@@ -10,12 +10,12 @@ using UnityEngine;
 internal static class Program
 {
     // The plugin assemblies built beside the example, loaded as BepInEx loads its plugins folder.
-    private static readonly string[] Plugins = { "AutoDropProducts" };
+    private static readonly string[] Plugins = { "AutoDropProducts", "AltaNix" };
 
     private static void Main()
     {
         Paths.SetGameRoot(Environment.CurrentDirectory);
-        var game = new GameObject("MainGame").AddComponent<MainGame>();
+        MainGame game = MainGame.Boot();
         Chainloader.LoadPlugins(Plugins.Select(p => Path.Combine(AppContext.BaseDirectory, p + ".dll")));
 
         game.SaveSlotData = new SaveSlotData { slotName = "slot_1" };
@@ -27,6 +27,18 @@ internal static class Program
         Engine.Frames(120);
         Console.WriteLine($"kiln: {kiln.CraftComponent.Status}, in its slot {kiln.craftInventory.Data.Inventory.Sum(i => i.Count)}, "
             + $"on the ground {yard.droppedItems.Sum(d => d.Item.Count)} brick(s), tech beads {UnityEngine.Object.FindObjectsOfType<TechPointDrop>().Length}");
+
+        // The evening: the clock reaches 23:30 and holds there until the keeper sleeps.
+        EnvironmentEngine.Instance.SetTimeOfDay(23.4f / 24f);
+        Engine.Frames(600);
+        Console.WriteLine($"clock: {EnvironmentEngine.Instance.timeOfDay * 24f:0.00} h");
+
+        // The player opens the mod hub with J and closes it again.
+        foreach (bool down in new[] { true, false, true, false })
+        {
+            Input.SetKey(KeyCode.J, down);
+            Engine.Step();
+        }
 
         game.SaveGame(() => Console.WriteLine("saved " + game.SaveSlotData.slotName));
         Engine.Step();

@@ -21,7 +21,6 @@ public enum CraftComponentStatus
 
 public partial class CraftDefBase
 {
-    public string id;
     public bool isAuto;
 
     /// <summary>Seconds of one cycle.</summary>

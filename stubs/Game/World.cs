@@ -76,13 +76,18 @@ public partial class WGODef
     {
         None,
         Craft,
+        CRAFTING = Craft, // the Almanac's spelling of Craft
         Crematoriumgenerator,
         BioReactor,
         CrafterConveyor,
         ConveyorElementsCrafter,
+        Battle,
+        Bed,
+        CanBeClimbed,
+        DelayedTeleport,
+        GoldenLockToken,
     }
 
-    public string id;
     public InteractionType interactionType;
     public ConveyorElementType conveyorType;
 }
@@ -90,7 +95,6 @@ public partial class WGODef
 /// <summary>A world object's data: a station, a chest, a zombie.</summary>
 public partial class WgoData : ICraftable
 {
-    public string id;
     public SGuid UniqueId = SGuid.New();
     public WGODef Definition;
     public CraftComponent CraftComponent;
@@ -255,6 +259,7 @@ public partial class MainGame : MonoBehaviour
     private void Update()
     {
         if (gameState != GameState.Game || WorldData == null) return;
+        if (EnvironmentEngine.Instance != null) EnvironmentEngine.Instance.CustomUpdate(Time.deltaTime);
         foreach (WgoData wgo in WorldData.All.ToList()) wgo.CraftComponent?.Update();
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Unity's player loop, Time, Input, Debug, Application and Screen. `Engine` is the stand-in's
 // own handle (not a Unity type): the example and the tests step frames with it and set the input a frame
-// reads. Each frame: Start for new behaviours, Update, LateUpdate, then the frame's Destroy calls.
+// reads. Each frame: the input and Steam's callbacks, Start for new behaviours, Update, LateUpdate, then the
+// frame's Destroy calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,11 +18,15 @@ namespace UnityEngine
         /// <summary>Exceptions thrown out of Unity messages; Unity logs them and goes on, so does this.</summary>
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
+        static Engine() => Steamworks.SteamAPI.ServeAssemblyName();
+
         /// <summary>Runs one frame of <paramref name="deltaTime"/> seconds.</summary>
         public static void Step(float deltaTime = 1f / 60f)
         {
             Time.BeginFrame(deltaTime);
             Input.BeginFrame();
+            Rewired.ReInput.BeginFrame();
+            Steamworks.SteamAPI.RunCallbacks();
             foreach (MonoBehaviour b in LiveBehaviours())
             {
                 if (b.started || !b.isActiveAndEnabled) continue;

@@ -99,6 +99,10 @@ namespace UnityEngine
         public static Vector4 one => new Vector4(1, 1, 1, 1);
         public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0);
         public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
+        public static bool operator ==(Vector4 a, Vector4 b) => a.x == b.x && a.y == b.y && a.z == b.z && a.w == b.w;
+        public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
+        public override bool Equals(object other) => other is Vector4 v && this == v;
+        public override int GetHashCode() => (x, y, z, w).GetHashCode();
     }
 
     public struct Vector2Int : IEquatable<Vector2Int>
@@ -318,6 +322,7 @@ namespace UnityEngine
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
         public static float PingPong(float t, float length) { t = Repeat(t, length * 2f); return length - Math.Abs(t - length); }
         public static float DeltaAngle(float c, float t) { float d = Repeat(t - c, 360f); if (d > 180f) d -= 360f; return d; }
+        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1.1e-44f);
         public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
         public static int NextPowerOfTwo(int v) { int p = 1; while (p < v) p <<= 1; return p; }

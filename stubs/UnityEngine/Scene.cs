@@ -54,6 +54,7 @@ namespace UnityEngine
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum SpriteMeshType { FullRect, Tight }
+    public enum SpritePackingMode { Tight, Rectangle }
 
     public class Texture : Object
     {
@@ -88,6 +89,19 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
         public Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? pixels[y * width + x] : Color.clear;
         public void Apply() { }
+
+        /// <summary>Copies a block of the active render texture's pixels to (destX, destY).</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            RenderTexture from = RenderTexture.active;
+            if (from == null) return;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                {
+                    int sx = (int)source.x + x, sy = (int)source.y + y;
+                    if (sx < from.width && sy < from.height) SetPixel(destX + x, destY + y, from.pixels[sy * from.width + sx]);
+                }
+        }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 
@@ -129,21 +143,41 @@ namespace UnityEngine
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
+        public Vector2 textureRectOffset => Vector2.zero;
+        /// <summary>A created sprite is in no atlas; a run may mark one as packed.</summary>
+        public bool packed { get; set; }
+        public SpritePackingMode packingMode { get; set; } = SpritePackingMode.Rectangle;
+
+        /// <summary>The mesh is the full rect: its corners, in units from the pivot.</summary>
+        public Vector2[] vertices
+        {
+            get
+            {
+                float l = -pivot.x / pixelsPerUnit, b = -pivot.y / pixelsPerUnit, r = l + rect.width / pixelsPerUnit, t = b + rect.height / pixelsPerUnit;
+                return new[] { new Vector2(l, b), new Vector2(l, t), new Vector2(r, t), new Vector2(r, b) };
+            }
+        }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
 
+        /// <summary>The pivot is given as a share of the rect and held in pixels, as in Unity.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, border = border, name = texture?.name ?? "" };
+            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit, border = border, name = texture?.name ?? "" };
     }
 
     public class Material : Object
     {
         public Color color { get; set; } = Color.white;
+        public Shader shader { get; set; }
         public Material() { }
-        public Material(Material source) { color = source.color; }
+        public Material(Material source) { color = source.color; shader = source.shader; }
+
+        /// <summary>The stand-in material has one property, "_Color", which is `color`.</summary>
+        public bool HasProperty(string name) => name == "_Color";
+        public void SetColor(string name, Color value) { if (name == "_Color") color = value; }
     }
 
     public class Shader : Object
@@ -186,6 +220,7 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public float scaleFactor { get; set; } = 1f;
         public int sortingOrder { get; set; }
+        public int sortingLayerID { get; set; }
         public bool overrideSorting { get; set; }
         public bool pixelPerfect { get; set; }
         public bool isRootCanvas => rootCanvas == this;
@@ -210,6 +245,7 @@ namespace UnityEngine
     public class CanvasRenderer : Component
     {
         public bool cull { get; set; }
+        public bool cullTransparentMesh { get; set; } = true;
         public void SetAlpha(float a) { }
     }
 
@@ -219,6 +255,12 @@ namespace UnityEngine
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
+    }
+
+    public class RectOffset
+    {
+        public int left { get; set; }
+        public int right { get; set; }
     }
 
     public static class RectTransformUtility

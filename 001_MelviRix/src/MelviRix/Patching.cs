@@ -79,5 +79,5 @@ internal static class Patching
         }
     }
 
-    internal static void UnpatchSelf() => Harmony?.UnpatchSelf();
+    internal static void UnpatchSelf() => Harmony?.UnpatchAll(Harmony.Id);
 }
