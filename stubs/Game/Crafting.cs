@@ -10,6 +10,10 @@ public enum CraftStatus
 {
     Done,
     NeedDropping,
+    OK,
+    Ok = OK, // the plugins spell "can start" both ways
+    By_space_res,
+    By_need_items,
 }
 
 public enum CraftComponentStatus
@@ -17,6 +21,7 @@ public enum CraftComponentStatus
     NoCrafting,
     Production,
     ProductionFinished,
+    StorageOutput,
 }
 
 public partial class CraftDefBase
@@ -58,12 +63,14 @@ public partial class CraftElementBase
         return inventory.Data.Inventory.Count + Def.output.Count > inventory.Data.inventorySize ? CraftStatus.NeedDropping : CraftStatus.Done;
     }
 
-    /// <summary>New items for one finished cycle.</summary>
+    /// <summary>New items for one finished cycle: the def's output and the sure entries (no chance) of its
+    /// outputItems.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<Item> MakeOutput()
     {
         var made = new List<Item>();
         foreach (Item o in Def.output) made.Add(new Item(o.id, o.Count));
+        foreach (ChanceOutputItem o in Def.outputItems.chanceOutputItems) if (o.chance == null) made.Add(new Item(o.id, CraftCounts.Of(o.count)));
         return made;
     }
 }
@@ -85,16 +92,25 @@ public partial class CraftComponent
         if (Status == CraftComponentStatus.NoCrafting) Status = CraftComponentStatus.Production;
     }
 
-    /// <summary>One game frame of the station: a running cycle advances; a finished one is handed out
-    /// when CanFinishCraft allows it, else it waits for the player to take the output.</summary>
+    /// <summary>One game frame of the station: a cycle starts when the start check allows it, a running one
+    /// advances; a finished one is handed out when CanFinishCraft allows it, else it waits for the player to
+    /// take the output. A Crafter's or Harvester's bench moves only with its zombie's craft activity.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
+    {
+        if (CraftableObject?.CraftableAttachedWorker is ZombieWgoData { ZombieType: ZombieType.Crafter or ZombieType.Harvester }) return;
+        UpdateManual(Time.deltaTime);
+    }
+
+    /// <summary>Moves the station's craft on by deltaTime (see Update).</summary>
+    public void UpdateManual(float deltaTime)
     {
         CraftElementBase element = CurrentCraftElement;
         if (element == null) { Status = CraftComponentStatus.NoCrafting; return; }
         if (Status == CraftComponentStatus.Production)
         {
-            element.progress += Time.deltaTime;
+            if (!TryStart(element)) return;
+            element.progress += deltaTime;
             if (element.progress >= element.Def.craftTime) PreFinishUpdate();
         }
         else if (Status == CraftComponentStatus.ProductionFinished && element.CanFinishCraft(CraftableObject) == CraftStatus.Done)
@@ -119,6 +135,7 @@ public partial class CraftComponent
         if (element == null) return;
         if (Status == CraftComponentStatus.Production)
         {
+            if (!TryStart(element)) return;
             element.progress += Time.deltaTime;
             if (element.progress < element.Def.craftTime) return;
         }
@@ -129,6 +146,7 @@ public partial class CraftComponent
     {
         HandleOutput(element, out bool _);
         element.progress = 0f;
+        element.IsStarted = false;
         if (element.amount > 0 && --element.amount == 0) CraftElementsQueue.Remove(element);
         Status = CurrentCraftElement != null ? CraftComponentStatus.Production : CraftComponentStatus.NoCrafting;
     }

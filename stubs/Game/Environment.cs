@@ -131,6 +131,7 @@ public partial class HUD : MonoBehaviour
         var hud = root.gameObject.AddComponent<HUD>();
         hud.tutorialListBtn = UIParts.Button(root, "TutorialListButton", null);
         hud.wheel = UIHUDWheel.Create(root);
+        UICraftHintWidget.Create(root);
         return hud;
     }
 

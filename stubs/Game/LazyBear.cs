@@ -276,7 +276,7 @@ namespace LazyBearTechnology
         protected virtual void TestDraw() { }
     }
 
-    public static class LazyUI
+    public static partial class LazyUI
     {
         /// <summary>The game's window of that type, shown or not.</summary>
         public static T GetWindow<T>() where T : MonoBehaviour => UnityEngine.Object.FindObjectsOfType<T>(true).FirstOrDefault();
@@ -407,7 +407,7 @@ namespace LazyBearTechnology
         public GamepadNavigationItem GetCustomDirectionItem(GUIDirection direction) => customDirections[(int)direction];
 
         /// <summary>With <paramref name="mutual"/> the item also leads back here the opposite way.</summary>
-        public void SetCustomDirectionItem(GUIDirection direction, GamepadNavigationItem item, bool mutual)
+        public void SetCustomDirectionItem(GUIDirection direction, GamepadNavigationItem item, bool mutual = false)
         {
             customDirections[(int)direction] = item;
             if (mutual && item != null) item.customDirections[(int)direction ^ 1] = this;
@@ -449,12 +449,14 @@ namespace LazyBearTechnology
             {
                 FocusedItem.IsFocused = false;
                 if (FocusedItem.focusFrame != null) FocusedItem.focusFrame.SetActive(false);
+                FocusedItem.FocusChanged(false);
             }
             FocusedItem = item;
             if (item != null)
             {
                 item.IsFocused = true;
                 if (item.focusFrame != null) item.focusFrame.SetActive(true);
+                item.FocusChanged(true);
             }
             OnFocusedItemChanged?.Invoke(item);
         }

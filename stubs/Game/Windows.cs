@@ -50,6 +50,8 @@ public partial class GUIElements : MonoBehaviour
         gameObject.AddComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
         gameObject.AddComponent<EventSystem>();
         ((RectTransform)transform).sizeDelta = new Vector2(Screen.width, Screen.height);
+        // An overlay canvas sits with its centre on the screen's centre, so screen pixels run from 0 at the bottom left.
+        transform.position = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
         foreach (string style in new[] { "small_font-regular_text_3", "small_font-regular_text_4", "small_font_bold-characteristic_value", "small_font_bold-effects_header", "small_font_bold-header_1-text_1" })
             Resources.Register("TextStyles/" + style, TextStyle.Create(style, style.Contains("header") ? 16f : 12f));
         foreach (string sprite in new[] { "btn_i-check", "main_window-header_1", "i_journal_keeper" })
@@ -65,6 +67,13 @@ public partial class GUIElements : MonoBehaviour
         UIGameBindingSettingsWindow.Create(uiFitter.transform);
         CharacterWindow.Create(uiFitter.transform);
         UIDialogWindow.Create(uiFitter.transform);
+        UIZombieWorkerWindow.Create(uiFitter.transform);
+        UICraftWindow.Create(uiFitter.transform);
+        UICraftSelectionWindow.Create(uiFitter.transform);
+        UISingleCraftWindow.Create(uiFitter.transform);
+        UIItemCountWindow.Create(uiFitter.transform);
+        UITooltip.Create(uiFitter.transform);
+        UINotificator.Create(uiFitter.transform);
         MapVirtualCursor.Create(uiFitter.transform);
         UIPrefabsPooler.Create(transform);
     }
@@ -237,7 +246,7 @@ public partial class UISwitchButton : MonoBehaviour
         return button;
     }
 
-    public void Initialize(Action<int> callback, string[] labels, int index, string title, Sprite[] icons, string[] tooltips, bool loop)
+    public void Initialize(Action<int> callback, string[] labels, int index, string title = null, Sprite[] icons = null, string[] tooltips = null, bool loop = true)
     {
         this.callback = callback;
         this.icons = icons;
@@ -273,7 +282,7 @@ public partial class UISwitchButton : MonoBehaviour
 
     private void Update()
     {
-        if (gamepadNavigationItem == null || !gamepadNavigationItem.IsFocused || labels.Length == 0 || !LazyWindowsStackController.IsOnTop(transform)) return;
+        if (gamepadNavigationItem == null || !gamepadNavigationItem.IsFocused || !IsInteractable || labels.Length == 0 || !LazyWindowsStackController.IsOnTop(transform)) return;
         if (decreaseKeys.Any(LazyInput.GetKeyDown)) Step(-1);
         else if (increaseKeys.Any(LazyInput.GetKeyDown)) Step(1);
     }
@@ -595,6 +604,7 @@ public partial class UIItemCell : MonoBehaviour
         cell.statusIcon = Part("Status", false);
         cell.iconLabelPlaceholder = UIParts.Text(root, "IconLabel", null);
         cell.countLabel = UIParts.Text(root, "Count", null);
+        cell.countLabelStyle = cell.countLabel.gameObject.AddComponent<TextStyleComponent>();
         cell.priceLabel = UIParts.Text(root, "Price", null);
         return cell;
     }
@@ -710,7 +720,7 @@ public partial class GameSettings
 
 namespace UnityEngine.UI
 {
-    public static class UIExtensions
+    public static partial class UIExtensions
     {
         /// <summary>No layout in the stand-in: sizes stay as set.</summary>
         public static void RefreshContentFitter(this RectTransform rectTransform) { }

@@ -52,7 +52,14 @@ public partial class Item
         return all;
     }
 
-    public int GetTotalCountInInventory(string itemId) => Inventory.Where(i => i.id == itemId).Sum(i => i.Count);
+    /// <summary>How many of the item the container (this item when null) holds; with includeBags, also inside
+    /// the bags it holds.</summary>
+    public int GetTotalCountInInventory(string itemId, Item container = null, bool includeBags = false)
+    {
+        Item from = container ?? this;
+        int count = from.Inventory.Where(i => i.id == itemId).Sum(i => i.Count);
+        return includeBags ? count + from.Inventory.Where(i => i.IsBag).Sum(b => b.GetTotalCountInInventory(itemId)) : count;
+    }
 }
 
 public partial class Inventory
@@ -68,6 +75,8 @@ public enum ConveyorElementType
     None,
     Belt,
     Crafter,
+    Conveyor,
+    Container,
 }
 
 public partial class WGODef
@@ -86,6 +95,8 @@ public partial class WGODef
         CanBeClimbed,
         DelayedTeleport,
         GoldenLockToken,
+        GardenTablet,
+        CargoElevator,
     }
 
     public InteractionType interactionType;

@@ -268,7 +268,7 @@ public partial class ZombieWgoData
     /// <summary>The object the zombie works at; a gardener's own station; a porter's inventory.</summary>
     private SGuid attachedWgoDataUniqueId;
     private SGuid gardenerStation;
-    private SGuid porterInventory;
+    private Inventory porterInventory;
 }
 
 public partial class ZombieSystemData

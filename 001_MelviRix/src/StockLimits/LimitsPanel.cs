@@ -716,7 +716,7 @@ namespace StockLimits
                 {
                     Item = new Item(row.Info.ItemId, 1), Min = 0, Max = MaxLimit, IsForVendor = false,
                     OnConfirm = count => SetLimit(row, count),
-                    OkBtnData = new UIDialogWindowData.ButtonData(null, LLBase.L(""), null, true, GameKey.Select, ""),
+                    OkBtnData = new UIDialogWindowData.ButtonData(null, LLBase.L("btn_ok"), null, true, GameKey.Select, ""),
                     BackBtnData = new UIDialogWindowData.ButtonData(null, LLBase.L("btn_cancel"), null, true, GameKey.Back, ""),
                 };
                 window.Open(data);
