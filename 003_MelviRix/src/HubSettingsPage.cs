@@ -524,8 +524,8 @@ namespace MelviRix
                     ?? throw new InvalidOperationException("settings window not available"))
                     ?? throw new InvalidOperationException("settings window has no GenericWindowLayout");
                 var holder = new GameObject("GK2Hub_ModSettings", typeof(RectTransform));
-                // Kept inactive while the clone is stripped and retitled, then activated before
-                // the close button and the rows are set up.
+                // Kept inactive while the clone is stripped, then activated before it is retitled
+                // (activation localises the copied header) and the close button and rows are set up.
                 holder.SetActive(false); // quiet until the window is complete
                 holder.layer = Window.gameObject.layer;
                 holder.transform.SetParent(Window.transform, false);
@@ -564,12 +564,12 @@ namespace MelviRix
                 HubWindowBuilder.DestroyAll<LazyPlatformDependentElement>(holder, false);
                 HubWindowBuilder.DestroyAll<LocalizedSize>(holder, false);
 
+                holder.SetActive(true);
                 // The window's title is the mod's.
                 Transform header = (clone.transform.Find("Frame/HeaderGroup")) ?? throw new InvalidOperationException("frame has no HeaderGroup");
                 if (header.Find("Header")?.GetComponent<TMP_Text>() is TMP_Text title)
                     title.text = mod.Title();
 
-                holder.SetActive(true);
                 if (header.Find("CloseButton")?.GetComponent<LazyButton>() is LazyButton closeButton)
                 {
                     // A fresh event drops the cloned button's own listeners, so the button only

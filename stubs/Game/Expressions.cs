@@ -135,3 +135,9 @@ namespace LazyBearTechnology
         public string GetTextWithMarkup(int index) => texts[index];
     }
 }
+
+namespace Wish
+{
+    /// <summary>The Almanac imports this namespace (Graveyard.2.cs); nothing in it is called.</summary>
+    internal static class Namespace { }
+}

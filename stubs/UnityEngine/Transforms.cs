@@ -57,7 +57,7 @@ namespace UnityEngine
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p == this) return;
+            if (ReferenceEquals(p, this)) return;
             Vector3 world = position;
             var before = gameObject != null ? Engine.ActiveBehaviours(gameObject) : null;
             parentTransform?.children.Remove(this);
