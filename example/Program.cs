@@ -10,7 +10,7 @@ using UnityEngine;
 internal static class Program
 {
     // The plugin assemblies built beside the example, loaded as BepInEx loads its plugins folder.
-    private static readonly string[] Plugins = { "AutoDropProducts", "AltaNix", "StockLimits" };
+    private static readonly string[] Plugins = { "AutoDropProducts", "AltaNix", "StockLimits", "Almanac" };
 
     private static void Main()
     {

@@ -16,7 +16,7 @@ using UnityEngine.UI;
 
 public partial class MainGame
 {
-    public PlayerController playerController = new PlayerController();
+    public PlayerController playerController = PlayerController.Create();
 
     public static PlayerController PlayerController => Instance?.playerController;
 
@@ -132,6 +132,7 @@ public partial class HUD : MonoBehaviour
         hud.tutorialListBtn = UIParts.Button(root, "TutorialListButton", null);
         hud.wheel = UIHUDWheel.Create(root);
         UICraftHintWidget.Create(root);
+        hud.CreateGroups(root);
         return hud;
     }
 
@@ -153,7 +154,11 @@ public partial class UIHUDWheel : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Init() => center.gameObject.SetActive(true);
+    public void Init()
+    {
+        center.gameObject.SetActive(true);
+        DrawDays();
+    }
 }
 
 /// <summary>Steam's start-up state (a run sets it).</summary>

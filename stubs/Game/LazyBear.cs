@@ -115,7 +115,7 @@ namespace LazyBearTechnology
         /// <summary>The pad drives the UI (the game follows the last device used; a run sets it).</summary>
         public static bool IsGamepadActive { get; set; }
 
-        public static bool IsInputActive() => IsInitialized;
+        public static bool IsInputActive() => IsInitialized && !inputOff;
 
         /// <summary>Creates the input with the default bindings, once; the saved ones are applied after it.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -133,7 +133,7 @@ namespace LazyBearTechnology
         public static Vector2 GetDirection() => Stick(0, 1);
         public static Vector2 GetDirection2() => Stick(16, 17);
 
-        private static bool Read(GameKey key, bool down)
+        private static bool ReadRaw(GameKey key, bool down)
         {
             if (key == null || instance == null) return false;
             if (down && clearedAt.TryGetValue(key.value, out int frame) && frame == Time.frameCount) return false;
@@ -164,6 +164,7 @@ namespace LazyBearTechnology
         private static readonly List<MonoBehaviour> stack = new List<MonoBehaviour>();
 
         public static bool HasAnyModalWindowOpened => Top != null;
+        public static LazyWidgetBase ActiveWindow => Top as LazyWidgetBase;
 
         internal static MonoBehaviour Top
         {
@@ -190,7 +191,7 @@ namespace LazyBearTechnology
 
     /// <summary>A game window: shown by Open (Init on the first open), hidden by Close; the shown windows
     /// form the window stack and the top one handles the game keys each frame.</summary>
-    public abstract partial class LazyWindow<T> : MonoBehaviour where T : LazyWidgetDataBase
+    public abstract partial class LazyWindow<T> : LazyWidgetBase where T : LazyWidgetDataBase
     {
         [SerializeField] protected LazyButton closeButton;
         [SerializeField] protected LazyButtonTips lazyButtonTips;
@@ -292,7 +293,7 @@ namespace LazyBearTechnology
         /// <summary>text is a localisation id.</summary>
         public bool localize;
 
-        public LazyGameKeyTip(GameKey gameKey, string text, bool showOnKeyboard, bool showOnGamepad, bool localize)
+        public LazyGameKeyTip(GameKey gameKey, string text, bool showOnKeyboard = true, bool showOnGamepad = true, bool localize = false)
         {
             this.gameKey = gameKey; this.text = text; this.showOnKeyboard = showOnKeyboard; this.showOnGamepad = showOnGamepad; this.localize = localize;
         }
@@ -335,14 +336,23 @@ namespace LazyBearTechnology
         public void OnPointerEnter(PointerEventData eventData)
         {
             if (interactable) LazyAudio.PlayAndForget(onEnterSound);
+            else onNotInteractableEnter.Invoke();
             onEnter.Invoke();
         }
 
-        public void OnPointerExit(PointerEventData eventData) => onExit.Invoke();
+        public void OnPointerExit(PointerEventData eventData)
+        {
+            if (!interactable) onNotInteractableExit.Invoke();
+            onExit.Invoke();
+        }
 
         private void Press()
         {
-            if (!interactable) return;
+            if (!interactable)
+            {
+                onNotInteractableClick.Invoke();
+                return;
+            }
             LazyAudio.PlayAndForget(onClickSound);
             onClick.Invoke();
         }
@@ -392,7 +402,8 @@ namespace LazyBearTechnology
         }
     }
 
-    public enum GUIDirection { Up, Down, Left, Right }
+    // UP, DOWN and RIGHT: the Almanac's other spelling of the same directions.
+    public enum GUIDirection { Up, Down, Left, Right, UP = Up, DOWN = Down, RIGHT = Right }
 
     /// <summary>A stop of the gamepad navigation; Select on it runs OnSelect.</summary>
     public partial class GamepadNavigationItem : MonoBehaviour
@@ -493,7 +504,7 @@ namespace LazyBearTechnology
     /// <summary>Sets its label's text from its id when enabled and when the language changes.</summary>
     public partial class LocalizedLabel : LLBase
     {
-        public string localeId;
+        public string langToken;
         public bool IgnoreLocalize;
 
         private void OnEnable()
@@ -506,7 +517,7 @@ namespace LazyBearTechnology
 
         private void Localize()
         {
-            if (!IgnoreLocalize && !string.IsNullOrEmpty(localeId) && GetComponent<TMP_Text>() is TMP_Text label && label != null) label.text = L(localeId);
+            if (!IgnoreLocalize && !string.IsNullOrEmpty(langToken) && GetComponent<TMP_Text>() is TMP_Text label && label != null) label.text = L(langToken);
         }
     }
 

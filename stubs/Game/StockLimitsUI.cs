@@ -268,7 +268,7 @@ public partial class UICraftQueueElementWidget : MonoBehaviour
     private void ShowCraftInfo()
     {
         UICraftStatusInfoWidgetData status = null;
-        UITooltip.ShowCraftInfo(outputItem, ref status);
+        UITooltip.ShowCraftInfo(outputItem, Data.CraftQueueElement.Def as CraftDef, ref status);
     }
 }
 
@@ -562,7 +562,7 @@ public partial class UITooltip : MonoBehaviour
 
     /// <summary>The cell's item by name, with the status line when there is one.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void ShowCraftInfo(UIItemCell uiItemCell, ref UICraftStatusInfoWidgetData statusInfoWidgetData) =>
+    public static void ShowCraftInfo(UIItemCell uiItemCell, CraftDef craftDef, ref UICraftStatusInfoWidgetData statusInfoWidgetData) =>
         instance.Show(uiItemCell.transform, null, LLBase.L(uiItemCell.Item?.id), statusInfoWidgetData);
 
     public static bool IsTooltipShowingAtTarget(Transform target) => instance.gameObject.activeSelf && instance.target == target;
@@ -711,8 +711,8 @@ public partial class UISwitchButton
     /// <summary>Off: the arrows take no clicks and the keys don't step.</summary>
     public bool IsInteractable
     {
-        get => toRight.interactable;
-        set => toLeft.interactable = toRight.interactable = value;
+        get => increaseButton.interactable;
+        set => decreaseButton.interactable = increaseButton.interactable = value;
     }
 }
 

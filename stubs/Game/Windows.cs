@@ -73,6 +73,9 @@ public partial class GUIElements : MonoBehaviour
         UISingleCraftWindow.Create(uiFitter.transform);
         UIItemCountWindow.Create(uiFitter.transform);
         UITooltip.Create(uiFitter.transform);
+        UIContextMenuWindow.Create(uiFitter.transform);
+        UITechTreeElementWindow.Create(uiFitter.transform);
+        UITutorialWindow.Create(uiFitter.transform);
         UINotificator.Create(uiFitter.transform);
         MapVirtualCursor.Create(uiFitter.transform);
         UIPrefabsPooler.Create(transform);
@@ -116,7 +119,7 @@ internal static class UIParts
     {
         var text = Child(parent, name, true, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
         text.text = LLBase.L(localeId) ?? "";
-        if (localeId != null) text.gameObject.AddComponent<LocalizedLabel>().localeId = localeId;
+        if (localeId != null) text.gameObject.AddComponent<LocalizedLabel>().langToken = localeId;
         return text;
     }
 
@@ -220,9 +223,9 @@ public partial class UIGameSettingsWindow : LazyWindow<LazyWidgetDataBase>
 public partial class UISwitchButton : MonoBehaviour
 {
     [SerializeField] private TextMeshProUGUI leftName;
-    [SerializeField] private TextMeshProUGUI valueLabel;
-    [SerializeField] private LazyButton toLeft;
-    [SerializeField] private LazyButton toRight;
+    [SerializeField] private TextMeshProUGUI amountLabel;
+    [SerializeField] private LazyButton decreaseButton;
+    [SerializeField] private LazyButton increaseButton;
     [SerializeField] private GamepadNavigationItem gamepadNavigationItem;
     [SerializeField] private GameKey[] decreaseKeys = { GameKey.DpadLeft };
     [SerializeField] private GameKey[] increaseKeys = { GameKey.DpadRight };
@@ -239,10 +242,10 @@ public partial class UISwitchButton : MonoBehaviour
         var button = row.gameObject.AddComponent<UISwitchButton>();
         button.gamepadNavigationItem = row.GetComponent<GamepadNavigationItem>();
         button.leftName = UIParts.Text(row, "LeftName", titleId);
-        button.toLeft = UIParts.Button(row, "ToLeft", null);
+        button.decreaseButton = UIParts.Button(row, "ToLeft", null);
         RectTransform back = UIParts.Child(row, "Back", true, typeof(Image));
-        button.valueLabel = UIParts.Text(back, "Value", null);
-        button.toRight = UIParts.Button(row, "ToRight", null);
+        button.amountLabel = UIParts.Text(back, "Value", null);
+        button.increaseButton = UIParts.Button(row, "ToRight", null);
         return button;
     }
 
@@ -253,10 +256,10 @@ public partial class UISwitchButton : MonoBehaviour
         this.tooltips = tooltips;
         this.loop = loop;
         if (!string.IsNullOrEmpty(title)) leftName.text = LLBase.L(title);
-        toLeft.onClick = new Button.ButtonClickedEvent();
-        toLeft.onClick.AddListener(() => Step(-1));
-        toRight.onClick = new Button.ButtonClickedEvent();
-        toRight.onClick.AddListener(() => Step(1));
+        decreaseButton.onClick = new Button.ButtonClickedEvent();
+        decreaseButton.onClick.AddListener(() => Step(-1));
+        increaseButton.onClick = new Button.ButtonClickedEvent();
+        increaseButton.onClick.AddListener(() => Step(1));
         ReinitLabels(labels);
         UpdateField(index, false);
     }
@@ -264,13 +267,13 @@ public partial class UISwitchButton : MonoBehaviour
     public void ReinitLabels(string[] labels)
     {
         this.labels = labels;
-        if (index < labels.Length) valueLabel.text = labels[index];
+        if (index < labels.Length) amountLabel.text = labels[index];
     }
 
-    public void UpdateField(int index, bool invokeCallback)
+    public void UpdateField(int index, bool invokeCallback = false)
     {
         this.index = index;
-        valueLabel.text = index < labels.Length ? labels[index] : "";
+        amountLabel.text = index < labels.Length ? labels[index] : "";
         if (invokeCallback) callback?.Invoke(index);
     }
 
@@ -432,6 +435,7 @@ public partial class CharacterWindow : LazyWindow<LazyWidgetDataBase>
         CharPageTabButton.Create(tabs, "Tab_Journal", "char_tab_journal");
         UIParts.Text(tabs, "NextTabGamepadHelper", null).text = ControllerIconLibrary.GetIconId(GameKey.NextTab);
         UIParts.Text(tabs, "PrevTabGamepadHelper", null).text = ControllerIconLibrary.GetIconId(GameKey.PrevTab);
+        CreatePages(root);
     }
 }
 
@@ -658,7 +662,7 @@ public partial class GameKeyIconType
 {
 }
 
-public static partial class ControllerIconLibrary
+public partial class ControllerIconLibrary : ScriptableObject
 {
     /// <summary>The pad glyph of a game key, as a TextMeshPro sprite tag named after the key.</summary>
     public static string GetIconId(GameKey gameKey, GameKeyIconType iconType = null, bool forceGamepad = true) =>

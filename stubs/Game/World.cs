@@ -236,7 +236,8 @@ public static partial class SaveSystem
 /// <summary>The running game: the slot it plays, its save, and a tick of every station each frame.</summary>
 public partial class MainGame : MonoBehaviour
 {
-    public enum GameState { MainMenu, Game }
+    // The plugins name the running game three ways (Game, InGameState, Playing): one state.
+    public enum GameState { MainMenu, Game, InGameState = Game, Playing = Game }
 
     public static MainGame Instance { get; private set; }
     public static WorldData WorldData => Instance?.GameSave?.worldData;

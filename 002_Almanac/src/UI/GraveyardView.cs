@@ -290,7 +290,7 @@ namespace Almanac.UI
             }
 
             // Left and right between the two.
-            var a1 = NavOf(find), a2 = NavOf(backButton);
+            var a1 = NavOf(find); var a2 = NavOf(backButton);
             if (a1 != null && a2 != null) { a1.SetCustomDirectionItem(GUIDirection.Right, a2, false); a2.SetCustomDirectionItem(GUIDirection.Left, a1, false); }
             // The first button the gamepad lands on: Find, or Back where there is no Find.
             firstCardButton = find ?? backButton;
