@@ -115,6 +115,8 @@ namespace LazyBearTechnology
     {
     }
 
+    /// <summary>While the button is not interactable, a click, the pointer entering and leaving run the
+    /// onNotInteractable events instead.</summary>
     public partial class LazyButton
     {
         public UnityEvent onNotInteractableClick = new UnityEvent();

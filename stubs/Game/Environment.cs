@@ -3,7 +3,7 @@
 // (sleep), the player controller with the controls the game has taken, build mode, the HUD with its
 // time wheel, and Steam's start-up state. Written from the plugins' calls only.
 //
-// Boot: MainGame.Boot() starts the game stand-in as the game's scene does: the MainGame with its
+// Boot: MainGame.Boot() starts the game stand-in as the game's scene does: the MainGame with its (empty) balance,
 // EnvironmentEngine, the settings and the input (LazyInput.TryInit, then the saved keys), and the
 // interface (GUIElements, Windows.cs). A run then starts a game (CreateGameSaveAndStart / ContinueGame)
 // and steps frames (Engine.Step): the clock advances by EnvironmentEngine.CustomUpdate each frame.
@@ -29,6 +29,8 @@ public partial class MainGame
         if (Instance != null) return Instance;
         var game = new GameObject("MainGame").AddComponent<MainGame>();
         game.gameObject.AddComponent<EnvironmentEngine>();
+        // The game loads its balance at start; here its lists start empty and a run fills them.
+        GameBalance.Me ??= new GameBalance();
         GameSettings.Load();
         LazyInput.TryInit();
         GameSettings.ApplySavedGameBindings(LazyInput.GameBindings);
