@@ -163,8 +163,19 @@ public partial class UIHUDWheel : MonoBehaviour
     }
 }
 
-/// <summary>Steam's start-up state (a run sets it).</summary>
+/// <summary>Steam's start-up state (a run sets it): the manager's instance and its flag, which Initialized reads.</summary>
 public partial class SteamManager : MonoBehaviour
 {
-    public static bool Initialized { get; set; }
+    private static SteamManager s_instance;
+    private bool m_bInitialized;
+
+    public static bool Initialized
+    {
+        get => s_instance != null && s_instance.m_bInitialized;
+        set
+        {
+            if (s_instance == null) s_instance = new GameObject("SteamManager").AddComponent<SteamManager>();
+            s_instance.m_bInitialized = value;
+        }
+    }
 }

@@ -294,6 +294,12 @@ namespace Steamworks
 
     public static class SteamUserStats
     {
+        /// <summary>The game ships Steamworks.NET as its own assembly: a lookup by that assembly's name finds these types.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void AnswerToTheGamesAssemblyName() =>
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+                new AssemblyName(e.Name).Name == "com.rlabrecque.steamworks.net" ? typeof(SteamUserStats).Assembly : null;
+
         /// <summary>The achievements Steam knows, by API name, with whether they are earned.</summary>
         public static readonly Dictionary<string, bool> Achievements = new Dictionary<string, bool>();
         /// <summary>Display attributes by (achievement, key), e.g. ("ACH_1", "hidden") = "1".</summary>

@@ -20,6 +20,10 @@ namespace Almanac.Tests
         internal static readonly string Root = Path.Combine(Path.GetTempPath(), "almanac-tests-" + System.Guid.NewGuid().ToString("N"));
         internal static readonly string ConfigFile = Path.Combine(Root, "BepInEx", "config", Guid + ".cfg");
 
+        /// <summary>The game boots when the test assembly loads, before any test reads the game's state.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Boot() => System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Host).TypeHandle);
+
         private class Listener : ILogListener
         {
             public void LogEvent(object sender, LogEventArgs e) => Log.Add(e.Level + ": " + e.Data);

@@ -182,7 +182,7 @@ namespace Almanac.UI
             betterArea?.gameObject.SetActive(false);
         }
 
-        // The grave's card: its icon, name, area and state, its buttons, what its quality counts and, for an unburied
+        // The grave's card: its icon, name, area and state, its buttons, what its quality counts and, for a filled
         // one, what would raise it.
         void ShowCard(GraveInfo g)
         {
@@ -221,7 +221,7 @@ namespace Almanac.UI
             if (note != null) { boxes.Line(note, "small_font-regular_text_3", 0, width, true); boxes.Y += Gap; }
 
             CountedBox(boxes, g);
-            if (g.State == GraveState.Unburied) BetterParts(boxes, g);
+            if (g.State == GraveState.Grave) BetterParts(boxes, g);
 
             // Cells measure themselves into these, so the size settles before the box is handed over.
             cardContent.sizeDelta = new Vector2(0, boxes.Y + Gap);
@@ -309,7 +309,7 @@ namespace Almanac.UI
             var rows = new List<BoxRow>();
             // A negative quality gets the "not enough" style.
             string quality = g.Quality < 0 ? "small_font-regular_text_not_enough" : "small_font-regular_text_1";
-            if (g.State == GraveState.Unburied)
+            if (g.State == GraveState.Grave)
             {
                 // Top and fence first.
                 rows.Add(g.TopId == null ? new BoxRow { Label = Names.L("ui_tombstone_empty") ?? GraveText.Get("lim_no_top"), Style = "small_font-regular_text_3" }
@@ -337,8 +337,8 @@ namespace Almanac.UI
                 Style = "small_font-regular_text_1", ValueStyle = quality, Tip = () => GraveText.Get("tip_total") };
             boxes.Box(GraveText.Get("c_counted"), rows, total);
 
-            // The game's own hint for an unburied grave, and how much the skulls' limit cuts off.
-            if (g.State == GraveState.Unburied)
+            // The game's own hint for a filled grave, and how much the skulls' limit cuts off.
+            if (g.State == GraveState.Grave)
             {
                 // Pulled up by Gap so the hint sits close under the box.
                 boxes.Y -= Gap;
@@ -871,7 +871,7 @@ namespace Almanac.UI
                 new WideTable.Column { Id = "body", Head = () => Names.L("ui_grave_corpse_widget_header") ?? GraveText.Get("col_body"), Tip = () => GraveText.Get("tip_body"), Width = 70, Min = 52, ShrinkOrder = 4,
                     SortKey = r => (r.Data as GraveInfo) is GraveInfo g && g.HasBody ? g.White - g.Red : null },
                 new WideTable.Column { Id = "decor", Head = () => UIExtensions.FontIcon("wr"), Tip = () => GraveText.Get("tip_decor"), Width = 34, Min = 28, Right = true, ShrinkOrder = 5,
-                    SortKey = r => (r.Data as GraveInfo) is GraveInfo g && g.State == GraveState.Unburied ? g.Decor : null },
+                    SortKey = r => (r.Data as GraveInfo) is GraveInfo g && g.State == GraveState.Grave ? g.Decor : null },
                 new WideTable.Column { Id = "total", Head = () => UIExtensions.FontIcon("wskull"), Tip = () => GraveText.Get("tip_total"), Width = 40, Min = 32, Right = true, ShrinkOrder = 0,
                     SortKey = r => (r.Data as GraveInfo)?.Quality },
                 new WideTable.Column { Id = "limit", Head = () => GraveText.Get("col_limit"), Tip = () => GraveText.Get("tip_limit"), Width = 110, Min = 70, ShrinkOrder = 3,
@@ -914,13 +914,13 @@ namespace Almanac.UI
             return GraveText.Format("lim_fence", N(g.FenceQ));
         }
 
-        // The most one known part (top or fence, the best of each kind by GraveDecor.KnownParts) would add to an unburied
+        // The most one known part (top or fence, the best of each kind by GraveDecor.KnownParts) would add to a filled
         // grave within its headroom, with the part and its kind.
         (int, DecorRow, DecorKind) Better(GraveInfo g)
         {
-            // Zero for anything but an unburied grave with headroom left. Otherwise the result
+            // Zero for anything but a filled grave with headroom left. Otherwise the result
             // starts at zero, so a part that adds nothing or less never replaces it.
-            if (g.State != GraveState.Unburied || g.Headroom <= 0) return (0, null, default);
+            if (g.State != GraveState.Grave || g.Headroom <= 0) return (0, null, default);
             var best = (0, (DecorRow)null, default(DecorKind));
             foreach (var k in new[] { DecorKind.Top, DecorKind.Fence })
             {
@@ -969,20 +969,20 @@ namespace Almanac.UI
         // One grave as a table row.
         WideTable.TableRow GraveRow(GraveInfo g)
         {
-            // The skulls of an unburied grave with a body in it.
-            string body = g.State == GraveState.Unburied && g.HasBody
+            // The skulls of a filled grave with a body in it.
+            string body = g.State == GraveState.Grave && g.HasBody
                 ? UIExtensions.FontIcon("skull") + N(g.White) + " " + UIExtensions.FontIcon("rskull") + N(g.Red) : "-";
             string total = Graveyard.Fmt(g.Quality);
 
             // Red below zero, pale where the white skulls' limit is reached.
             if (g.Quality < 0) total = GraveyardBoxes.Colored(total, "small_font-regular_text_not_enough");
-            else if (g.State == GraveState.Unburied && g.White > 0 && g.Decor - g.Red >= g.White)
+            else if (g.State == GraveState.Grave && g.White > 0 && g.Decor - g.Red >= g.White)
                 total = GraveyardBoxes.Colored(total, "tiny_font-regular_text_6");
 
             int reach = Better(g).Item1;
 
             return new WideTable.TableRow { Target = GraveTarget + g.UidText, Icon = GraveIcon(g), Data = g,
-                Cells = new[] { g.Name, AreaText(g), body, g.State == GraveState.Unburied ? N(g.Decor) : "-", total, HeldBack(g),
+                Cells = new[] { g.Name, AreaText(g), body, g.State == GraveState.Grave ? N(g.Decor) : "-", total, HeldBack(g),
                     reach > 0 ? "+" + N(reach) : "-" } };
         }
 
