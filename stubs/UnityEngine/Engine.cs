@@ -18,8 +18,6 @@ namespace UnityEngine
         /// <summary>Exceptions thrown out of Unity messages; Unity logs them and goes on, so does this.</summary>
         public static readonly List<Exception> Exceptions = new List<Exception>();
 
-        static Engine() => Steamworks.SteamAPI.ServeAssemblyName();
-
         /// <summary>Runs one frame of <paramref name="deltaTime"/> seconds.</summary>
         public static void Step(float deltaTime = 1f / 60f)
         {

@@ -96,10 +96,6 @@ namespace Steamworks
             foreach (object callback in callbacks)
                 foreach (Action<object> listen in listeners.ToArray()) listen(callback);
         }
-
-        /// <summary>Steamworks.NET is its own assembly in the game: a lookup by that assembly's name finds this one.</summary>
-        internal static void ServeAssemblyName() => AppDomain.CurrentDomain.AssemblyResolve += (sender, args) =>
-            new AssemblyName(args.Name).Name == "com.rlabrecque.steamworks.net" ? typeof(SteamAPI).Assembly : null;
     }
 
     public sealed class CallResult<T> where T : struct
