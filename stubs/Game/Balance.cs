@@ -111,12 +111,6 @@ public enum ItemGroup
     STAR_GROUP,
 }
 
-/// <summary>Tree.cs names ItemGroup's plain-item value NeedGroupType.None.</summary>
-public static class NeedGroupType
-{
-    public const ItemGroup None = ItemGroup.None;
-}
-
 public partial class ItemDef : BalanceBaseObject
 {
     // Strength and stars both name the star quality.

@@ -106,7 +106,7 @@ namespace Almanac.Data
                     Need = need,
                     ItemId = need.id,
                     Depth = depth,
-                    IsGroup = need.groupType != NeedGroupType.None,
+                    IsGroup = need.groupType != ItemGroup.None,
                     Needed = NeedCount(need, Player) * Math.Max(1, crafts),
                 };
                 node.IsFuel = !node.IsGroup && Names.Item(need.id) is ItemDef d && d.isFuel;

@@ -610,7 +610,7 @@ namespace Almanac.Hud
             // Every active step, in the quest's own order.
             List<QuestStep> steps = new List<QuestStep>();
             foreach (QuestStep nodeStep in node.Entries())
-                if (nodeStep.State == StepState.Active) steps.Add(nodeStep);
+                if (nodeStep.State == QuestState.Active) steps.Add(nodeStep);
             // steps is never empty after this, so steps[0] below always exists.
             if (steps.Count == 0) steps.Add(node.Main);    // a quest with nothing active still gets a row to show
             bool ready = steps.Exists(s => s.Ready);
@@ -1004,7 +1004,7 @@ namespace Almanac.Hud
             {
                 var parts = new List<string>();
                 foreach (QuestStep step in node.Entries())
-                    if (step.State == StepState.Active) parts.Add(step.Id);
+                    if (step.State == QuestState.Active) parts.Add(step.Id);
                 string signature = string.Join("|", parts);
                 // A quest seen for the first time also gets a signature. It only counts as moved
                 // once a first draw has happened.
