@@ -400,33 +400,18 @@ public partial class UIItemCountWindow : LazyWindow<UIItemCountWindowData>
         base.Open(data);
         headerLabel.text = LLBase.L(data.Item?.id) ?? "";
         slider.Open(data.Min, data.Min, data.Max, null, true, true, 1, 10);
-        foreach (Transform old in buttons) DestroyImmediate(old.gameObject);
-        foreach (UIDialogWindowData.ButtonData button in new[] { data.OkBtnData, data.BackBtnData })
-        {
-            if (button == null) continue;
-            UIDialogWindowButton copy = Instantiate(buttonPrefab, buttons);
-            copy.gameObject.SetActive(true);
-            copy.Set(button.text, () => Press(button));
-        }
+        DialogButtons.Draw(buttons, buttonPrefab, data.OkBtnData, data.BackBtnData, Press);
         GamepadNavigationController?.ReinitItems(LazyInput.IsGamepadActive);
     }
 
     private bool Press(UIDialogWindowData.ButtonData button)
     {
-        LazyAudio.PlayAndForget(button.sound);
         if (button == data.OkBtnData) data.OnConfirm?.Invoke(slider.Value);
-        if (button.closeWindow) Close();
-        button.callback?.Invoke();
-        return true;
+        return DialogButtons.Press(button, Close);
     }
 
-    protected override Dictionary<GameKey, Func<bool>> GetGameKeyDelegates()
-    {
-        Dictionary<GameKey, Func<bool>> keys = base.GetGameKeyDelegates();
-        foreach (UIDialogWindowData.ButtonData button in new[] { data?.OkBtnData, data?.BackBtnData })
-            if (button?.gameKey != null) keys[button.gameKey] = () => Press(button);
-        return keys;
-    }
+    protected override Dictionary<GameKey, Func<bool>> GetGameKeyDelegates() =>
+        DialogButtons.Keys(base.GetGameKeyDelegates(), data?.OkBtnData, data?.BackBtnData, Press);
 }
 
 /// <summary>An amount between min and max; its label shows it. Setting Value (a run) moves it.</summary>

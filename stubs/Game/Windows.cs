@@ -489,30 +489,43 @@ public partial class UIDialogWindow : LazyWindow<UIDialogWindowData>
         base.Open(data);
         title.text = data.Title;
         text.text = data.Text;
-        foreach (Transform old in buttons) DestroyImmediate(old.gameObject);
-        foreach (UIDialogWindowData.ButtonData button in new[] { data.OkBtnData, data.BackBtnData })
-        {
-            if (button == null) continue;
-            UIDialogWindowButton copy = Instantiate(buttonPrefab, buttons);
-            copy.gameObject.SetActive(true);
-            copy.Set(button.text, () => Press(button));
-        }
+        DialogButtons.Draw(buttons, buttonPrefab, data.OkBtnData, data.BackBtnData, Press);
         GamepadNavigationController?.ReinitItems(LazyInput.IsGamepadActive);
     }
 
-    private bool Press(UIDialogWindowData.ButtonData button)
+    private bool Press(UIDialogWindowData.ButtonData button) => DialogButtons.Press(button, Close);
+
+    protected override Dictionary<GameKey, Func<bool>> GetGameKeyDelegates() =>
+        DialogButtons.Keys(base.GetGameKeyDelegates(), data?.OkBtnData, data?.BackBtnData, Press);
+}
+
+/// <summary>A dialog's OK and Back buttons: drawn from the data, pressed by a click or their game key.</summary>
+internal static class DialogButtons
+{
+    internal static void Draw(Transform buttons, UIDialogWindowButton prefab, UIDialogWindowData.ButtonData ok, UIDialogWindowData.ButtonData back, Func<UIDialogWindowData.ButtonData, bool> press)
+    {
+        foreach (Transform old in buttons) UnityEngine.Object.DestroyImmediate(old.gameObject);
+        foreach (UIDialogWindowData.ButtonData button in new[] { ok, back })
+        {
+            if (button == null) continue;
+            UIDialogWindowButton copy = UnityEngine.Object.Instantiate(prefab, buttons);
+            copy.gameObject.SetActive(true);
+            copy.Set(button.text, () => press(button));
+        }
+    }
+
+    internal static bool Press(UIDialogWindowData.ButtonData button, Action close)
     {
         LazyAudio.PlayAndForget(button.sound);
-        if (button.closeWindow) Close();
+        if (button.closeWindow) close();
         button.callback?.Invoke();
         return true;
     }
 
-    protected override Dictionary<GameKey, Func<bool>> GetGameKeyDelegates()
+    internal static Dictionary<GameKey, Func<bool>> Keys(Dictionary<GameKey, Func<bool>> keys, UIDialogWindowData.ButtonData ok, UIDialogWindowData.ButtonData back, Func<UIDialogWindowData.ButtonData, bool> press)
     {
-        Dictionary<GameKey, Func<bool>> keys = base.GetGameKeyDelegates();
-        foreach (UIDialogWindowData.ButtonData button in new[] { data?.OkBtnData, data?.BackBtnData })
-            if (button?.gameKey != null) keys[button.gameKey] = () => Press(button);
+        foreach (UIDialogWindowData.ButtonData button in new[] { ok, back })
+            if (button?.gameKey != null) keys[button.gameKey] = () => press(button);
         return keys;
     }
 }
