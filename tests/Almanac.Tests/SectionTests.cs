@@ -572,7 +572,8 @@ namespace Almanac.Tests
             UI.Link("section:zombies");
             var rows = UI.Rows("zombies").ToDictionary(r => r["name"], r => (r["job"], r["status"]));
             Assert.Equal(new[] { "Ann", "Bob", "Eve", "Kim", "Lou" }, rows.Keys.OrderBy(k => k));
-            Assert.Equal((ZombieText.Format("j_squad", 0), ZombieText.Get("s_wontfight")), rows["Eve"]);
+            // Squads are numbered from 1, as the overview numbers them.
+            Assert.Equal((ZombieText.Format("j_squad", 1), ZombieText.Get("s_wontfight")), rows["Eve"]);
             Assert.Equal(("-", ZombieText.Get("t_carried")), rows["Kim"]);
             Assert.Equal(("Embalming table", ZombieText.Get("t_lying")), rows["Lou"]);
 
@@ -588,6 +589,13 @@ namespace Almanac.Tests
             Assert.Same(first, UI.Tooltip()?.At);
             UI.Click("Almanac_Tab_NotesView");
             Assert.Null(UI.Tooltip());
+
+            // A soldier's card names its squad the same way.
+            eve.ZombieType = ZombieType.Soldier;
+            Almanac.Data.Zombies.Reset();
+            UI.Link("section:zombies");
+            UI.ClickRow(UI.Rows("zombies").FindIndex(r => r["name"] == "Eve"));
+            Assert.Contains(ZombieText.Format("j_squad", "1"), UI.Texts(UI.Find("AlmanacZombieCard")));
         }
 
         [Fact]

@@ -333,7 +333,7 @@ namespace Almanac.Data
                 case ZombieType.STANDING_BODY: return ZombieText.Get("j_standing");
                 case ZombieType.FIGHTER_FEMALE:
                     // A negative Squad falls back to the plain fighter text.
-                    return z.Squad >= 0 ? ZombieText.Format("j_squad", z.Squad) : ZombieText.Get("j_fighter");
+                    return z.Squad >= 0 ? ZombieText.Format("j_squad", z.Squad + 1) : ZombieText.Get("j_fighter");
             }
             string here = z.StationId != null ? Names.StationName(z.StationId) : null;
             if (here != null) return here;

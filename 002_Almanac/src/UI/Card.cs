@@ -2241,7 +2241,7 @@ namespace Almanac.UI
             if (z.Type == ZombieType.Soldier && z.Squad >= 0)
             {
                 // The squad, and the power the zombie is worth in it.
-                string squad = ZombieText.Format("j_squad", N(z.Squad));
+                string squad = ZombieText.Format("j_squad", N(z.Squad + 1));
                 foreach (SquadInfo squadInfo in Squads.Read(Zombies.Current))
                 {
                     // The zombie is matched in its squad by reference to read its power.
