@@ -94,19 +94,25 @@ internal static class HudSprites
         Sprite.Create(new Texture2D(size, size) { name = name }, new Rect(0, 0, size, size), new Vector2(0.5f, 0.5f));
 }
 
-/// <summary>The time wheel's day icons: one element per day of LazyConsts.ConstDefs.AllDays, its sprite
-/// named after the day (the collection's sprite of that name, or a blank one).</summary>
+/// <summary>The time wheel's day icons: one element per day of LazyConsts.ConstDefs.AllDays, held from the wheel's
+/// making (a run fills the week before the game boots, as the game's prefab holds them). Drawing the days sets each
+/// element's sprite, named after the day (the collection's sprite of that name, or a blank one).</summary>
 public partial class UIHUDWheel
 {
     [SerializeField] private List<Sprite> dayIcons = new List<Sprite>();
     [SerializeField] private UIHUDWheelElement[] elements = Array.Empty<UIHUDWheelElement>();
     private bool isDayWheelAnimating;
 
+    private void MakeDays()
+    {
+        int count = LazyConsts.ConstDefs.AllDays.Length;
+        elements = Enumerable.Range(0, count).Select(i => UIHUDWheelElement.Create(transform, null, i, count)).ToArray();
+    }
+
     private void DrawDays()
     {
-        foreach (UIHUDWheelElement old in elements) DestroyImmediate(old.gameObject);
         dayIcons = LazyConsts.ConstDefs.AllDays.Select(d => EasySpritesCollection.Instance.GetSprite(d) ?? HudSprites.Make(d, 24)).ToList();
-        elements = dayIcons.Select((sprite, i) => UIHUDWheelElement.Create(transform, sprite, i, dayIcons.Count)).ToArray();
+        for (int i = 0; i < elements.Length && i < dayIcons.Count; i++) elements[i].icon.sprite = dayIcons[i];
     }
 }
 

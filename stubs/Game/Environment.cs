@@ -152,6 +152,7 @@ public partial class UIHUDWheel : MonoBehaviour
         var wheel = root.gameObject.AddComponent<UIHUDWheel>();
         wheel.center = UIParts.Child(root, "Center", false, typeof(Image));
         wheel.center.sizeDelta = new Vector2(40, 40);
+        wheel.MakeDays();
         return wheel;
     }
 

@@ -36,6 +36,8 @@ namespace Almanac.Tests
             // A file of an earlier version: the quest list was switched off there.
             File.WriteAllText(ConfigFile, "[Features]\nQuestOverlay = false\n");
             BepInEx.Logging.Logger.Listeners.Add(new Listener());
+            // The week is the game's data, there before its HUD is made.
+            LazyConsts.ConstDefs.AllDays = Book.Days;
             MainGame.Boot();
             Chainloader.LoadPlugins(new[] { typeof(Almanac.Plugin).Assembly.Location });
             NewGame("test");

@@ -38,8 +38,8 @@ namespace Almanac.Tests
             Input.SetMousePosition(Vector3.zero);
             LazyInput.IsGamepadActive = false;
             Balance();
-            Week();
             Host.NewGame(slot);
+            Week();
             MainGame.Instance.GameSave.knowledgeSystem.visitedWorldZones.Add("yard");
             var yard = new WorldZoneData { id = "yard", wholeZoneRect = new Rect(-200, -200, 400, 400) };
             MainGame.WorldData.Scene("main").worldZones.Add(yard);
@@ -152,17 +152,13 @@ namespace Almanac.Tests
             return view;
         }
 
-        /// <summary>The week of six days on the HUD's time wheel, today the first.</summary>
+        /// <summary>The week of six days on the HUD's time wheel, today the first. As from a fresh start, the
+        /// wheel draws its days after the game has started and the HUD has shown.</summary>
         internal static void Week()
         {
-            string[] days = { "day_gluttony", "day_sloth", "day_lust", "day_envy", "day_pride", "day_wrath" };
-            for (int i = 0; i < days.Length; i++) Def(GameBalance.Me.constDefs, new ConstDef { id = days[i], IntValue = i });
-            UIHUDWheel wheel = UnityEngine.Object.FindObjectsOfType<UIHUDWheel>(true).Single();
-            // Another test may have set the same days without drawing them on the wheel.
-            if (LazyConsts.ConstDefs.AllDays.SequenceEqual(days) && Traverse.Create(wheel).Field("elements").GetValue<UIHUDWheelElement[]>().Length == days.Length) return;
-            LazyConsts.ConstDefs.AllDays = days;
+            for (int i = 0; i < Book.Days.Length; i++) Def(GameBalance.Me.constDefs, new ConstDef { id = Book.Days[i], IntValue = i });
             Drop(typeof(Almanac.Data.Week), "days");
-            wheel.Init();
+            UnityEngine.Object.FindObjectsOfType<UIHUDWheel>(true).Single().Init();
         }
 
         internal static T Def<T>(List<T> list, T def) where T : BalanceBaseObject
