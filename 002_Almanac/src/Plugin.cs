@@ -189,7 +189,7 @@ namespace Almanac
                 Data.Gates.Reset(); Data.Recipes.ResetSaveCaches(); Data.Sources.Reset(); Data.Chests.Reset();
                 Data.Week.Reset(); Data.Zombies.Reset(); Data.Graveyard.Reset(); Almanac.UI.GraveyardView.ResetModel();
                 Data.Quests.Reset(); Data.QuestHints.Reset(); Almanac.UI.QuestsView.ResetModel();
-                UI.RecipesView.ResetModel(); UI.ChestsView.ResetModel(); UI.ZombiesView.ResetModel(); UI.OrdersView.ResetModel();
+                UI.RecipesView.ResetModel(); UI.AlchemyView.ResetModel(); UI.ChestsView.ResetModel(); UI.ZombiesView.ResetModel(); UI.OrdersView.ResetModel();
                 Hud.PinList.Reset(); Hud.QuestOverlay.NewSession(); Hud.OverlayMode.Reset(); Hud.WeekHover.Reset(); Hud.Waypoint.Reset(); Hud.AutoWalk.Reset(); Data.Achievements.Reset();
                 Almanac.UI.AchievementsView.ResetModel();
             });

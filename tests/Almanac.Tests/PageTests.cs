@@ -683,6 +683,13 @@ namespace Almanac.Tests
             Assert.Equal(new[] { "Herb", "Moss" }, Book.Rows());
             Assert.Equal("<sprite name=\"rune_r\">1", Book.Text(Book.Row("Moss"), "Right"));
             Host.Press(KeyCode.Escape);
+
+            // A new game in another slot, where nothing is known: the other run's potion is not on the card.
+            Book.Start("page-alchemy-new", Book.AlchemyBalance());
+            Book.Open();
+            Book.Click(Book.Find(Book.Page, "Almanac_Tab_AlchemyView"));
+            Assert.DoesNotContain("Red potion", Book.TextsIn(Book.Find(Book.Page, "AlchemyCard")));
+            Host.Press(KeyCode.Escape);
         }
 
         [Fact]

@@ -214,6 +214,13 @@ namespace Almanac.UI
         private static string search = "";
         private static readonly List<string> history = new List<string>();
 
+        internal static void ResetModel()
+        {
+            // Clears the picked card and its way back. The filters and search are kept.
+            selected = null;
+            history.Clear();
+        }
+
         public void Show()
         {
             // A fresh stock snapshot makes the cached mix tables stale, so both are dropped and
