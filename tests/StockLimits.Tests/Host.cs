@@ -49,7 +49,7 @@ internal static class Host
             b.itemDefs.Add(new ItemDef { id = "cabbage_seed:" + q, qualityType = ItemDef.QualityType.stars, quality = q, itemGroupIds = { "seed" } });
         b.starGroupItemsCache["cabbage_seed"] = b.itemDefs.FindAll(d => d.id.StartsWith("cabbage_seed"));
         foreach (string recipe in new[] { "plank_craft workbench log plank=2", "plank_from_bark workbench bark plank=1", "nail_craft workbench iron nail=5",
-                     "gem_craft workbench stone gem", "crate_craft workbench plank crate=1", "plank_carpenter carpenter log plank=1",
+                     "gem_craft workbench stone gem", "crate_craft workbench plank crate=1", "plank_carpenter carpenter log plank=1", "beam_craft joinery log beam=1 sawdust=1",
                      "mine_craft mine - stone=3", "sawmill_wood_zombie_craft sawmill - beam=2 sawdust=1",
                      "gear_craft factory_bench iron gear=4", "gear_from_nail factory_bench nail gear=1", "bolt_craft factory_bench iron bolt=1",
                      "cabbage_grow garden - cabbage=3 cabbage_seed=1" })

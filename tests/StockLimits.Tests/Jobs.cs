@@ -134,6 +134,19 @@ public class Jobs
         Host.Wait(0.6f);
         Assert.Equal("Paused: Plank", Host.Text(panel, "StockLimits_Status"));
         Assert.StartsWith("<align=\"left\">Paused: Plank limit reached (7 / 5 in storage).", Host.Hover(panel.transform.Find("StockLimits_Status")));
+
+        // No trim path serves a dweller's bench: Destroy is greyed, and the entry at its limit pauses.
+        WgoData joinery = area.Station("joinery");
+        area.Stock("log", 5);
+        area.Stock("beam", 5);
+        Host.Limit(joinery, "beam", 5);
+        Transform beam = Host.Row(panel = Host.Tab(joinery), "beam");
+        Host.Click(beam, "StockLimits_Mode/ToRight");
+        Assert.False(Host.Setting(joinery, "beam").Destroy);
+        CraftElement beams = Host.Queue(joinery, "beam_craft");
+        Host.Wait(0.6f);
+        Assert.False(beams.IsStarted);
+        Assert.Equal("Paused: beam", Host.Text(panel, "StockLimits_Status"));
     }
 
     [Fact]

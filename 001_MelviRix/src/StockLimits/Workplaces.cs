@@ -88,12 +88,26 @@ namespace StockLimits
 
             if (workplace.CraftComponent == null)
                 return recipes;
+            // The trim paths other than a farm's: the station machines, a Crafter's bench and the factory
+            // bench's Factory zombie. Elsewhere nothing destroys, so the outputs are copied as not
+            // trimmable and a capped one pauses; the ones Outputs.For shares stay as they are.
+            bool trimmed = IsEndlessStation(workplace)
+                || WorkerOf(workplace)?.ZombieType == (IsFactoryBench(workplace) ? ZombieType.Factory : ZombieType.Crafter);
             foreach (CraftDefBase craft in workplace.CraftComponent.AvailableCrafts)
             {
                 // Outputs.For gives null for fuel crafts and recipes with nothing to count.
                 RecipeOutputs outputs = Outputs.For(craft);
-                if (outputs != null && !recipes.Contains(outputs))
-                    recipes.Add(outputs);
+                if (outputs == null || recipes.Exists(r => r.RecipeId == outputs.RecipeId))
+                    continue;
+                if (!trimmed)
+                {
+                    RecipeOutputs kept = new RecipeOutputs { RecipeId = outputs.RecipeId };
+                    foreach (OutputInfo o in outputs.Items)
+                        kept.Items.Add(new OutputInfo { ItemId = o.ItemId, Group = o.Group, Trimmable = false, Quality = o.Quality,
+                            IsProduct = o.IsProduct, IntoWoodPile = o.IntoWoodPile, ByChance = o.ByChance, ConditionId = o.ConditionId });
+                    outputs = kept;
+                }
+                recipes.Add(outputs);
             }
             return recipes;
         }
