@@ -199,9 +199,8 @@ internal static class CraftCounts
     internal static int Of(LazyExpression count) =>
         float.TryParse(count?.GetRawExpressionString(), NumberStyles.Float, CultureInfo.InvariantCulture, out float n) ? (int)n : 1;
 
-    /// <summary>Ends a zombie station's running cycle: its output goes to the area's storages (what finds no
-    /// room drops beside the station), the first item into the wood pile (the station's own inventory)
-    /// when there is one.</summary>
+    /// <summary>Ends a zombie station's running cycle: its output goes to the area's storages, the first item
+    /// into the wood pile (the station's own inventory) when there is one.</summary>
     internal static void FinishStation(WgoData wgoData, bool giveOutput, bool woodPile)
     {
         CraftElementBase element = wgoData?.CraftComponent?.CurrentCraftElement;
@@ -213,7 +212,7 @@ internal static class CraftCounts
             for (int i = 0; i < made.Count; i++)
             {
                 if (woodPile && i == 0 && wgoData.Inventory != null) wgoData.Inventory.AddItemToInventory(made[i], null, true);
-                else if (storages.TryAddItem(made[i]) == 0) wgoData.MakeDrop(made[i]);
+                else storages.TryAddItem(made[i]);
             }
         }
         element.progress = 0f;

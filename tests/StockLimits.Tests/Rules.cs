@@ -168,6 +168,10 @@ public class Rules
         Host.Limit(mine, "stone", 10, destroy: true);
         new Flow_FinishZombieMineCraft().FinishCraft(mine, true);
         Assert.Equal(10, area.Count("stone"));
+        // A cycle wholly over the limit: nothing kept, and nothing laid beside the mine.
+        new Flow_FinishZombieMineCraft().FinishCraft(mine, true);
+        Assert.Equal(10, area.Count("stone"));
+        Assert.Empty(area.Scene.droppedItems);
 
         saw.Inventory = new Inventory(5);
         saw.CraftComponent.AddCraft(new CraftElement("sawmill_wood_zombie_craft", 1, null, null));
