@@ -84,7 +84,11 @@ public partial class CraftComponent
 
     public CraftComponent(ICraftable craftable) { CraftableObject = craftable; }
 
-    public CraftElementBase CurrentCraftElement => CraftElementsQueue.Count > 0 ? CraftElementsQueue[0] : null;
+    /// <summary>The entry the station works on: the running one, else the first queued entry whose start check
+    /// allows it, else the front one, which waits.</summary>
+    public CraftElementBase CurrentCraftElement =>
+        CraftElementsQueue.Find(e => e.IsStarted) ?? CraftElementsQueue.Find(e => GetStartCraftStatus(e, null) == CraftStatus.OK)
+        ?? (CraftElementsQueue.Count > 0 ? CraftElementsQueue[0] : null);
 
     public void AddCraft(CraftElementBase element)
     {

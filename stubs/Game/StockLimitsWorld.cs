@@ -134,10 +134,12 @@ public partial class ZombieWgoData
     public int GetMasteryLevelForTalentBranch(string talentId) => talentData.Find(t => t.id == talentId)?.studiedLevelUps.Count ?? 0;
 
     /// <summary>Starts the current craft of the crafter's station when it can start; else orders the
-    /// missing ingredients to the station once and remembers the craft ordered for.</summary>
+    /// missing ingredients to the station once and remembers the craft ordered for. Orders the area
+    /// withdrew are forgotten first.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CrafterTryPlaceOrderForCurrentCraftOrStartIt()
     {
+        CrafterOrders.RemoveAll(o => WorldZoneData?.FindOrder(o) == null);
         WgoData station = AttachedWgoData;
         CraftElementBase element = station?.CraftComponent?.CurrentCraftElement;
         if (element == null || CrafterOrders.Count > 0) return;

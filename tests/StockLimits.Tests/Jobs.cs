@@ -254,8 +254,9 @@ public class Jobs
         Host.Wait();
         CraftElement surplus = Host.Queue(bench, "plank_craft"), nails = Host.Queue(bench, "nail_craft");
         Assert.Equal((CraftStatus)999, bench.CraftComponent.GetStartCraftStatus(surplus, null));
-        bench.CraftComponent.CraftElementsQueue.Remove(nails);
-        Assert.Equal(CraftStatus.OK, bench.CraftComponent.GetStartCraftStatus(surplus, null));
+        Host.Wait();
+        Assert.Equal(5, bench.craftInventory.Data.GetTotalCountInInventory("nail"));
+        Assert.Empty(bench.CraftComponent.CraftElementsQueue);
     }
 
     [Fact]
@@ -381,10 +382,10 @@ public class Jobs
         WgoData bench = area.Station("workbench", ZombieType.Crafter);
         var crafter = (ZombieWgoData)bench.Worker;
         Host.Limit(bench, "stone", 100);
-        area.Stock("iron", 1);
         CraftElement waiting = Host.Queue(bench, "plank_from_bark");
         Host.Queue(bench, "nail_craft");
         crafter.CrafterTryPlaceOrderForCurrentCraftOrStartIt();
+        area.Stock("iron", 1);
         SGuid ordered = Assert.Single(crafter.CrafterOrders);
         Host.Wait(18f);
         Assert.NotNull(area.Zone.FindOrder(ordered));
@@ -393,6 +394,9 @@ public class Jobs
         Assert.Equal("", Traverse.Create(crafter).Field("crafterOrderedCraftId").GetValue<string>());
         Assert.Contains(waiting, bench.CraftComponent.CraftElementsQueue);
         Assert.Contains(Host.Log, l => l.StartsWith("Freed workbench: plank_from_bark was waiting for a delivery that can't arrive (1 order(s) withdrawn)."));
+        // The zombie goes on with the free entry.
+        Host.Wait();
+        Assert.Equal(5, bench.craftInventory.Data.GetTotalCountInInventory("nail"));
     }
 
     [Fact]
