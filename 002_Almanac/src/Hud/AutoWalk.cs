@@ -530,7 +530,7 @@ namespace Almanac.Hud
             Vector3 end = final ? legTarget : PointAt(endArc);
             // The first piece takes a fresh planId, so answers to every earlier request,
             // prefetches included, are dropped. A prefetch keeps the current id and stays wanted
-            // until the next first piece or a stop.
+            // until the next first piece, a replan or a stop.
             int id = first ? ++planId : planId;
             if (first)
             {
@@ -861,6 +861,9 @@ namespace Almanac.Hud
             // request gets a fresh plan.
             NavPlanner.Forget(planFrom, planTo);   // the plan answered that the way is blocked: ask again
             Vector3 spot = pc.transform.position;
+            // Raising planId drops every answer still on its way, a pending prefetch included.
+            planId++;
+            prefetching = false;
             points = null;
             phase = Phase.Planning;
             planPending = true;
