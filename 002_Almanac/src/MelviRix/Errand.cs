@@ -79,6 +79,8 @@ namespace MelviRix
             // make it tick twice per pass.
             if (!active.Contains(this)) active.Add(this);
             stepIndex = -1;
+            legs = null;
+            pendingJump = null;
             advance = true;
         }
 
