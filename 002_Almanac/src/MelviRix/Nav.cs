@@ -281,18 +281,23 @@ internal static class NavDoors
     // Several doors can open onto the same room, so a room is named by the lowest id among the doors near it.
     private static string RoomOf(NavDoor near, Vector3 pos)
     {
-        string name = near.Id;
+        string? name = null;
         foreach (NavDoor d in All)
         {
-            // Only entries are compared, using ordinal order, so the name does not depend on door
-            // order.
-            if (Vector3.Distance(d.Entry, pos) < 40f && !NavPlanner.MeshArea(d.Entry, out _) && string.CompareOrdinal(d.Id, name) < 0)
+            // Entries are named by the door id and landings by the destination id, using ordinal
+            // order, so the name does not depend on door order.
+            if (Vector3.Distance(d.Entry, pos) < 40f && !NavPlanner.MeshArea(d.Entry, out _) && (name == null || string.CompareOrdinal(d.Id, name) < 0))
             {
                 name = d.Id;
             }
+
+            if (Vector3.Distance(d.Landing, pos) < 40f && !NavPlanner.MeshArea(d.Landing, out _) && (name == null || string.CompareOrdinal(d.To, name) < 0))
+            {
+                name = d.To;
+            }
         }
 
-        return name;
+        return name ?? near.Id;
     }
 
     // The legs between two points: one straight leg when both are in the same known area, otherwise the shortest chain of door hops (Dijkstra, each door costing DoorCost) ending at the target. Null when there is no way.
