@@ -433,6 +433,20 @@ namespace Almanac.Tests
             Engine.Frames(2);
             Assert.False(AutoWalk.Walking);
             Assert.False(hint.gameObject.activeSelf);
+
+            // Far below the world's zero height the walk finds its ground all the same.
+            Transform ground = GameObject.Find("HudGround").transform;
+            try
+            {
+                ground.position = new Vector3(0, -100, 0);
+                MainGame.PlayerController.Teleport(new Vector3(0, -100, 0));
+                WgoData chest = HudWorld.Put("chest", new Vector3(30, -100, 20));
+                Assert.True(Waypoint.SetWgo(chest.UniqueId, "Chest"));
+                Host.Press(KeyCode.G);
+                HudWorld.While(() => Waypoint.Active);
+                Assert.True(Vector3.Distance(MainGame.PlayerController.transform.position, chest.Position) < 1.5f);
+            }
+            finally { ground.position = Vector3.zero; }
         }
 
         [Fact]

@@ -393,8 +393,8 @@ internal static class NavPlanner
         grid.collision.height = 0.6f;
         grid.collision.heightCheck = true;
         grid.collision.heightMask = GroundMask;             // what a node stands on must be ground/obstacle
-        // The ground rays start 30 m above the box's centre.
-        grid.collision.fromHeight = b.center.y + 30;        // start the ground tests 30 m up
+        // The ground rays start 30 m above the box's centre, which sits 5 m above the grid plane.
+        grid.collision.fromHeight = 30f + 5f;               // start the ground tests 30 m up
         grid.collision.unwalkableWhenNoGround = false;
         grid.center = new Vector3(b.center.x, b.center.y - 5f, b.center.z);
         // Rounded up, so the grid covers the whole box.
