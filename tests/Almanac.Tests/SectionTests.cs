@@ -364,6 +364,9 @@ namespace Almanac.Tests
             Assert.Contains(GraveText.Get("r_top") + ": Stone cross", card);
             Assert.Contains(GraveText.Get("r_fence") + ": Wooden fence", card);
             Assert.Contains("-1", card);
+            // Each row's stripe lies behind its label.
+            foreach (Transform row in UI.Find("AlmanacGraveCard").GetComponentsInChildren<Transform>().Where(t => t.name == "GraveRow"))
+                Assert.Equal("GraveLabel", row.parent.GetChild(row.GetSiblingIndex() + 1).name);
 
             UI.Click("Almanac_Back");
             UI.Step("GraveMode");

@@ -203,7 +203,7 @@ internal sealed class GraveyardBoxes
             }
             // Placed only now, once the row's height is settled.
             HubWindowBuilder.Place(back.rectTransform, 0, rowTop, width, rowH);
-            back.transform.SetSiblingIndex(label.transform.GetSiblingIndex());
+            back.transform.SetSiblingIndex(label.transform.GetSiblingIndex() - 1);
             if (row.Tip != null) HoverTip.Attach(back, row.Tip);
             if (row.Select != null)
             {
