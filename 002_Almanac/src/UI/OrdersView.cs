@@ -586,8 +586,7 @@ namespace Almanac.UI
             }
             y += 2f;
             HubWindowBuilder.Place(surface.rectTransform, bx, surfaceTop, bw, y - surfaceTop);
-            // Moving the box to the first header cell's index puts it behind the whole table.
-            surface.transform.SetSiblingIndex(headCells[0].transform.GetSiblingIndex());
+            // Made before the table, the box is drawn behind all of it.
             y += 8f;
         }
 
@@ -1806,7 +1805,6 @@ namespace Almanac.UI
             }
             y += 2f;
             HubWindowBuilder.Place(box.rectTransform, 0f, boxTop, full, y - boxTop);
-            if (headCells.Count > 0) box.transform.SetSiblingIndex(headCells[0].label.transform.GetSiblingIndex());
             y += 8f;
             RisesBlock(s);
         }
