@@ -115,7 +115,7 @@ namespace LazyBearTechnology
 
 namespace LazyExpressions
 {
-    /// <summary>The Almanac imports this namespace (Week.2.cs); nothing in it is called.</summary>
+    /// <summary>The Almanac imports this namespace (Data/Week.cs); nothing in it is called.</summary>
     internal static class Namespace { }
 }
 
@@ -138,6 +138,6 @@ namespace LazyBearTechnology
 
 namespace Wish
 {
-    /// <summary>The Almanac imports this namespace (Graveyard.2.cs); nothing in it is called.</summary>
+    /// <summary>The Almanac imports this namespace (Data/Graveyard.cs); nothing in it is called.</summary>
     internal static class Namespace { }
 }
