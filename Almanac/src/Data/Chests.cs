@@ -348,12 +348,12 @@ internal static class Chests
             // decide. A null Uid sorts before any id.
             clashed.Sort((a, b) =>
             {
-                int byZ = uf(b.Position.z).CompareTo(uf(a.Position.z));
+                int byZ = RoundToQuarter(b.Position.z).CompareTo(RoundToQuarter(a.Position.z));
                 if (byZ != 0)
                 {
                     return byZ;
                 }
-                int byX = uf(a.Position.x).CompareTo(uf(b.Position.x));
+                int byX = RoundToQuarter(a.Position.x).CompareTo(RoundToQuarter(b.Position.x));
                 return byX == 0 ? string.CompareOrdinal(a.Uid?.Id, b.Uid?.Id) : byX;
             });
             for (int n = 0; n < clashed.Count; n++)
@@ -568,7 +568,7 @@ internal static class Chests
         return icon;
     }
 
-    internal static float uf(float v)
+    internal static float RoundToQuarter(float v)
     {
         // Rounds to the nearest quarter: 3.1 gives 3.0 and 3.2 gives 3.25. Mathf.Round sends
         // halves to the even number, so 0.125 gives 0.
