@@ -369,19 +369,19 @@ internal static class Chests
     {
         // The area of the first storage in the current zone leads. The other areas follow in the
         // current culture's alphabetical order, ignoring case.
-        string were = index.All.Find(c => c.Here)?.Area;
+        string hereArea = index.All.Find(c => c.Here)?.Area;
         List<string> areas = new List<string>();
         foreach (ChestInfo c in index.All)
         {
-            if (c.Area != were && !areas.Contains(c.Area))
+            if (c.Area != hereArea && !areas.Contains(c.Area))
             {
                 areas.Add(c.Area);
             }
         }
         areas.Sort((a, b) => string.Compare(a, b, StringComparison.CurrentCultureIgnoreCase));
-        if (were != null)
+        if (hereArea != null)
         {
-            index.AreaOrder.Add(were);
+            index.AreaOrder.Add(hereArea);
         }
         index.AreaOrder.AddRange(areas);
         // Every storage's area is in rank, since each one was added above.
