@@ -238,11 +238,11 @@ internal static class GraveDecor
         }
         bool known = BlueprintKnown(d, out Entry blueprint);
         // The built count comes only through an almanac entry; without one it is 0.
-        int built2 = blueprint != null ? Recipes.BuiltCount(blueprint) : 0;
+        int builtCount = blueprint != null ? Recipes.BuiltCount(blueprint) : 0;
         // A structure is listed if its blueprint is known or it has already been built.
-        if (!known && built2 <= 0) return null;
-        return new DecorRow { Def = d, Name = name, MadeAt = desk, Have = built2,
-            HaveText = built2 > 0 ? built2.ToString(CultureInfo.CurrentCulture) : "-", Blueprint = blueprint };
+        if (!known && builtCount <= 0) return null;
+        return new DecorRow { Def = d, Name = name, MadeAt = desk, Have = builtCount,
+            HaveText = builtCount > 0 ? builtCount.ToString(CultureInfo.CurrentCulture) : "-", Blueprint = blueprint };
     }
 
     // Only what is discovered, best first, and within that what is in hand.
