@@ -50,7 +50,7 @@ namespace Almanac.Data {
         private static SermonConfigDef FindConfig(out bool byPulpit) {
             byPulpit = false;
             SermonConfigDef other = null;
-            HashSet<string> afterPulpit = null;
+            HashSet<string> visited = null;
             foreach (SermonConfigDef d in GameBalance.Me.sermonConfigDefs) {
                 // Configs missing either zone id, or whose zones are not in the world data, are
                 // passed over.
@@ -65,10 +65,10 @@ namespace Almanac.Data {
                     }
                 // The visited set is read only once a config fails the pulpit test, and then only
                 // once per search.
-                afterPulpit ??= Gates.Visited();
+                visited ??= Gates.Visited();
                 // A config whose church the player has visited replaces an unvisited one. Between
                 // two visited, or two unvisited, the earlier in the list stays.
-                if (other == null || (afterPulpit.Contains(d.curWorldZoneId) && !afterPulpit.Contains(other.curWorldZoneId)))
+                if (other == null || (visited.Contains(d.curWorldZoneId) && !visited.Contains(other.curWorldZoneId)))
                     other = d;
             }
             if (other == null) Kit.WarnOnce("Almanac.graveyard.config", "No sermon config names the church and the graveyard; the Graveyard section stays empty.");
