@@ -475,7 +475,7 @@ namespace Almanac.Data {
             if (Names.L(wgoId) is string own) return own;
             // An id "x_place" gives the stem "x". An id without the suffix is its own stem.
             string stem = wgoId.EndsWith("_place", StringComparison.Ordinal) ? wgoId.Substring(0, wgoId.Length - "_place".Length) : wgoId;
-            if (stem != wgoId && Names.L(stem) is string own2) return own2;
+            if (stem != wgoId && Names.L(stem) is string stemName) return stemName;
             foreach (BuildingDef bd in GameBalance.Me.buildingDefs) {
                 // Buildings for purchase and system buildings never give the name.
                 if (bd == null || string.IsNullOrEmpty(bd.wgoId) || bd.buildingMode == BuildingDef.BuildingMode.ForPurch || bd.buildingMode == BuildingDef.BuildingMode.System) continue;
