@@ -51,8 +51,8 @@ namespace Almanac.Data
         /// never replaced.
         /// </summary>
         internal readonly List<OrderInfo> Orders = new List<OrderInfo>();
-        /// <summary>What this captain is interested in (tag:+/tag:-) with the matching points, standing and trend.</summary>
-        internal readonly List<(string TagId, int Points, int Mood, float Trend)> Liked = new List<(string, int, int, float)>();
+        /// <summary>What this trader pays gratitude for this week: each item, how many are still wanted, how many in all, and the gratitude for one.</summary>
+        internal readonly List<(string ItemId, int Left, int Wanted, float PerOne)> Liked = new List<(string, int, int, float)>();
         /// <summary>Deliveries left today; null when there is no limit.</summary>
         internal int? LikesLeft;
     }
