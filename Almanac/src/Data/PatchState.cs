@@ -31,7 +31,7 @@ namespace Almanac.Data {
                 var ext = up.GetType().GetProperty("ExternallyEnabled", BindingFlags.Public | BindingFlags.Static);
                 // Only a bool false blocks here. A missing property or a non-bool value leaves the
                 // fix to its own entry.
-                if (ext != null && ext.GetValue(null) is bool off && !off) return false;
+                if (ext != null && ext.GetValue(null) is bool externallyEnabled && !externallyEnabled) return false;
                 // Likewise, an absent or non-bool fix entry reads as off.
                 return cfg.TryGetEntry(section, key, out ConfigEntry<bool> on) && on.Value;
             } catch (Exception e) {
