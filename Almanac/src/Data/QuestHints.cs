@@ -114,9 +114,9 @@ namespace Almanac.Data
                 }
                 foreach (string[] known in QuestHintData.Blockers)
                 {
-                    if (!blockers.TryGetValue(known[0], out List<string> swallows))
-                        blockers[known[0]] = swallows = new List<string>();
-                    if (!swallows.Contains(known[1])) swallows.Add(known[1]);
+                    if (!blockers.TryGetValue(known[0], out List<string> bugs))
+                        blockers[known[0]] = bugs = new List<string>();
+                    if (!bugs.Contains(known[1])) bugs.Add(known[1]);
                 }
                 IndexStoryItems(balance);
             }
