@@ -108,9 +108,9 @@ namespace Almanac.Data
                 // journal quest. Repeats are kept here.
                 foreach (string[] helper in QuestHintData.Attach)
                 {
-                    if (!helpers.TryGetValue(helper[1], out List<string> items))
-                        helpers[helper[1]] = items = new List<string>();
-                    items.Add(helper[0]);
+                    if (!helpers.TryGetValue(helper[1], out List<string> helperIds))
+                        helpers[helper[1]] = helperIds = new List<string>();
+                    helperIds.Add(helper[0]);
                 }
                 foreach (string[] known in QuestHintData.Blockers)
                 {
@@ -267,8 +267,8 @@ namespace Almanac.Data
                 foreach (HintRow r in mine)
                     if (r.OnDone == done || Forced(r)) rows.Add(r);
             // Helper quests that are not started or live add their own rows; helpers that already ran stay silent.
-            if (helpers.TryGetValue(step.Id, out List<string> items))
-                foreach (string helperId in items)
+            if (helpers.TryGetValue(step.Id, out List<string> helperIds))
+                foreach (string helperId in helperIds)
                 {
                     QuestStatus? hs = Status(helperId);
                     // A helper with no entry in the save has a null status and adds nothing; only
