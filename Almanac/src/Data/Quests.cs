@@ -248,12 +248,12 @@ namespace Almanac.Data
                     QuestViewStatus>(StringComparer.Ordinal);
                 List<(QuestData, QuestDef, int, QuestViewStatus)> resolved = new List<(QuestData, QuestDef, int, QuestViewStatus)>();
                 // Statuses are resolved in a second pass, so the shared lineStatus cache covers
-                // each parent chain once. raw0 only tells an own unknown from one inherited from a
+                // each parent chain once. ownStatus only tells an own unknown from one inherited from a
                 // parent.
                 foreach ((QuestData q, QuestDef def, int order) in shown)
                 {
-                    QuestViewStatus raw0 = SafeViewStatus(q), status = DisplayStatus(q, collection, lineStatus, 0);
-                    if (status == QuestViewStatus.Unknown) { snap.Skip(raw0 == QuestViewStatus.Unknown ? "unknown" : "parent unknown"); continue; }
+                    QuestViewStatus ownStatus = SafeViewStatus(q), status = DisplayStatus(q, collection, lineStatus, 0);
+                    if (status == QuestViewStatus.Unknown) { snap.Skip(ownStatus == QuestViewStatus.Unknown ? "unknown" : "parent unknown"); continue; }
                     if (status == QuestViewStatus.Hidden) { snap.Skip(q.status == QuestStatus.Canceled ? "canceled" : "hidden"); continue; }
                     resolved.Add((q, def, order, status));
                 }
