@@ -390,9 +390,9 @@ namespace Almanac.Data
             foreach (string brothId in def.brotherIds)
             {
                 if (string.IsNullOrEmpty(brothId) || !collection.questsCache.TryGetValue(brothId, out QuestData bq) || bq == null || bq.isHidden) continue;
-                QuestViewStatus status2 = SafeViewStatus(bq);
+                QuestViewStatus brotherStatus = SafeViewStatus(bq);
                 QuestDef bdef = GameBalance.Me.GetDataOrNull<QuestDef>(brothId);
-                if (bdef == null || status2 == QuestViewStatus.Hidden || status2 == QuestViewStatus.Unknown || status2 == QuestViewStatus.Finished || attemptIds.Contains(bq.id)) continue;
+                if (bdef == null || brotherStatus == QuestViewStatus.Hidden || brotherStatus == QuestViewStatus.Unknown || brotherStatus == QuestViewStatus.Finished || attemptIds.Contains(bq.id)) continue;
                 // If the listed quest is itself finished and a live brother exists, the finished
                 // one is removed, once only, so the first live brother becomes the main step.
                 // Later brothers are appended as further steps.
@@ -410,18 +410,18 @@ namespace Almanac.Data
             foreach (QuestData siblingData in collection.quests)
             {
                 if (siblingData == null || ReferenceEquals(siblingData, q) || siblingData.status != QuestStatus.Active || attemptIds.Contains(siblingData.id)) continue;
-                QuestDef def2 = GameBalance.Me.GetDataOrNull<QuestDef>(siblingData.id);
-                if (def2 == null || def2.TreePos != def.TreePos) continue;
-                attempts.Add((siblingData, def2));
+                QuestDef siblingDef = GameBalance.Me.GetDataOrNull<QuestDef>(siblingData.id);
+                if (siblingDef == null || siblingDef.TreePos != def.TreePos) continue;
+                attempts.Add((siblingData, siblingDef));
                 attemptIds.Add(siblingData.id);
             }
             for (int i = 0; i < attempts.Count; i++)
             {
-                (QuestData item, QuestDef def2) = attempts[i];
-                bool own = ReferenceEquals(item, q);
+                (QuestData attemptData, QuestDef attemptDef) = attempts[i];
+                bool own = ReferenceEquals(attemptData, q);
                 // The listed quest keeps the status resolved through its parents; the other
                 // attempts use their own view status.
-                QuestStep step = MakeStep(item, def2, own ? status : SafeViewStatus(item), idx, snap);
+                QuestStep step = MakeStep(attemptData, attemptDef, own ? status : SafeViewStatus(attemptData), idx, snap);
                 if (step == null) continue;
                 // Only the first attempt can become Main. If its title is missing, the node is
                 // dropped at the next check even when later attempts produced steps.
