@@ -504,14 +504,14 @@ namespace Almanac.Data
                         foreach (QuestDef def in GameBalance.Me.questDefs)
                         {
                             if (def == null || def.wgoNpcId != npcId) continue;
-                            Sprite sprite2 = Names.Sprite(def.iconId);
-                            if (sprite2 != null) { resolved = (sprite2, "quest icon " + def.iconId); break; }
+                            Sprite questIcon = Names.Sprite(def.iconId);
+                            if (questIcon != null) { resolved = (questIcon, "quest icon " + def.iconId); break; }
                         }
                     }
                     if (resolved.Sprite == null)
                     {
-                        Sprite chest = Names.Sprite(DefaultQuestIcon);
-                        if (chest != null) resolved = (chest, "default quest icon");
+                        Sprite defaultIcon = Names.Sprite(DefaultQuestIcon);
+                        if (defaultIcon != null) resolved = (defaultIcon, "default quest icon");
                     }
                 }
             }
