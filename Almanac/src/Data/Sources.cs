@@ -143,11 +143,11 @@ namespace Almanac.Data
             {
                 ItemDef def = Names.Item(itemId);
                 if (def == null || !vendorsByItem.TryGetValue(itemId, out var vendors)) return lines;
-                foreach (VendorDef def2 in vendors)
+                foreach (VendorDef vendorDef in vendors)
                 {
-                    Vendor v = VendorOf(def2);
-                    string name = v != null && TraderMet(def2, v) ? TraderName(def2) : null;
-                    VendorTierData td = v != null ? TierData(def2, v.CurTier) : null;
+                    Vendor v = VendorOf(vendorDef);
+                    string name = v != null && TraderMet(vendorDef, v) ? TraderName(vendorDef) : null;
+                    VendorTierData td = v != null ? TierData(vendorDef, v.CurTier) : null;
                     VendorProductData product = td?.GetProduct(itemId);
                     if (v == null || name == null || td == null || product == null
                         || !td.IsBuyingProduct(itemId)) continue;
@@ -159,7 +159,7 @@ namespace Almanac.Data
                         Kind = SourceKind.Trader,
                         Text = price > 0 ? Compose(name, Trading.FormatMoney(price), null) : name,
                         Name = name, Value = price > 0 ? Trading.FormatMoney(price) : null,
-                        Icon = TraderIcon(def2),
+                        Icon = TraderIcon(vendorDef),
                     }, price));
                 }
             }
