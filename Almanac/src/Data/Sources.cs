@@ -456,7 +456,7 @@ namespace Almanac.Data
                 if (!string.IsNullOrEmpty(d.vendorId)) AddTo(shopsOfVendor, d.vendorId, d);
             // Plantings by the bed they turn into.
             var plantingsByBed = new Dictionary<string, List<CraftDef>>(StringComparer.Ordinal);
-            var autopsy = new List<CraftDef>();
+            var burialCrafts = new List<CraftDef>();
             CraftDef pocketExtract = null;
             foreach (CraftDef d in balance.craftDefs)
             {
@@ -477,7 +477,7 @@ namespace Almanac.Data
                 // Any craft whose end expression calls DropBurialRewards becomes a burial source
                 // for every body's burial rewards.
                 foreach (LazyExpression expression in d.onCraftEndExpressions ?? new List<LazyExpression>())
-                    if (Expr.Raw(expression).Contains(BurialRewardsCall) && !autopsy.Contains(d)) autopsy.Add(d);
+                    if (Expr.Raw(expression).Contains(BurialRewardsCall) && !burialCrafts.Contains(d)) burialCrafts.Add(d);
                 // Fuel, autopsy and burial indexing above also covers crafts that this filter
                 // drops.
                 if (!IsWorkplaceCraft(d)) continue;
@@ -502,12 +502,12 @@ namespace Almanac.Data
             // autopsyByItem stays null without the ExtractOrgan type, and then no autopsy entries
             // are made.
             if (hasAutopsy) balance.autopsyCraftsByTypeAndItemCache.TryGetValue(extractOrgan, out autopsyByItem);
-            var autopsyWgos = new List<WGODef>();
+            var burialWgos = new List<WGODef>();
             foreach (WGODef d in balance.wgoDefs)
             {
                 if (d == null) continue;
                 foreach (LazyExpression expression in d.executeOnDeath ?? new List<LazyExpression>())
-                    if (Expr.Raw(expression).Contains(BurialRewardsCall) && !autopsyWgos.Contains(d)) autopsyWgos.Add(d);
+                    if (Expr.Raw(expression).Contains(BurialRewardsCall) && !burialWgos.Contains(d)) burialWgos.Add(d);
                 // Only world objects that drop items when destroyed count as gathering sources.
                 if (d.deathChanceItems == null || !d.deathChanceItems.HasOutputItems) continue;
                 WGODef wgo = d;
@@ -528,9 +528,9 @@ namespace Almanac.Data
                 // this body; the body only sets the tier.
                 foreach (string item in body.burialReward)
                 {
-                    foreach (CraftDef craft in autopsy)
+                    foreach (CraftDef craft in burialCrafts)
                         AddRaw(item, new Raw { Kind = SourceKind.Burial, Craft = craft, Tier = body.tier });
-                    foreach (WGODef wgo in autopsyWgos)
+                    foreach (WGODef wgo in burialWgos)
                         AddRaw(item, new Raw { Kind = SourceKind.Burial, Wgo = wgo, Tier = body.tier });
                 }
             }
