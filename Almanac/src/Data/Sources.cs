@@ -998,7 +998,7 @@ namespace Almanac.Data
         // Battle rewards (one line), prayers and held containers.
         private static void AddRewardLines(List<Raw> list, List<SourceLine> into)
         {
-            bool second = false;
+            bool battleAdded = false;
             var seen = new HashSet<string>(StringComparer.Ordinal);
             var seenC = new HashSet<string>(StringComparer.Ordinal);
             foreach (Raw r in list)
@@ -1006,7 +1006,7 @@ namespace Almanac.Data
                 {
                     case SourceKind.Battle:
                         // One battle line however many fights give the item.
-                        if (!second && BattlesKnown()) { second = true; into.Add(new SourceLine { Kind = SourceKind.Battle, Text = SourcesText.Get("src_battle"), Icon = battleIcon, Rank = RankBattle }); }
+                        if (!battleAdded && BattlesKnown()) { battleAdded = true; into.Add(new SourceLine { Kind = SourceKind.Battle, Text = SourcesText.Get("src_battle"), Icon = battleIcon, Rank = RankBattle }); }
                         break;
                     case SourceKind.Prayer:
                         if (r.Sermon != null && seen.Add(r.Sermon.id))
