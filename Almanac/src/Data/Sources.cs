@@ -1177,16 +1177,16 @@ namespace Almanac.Data
                 ChanceOutputItem fuel = survey.outputItems.chanceOutputItems.Count > 0 ? survey.outputItems.chanceOutputItems[0] : null;
                 string fuelName = Names.ItemName(fuel?.id);
                 if (fuel == null || fuelName == null || !Expr.TryEvalInt(fuel.count, Expr.Zero, out int outCount) || outCount <= 0) return;
-                string art = Names.L("hint_science_decompose");
+                string decomposeHint = Names.L("hint_science_decompose");
                 into.Add(new SourceLine { Kind = SourceKind.Study,
-                                          Text = art != null ? art + " " + outCount.ToString(CultureInfo.InvariantCulture) + " " + fuelName : SourcesText.Format("src_decompose", outCount, fuelName),
+                                          Text = decomposeHint != null ? decomposeHint + " " + outCount.ToString(CultureInfo.InvariantCulture) + " " + fuelName : SourcesText.Format("src_decompose", outCount, fuelName),
                                           Icon = Names.ItemIcon(fuel.id), ItemId = fuel.id, Rank = RankFarm });
                 return;
             }
             if (Gates.Knowledge.IsSurveyCompleted(survey) || (survey.techRed <= 0 && survey.techGreen <= 0 && survey.techBlue <= 0)) return;
-            string depth = Names.L("hint_survey_noun"), state = Names.L("survey_not_complete");
+            string surveyNoun = Names.L("hint_survey_noun"), state = Names.L("survey_not_complete");
             into.Add(new SourceLine { Kind = SourceKind.Study, Icon = Names.StationIcon(survey.craftsIn[0]), Rank = 11,
-                                      Text = depth != null && state != null ? depth + ": " + state : SourcesText.Get("src_not_studied") });
+                                      Text = surveyNoun != null && state != null ? surveyNoun + ": " + state : SourcesText.Get("src_not_studied") });
         }
 
         // Orders of unlocked town vendors asking for the item, once the orders board has been used.
