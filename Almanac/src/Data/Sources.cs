@@ -1100,17 +1100,17 @@ namespace Almanac.Data
             {
                 List<WgoData> list = MainGame.WorldData?.GetWgoDataList(def.reservoirId);
                 if (list == null) continue;
-                bool visited = false;
+                bool caught = false;
                 foreach (WgoData d in list)
                 {
                     // Only reservoirs where this fish was caught count, and their areas come from
                     // the objects that caught it.
                     if (d == null || d.GetGameRes(def.fishId + caughtPostfix) <= 0f) continue;
-                    visited = true;
+                    caught = true;
                     string area = Names.AreaName(Gates.ZoneOf(d)?.id);
                     if (area != null && !areas.Contains(area)) areas.Add(area);
                 }
-                if (!visited) continue;
+                if (!caught) continue;
                 any = true;
                 // Baits come only from reservoirs where the fish was caught.
                 if (def.baitMod?.List == null) continue;
