@@ -23,7 +23,7 @@ namespace Almanac.Data
         private static readonly Dictionary<Sprite, float> fills = new Dictionary<Sprite, float>();
 
         // (share drawn, share drawn and not clearly blue) over the sprite's own canvas
-        internal static (float drawn, float shadow) Shares(Sprite s)
+        internal static (float drawn, float inner) Shares(Sprite s)
         {
             // A failed read is cached as (-1, -1) too, so it is not retried every frame.
             if (cache.TryGetValue(s, out (float, float) hit)) return hit;
@@ -54,7 +54,7 @@ namespace Almanac.Data
 
                 Color32[] px = read.GetPixels32();
                 int visible = 0;
-                int shadow = 0;
+                int inner = 0;
                 foreach (Color32 p in px)
                 {
                     // Alpha above 127 counts as drawn, i.e. at least half opaque.
@@ -62,11 +62,11 @@ namespace Almanac.Data
                     visible++;
                     // Blue counts as blue only when it beats both red and green by more than 40:
                     // (100,100,150) is blue, (100,120,150) is not.
-                    if (p.b <= p.r + 40 || p.b <= p.g + 40) shadow++;
+                    if (p.b <= p.r + 40 || p.b <= p.g + 40) inner++;
                 }
                 // Both shares are over the full rect, transparent pixels included; px.Length is at
                 // least 1, so no division by zero.
-                result = ((float)visible / px.Length, (float)shadow / px.Length);
+                result = ((float)visible / px.Length, (float)inner / px.Length);
             }
             catch (Exception) { /* unreadable here: result stays -1 */ }
             finally
@@ -154,13 +154,13 @@ namespace Almanac.Data
         // A one-line summary of the sprite and its shares, for diagnostics
         internal static string Text(Sprite s)
         {
-            (float drawn, float shadow) shares = Shares(s);
+            (float drawn, float inner) shares = Shares(s);
             // Invariant culture keeps the separators fixed. An unreadable sprite shows -100% in
             // both shares.
             return string.Format(CultureInfo.InvariantCulture, "{0}x{1} tex {2}, visible {3:0}%, inner {4:0}%",
                 s.rect.width, s.rect.height,
                 s.texture != null ? s.texture.name : "-",
-                100f * shares.drawn, 100f * shares.shadow);
+                100f * shares.drawn, 100f * shares.inner);
         }
     }
 }
