@@ -29,7 +29,7 @@ namespace Almanac.Data
             if (cache.TryGetValue(s, out (float, float) hit)) return hit;
 
             (float, float) result = (-1f, -1f);
-            RenderTexture tmp = null;
+            RenderTexture target = null;
             RenderTexture old = RenderTexture.active;
             Texture2D read = null;
             try
@@ -42,10 +42,10 @@ namespace Almanac.Data
                 int h = Mathf.Max(1, (int)r.height);
                 // ReadPixels only reads the active render target, so the whole texture is first
                 // copied onto one.
-                tmp = RenderTexture.GetTemporary(tex.width, tex.height, 0, RenderTextureFormat.ARGB32,
+                target = RenderTexture.GetTemporary(tex.width, tex.height, 0, RenderTextureFormat.ARGB32,
                     RenderTextureReadWrite.sRGB);
-                Graphics.Blit(tex, tmp);
-                RenderTexture.active = tmp;
+                Graphics.Blit(tex, target);
+                RenderTexture.active = target;
                 read = new Texture2D(w, h, TextureFormat.RGBA32, false);
                 // Copies just the sprite's own rect out of a possibly shared texture, landing at
                 // (0, 0).
@@ -74,7 +74,7 @@ namespace Almanac.Data
                 // The previous target is restored before releasing ours, so other rendering does
                 // not keep drawing into a released texture.
                 RenderTexture.active = old;
-                if (tmp != null) RenderTexture.ReleaseTemporary(tmp);
+                if (target != null) RenderTexture.ReleaseTemporary(target);
                 if (read != null) UnityEngine.Object.Destroy(read);
             }
 
@@ -96,7 +96,7 @@ namespace Almanac.Data
             if (bounds.TryGetValue(s, out RectInt? hit)) return hit;
 
             RectInt? result = null;
-            RenderTexture tmp = null;
+            RenderTexture target = null;
             RenderTexture old = RenderTexture.active;
             Texture2D read = null;
             try
@@ -105,10 +105,10 @@ namespace Almanac.Data
                 Rect r = s.textureRect;
                 int w = Mathf.Max(1, (int)r.width);
                 int h = Mathf.Max(1, (int)r.height);
-                tmp = RenderTexture.GetTemporary(tex.width, tex.height, 0, RenderTextureFormat.ARGB32,
+                target = RenderTexture.GetTemporary(tex.width, tex.height, 0, RenderTextureFormat.ARGB32,
                     RenderTextureReadWrite.sRGB);
-                Graphics.Blit(tex, tmp);
-                RenderTexture.active = tmp;
+                Graphics.Blit(tex, target);
+                RenderTexture.active = target;
                 read = new Texture2D(w, h, TextureFormat.RGBA32, false);
                 read.ReadPixels(new Rect(r.x, r.y, w, h), 0, 0);
                 read.Apply();
@@ -142,7 +142,7 @@ namespace Almanac.Data
             finally
             {
                 RenderTexture.active = old;
-                if (tmp != null) RenderTexture.ReleaseTemporary(tmp);
+                if (target != null) RenderTexture.ReleaseTemporary(target);
                 if (read != null) UnityEngine.Object.Destroy(read);
             }
 
