@@ -453,7 +453,7 @@ internal static class Week
             return;
         // Holds the days this quest's own text has already added. The finish-check title below is
         // then skipped for those days.
-        var fromEnglish = new HashSet<string>(StringComparer.Ordinal);
+        var daysAdded = new HashSet<string>(StringComparer.Ordinal);
         foreach (QuestData data in quests)
         {
             if (data == null || string.IsNullOrEmpty(data.id))
@@ -466,7 +466,7 @@ internal static class Week
             if (def == null)
                 continue;
             Sprite icon = Names.Sprite(def.iconId) ?? Names.Sprite("default_quest_icon");
-            fromEnglish.Clear();
+            daysAdded.Clear();
 
             // The open and closed texts carry the day; every day named more than once stays once.
             string key = (status == QuestViewStatus.doneAndFinished ? "quest_closed_" : "quest_open_") + data.id + "_d";
@@ -481,7 +481,7 @@ internal static class Week
                                   (game.FromEnglish ? " (day from the English text, whole text)" : "") +
                                   (line != said ? ", our wording" : "") + ".");
                     Add(lines, day, new RawLine(Kind.Quest, line, icon, "quest " + data.id + " " + key + (line != said ? " reworded" : "")));
-                    fromEnglish.Add(day);
+                    daysAdded.Add(day);
                 }
 
             // A quest in progress also shows the days its finish check still asks for.
@@ -489,7 +489,7 @@ internal static class Week
             if (finish != null)
                 foreach (QuestPhraseRequirement req in finish)
                     if (req != null && req.entity == QuestPhraseRequirement.Entity.Day && IsDay(req.dayNumber)
-                        && fromEnglish.Add(req.dayNumber))
+                        && daysAdded.Add(req.dayNumber))
                     {
                         string title = Names.L(data.id);
                         trace?.Invoke($"quest {data.id} in progress needs {req.dayNumber}: title " +
