@@ -760,11 +760,11 @@ internal static class Week
             {
                 if (option == null || string.IsNullOrEmpty(option.id) || option.valueInput == null || !option.valueInput.isConnected)
                     continue;
-                if (option.valueInput.GetFirstInputConnection()?.sourcePort?.parent is not FENVERA.FlowCanvasNodes.Flow_AnswerData started
-                    || started.notAvailable)
+                if (option.valueInput.GetFirstInputConnection()?.sourcePort?.parent is not FENVERA.FlowCanvasNodes.Flow_AnswerData answerData
+                    || answerData.notAvailable)
                     continue;
-                if (started.GetInputPort("DayNumber") is not FlowCanvas.ValueInput dayInput
-                    || started.GetInputPort("CustomHideCondition") is not FlowCanvas.ValueInput condition)
+                if (answerData.GetInputPort("DayNumber") is not FlowCanvas.ValueInput dayInput
+                    || answerData.GetInputPort("CustomHideCondition") is not FlowCanvas.ValueInput condition)
                 {
                     Kit.WarnOnce("Almanac.week.replies.ports",
                         "An Answer Data node of the game has no DayNumber or CustomHideCondition input (game update?); its reply is left out of the week.");
