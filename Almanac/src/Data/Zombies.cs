@@ -506,8 +506,8 @@ namespace Almanac.Data
 
             Take(stock.Carried, StockPlace.Carried, null);
             Take(stock.Here, StockPlace.Here, stock.HereName);
-            foreach (KeyValuePair<string, Dictionary<string, int>> z2 in stock.Areas)
-                Take(z2.Value, StockPlace.Area, z2.Key);
+            foreach (KeyValuePair<string, Dictionary<string, int>> area in stock.Areas)
+                Take(area.Value, StockPlace.Area, area.Key);
 
             // What the collar gate admits first, then stronger, then by id.
             List<BetterOrgan> list = new List<BetterOrgan>(byId.Values);
