@@ -124,8 +124,7 @@ static class Expr
         current = lookup;
         try
         {
-            object result = compiledExpression.Evaluate();
-            value = ToFloat(result);
+            value = ToFloat(compiledExpression.Evaluate());
             // On false the value keeps the NaN or infinite result rather than 0.
             return !float.IsNaN(value) && !float.IsInfinity(value);
         }

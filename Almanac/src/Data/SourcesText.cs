@@ -176,8 +176,7 @@ namespace Almanac.Data
         {
             // Only null falls through to our own text; an empty string from the game is shown as
             // it is.
-            string g = Names.L(gameKey);
-            return g ?? Get(key);
+            return Names.L(gameKey) ?? Get(key);
         }
     }
 }

@@ -83,8 +83,7 @@ namespace Almanac.Data
                 // Phase 1 - the zombies on the scene.
                 foreach (SGuid id in zs.zombieOnSceneWgoIds.ToArray())
                 {
-                    object o = ZombieRead.Wgo(id);
-                    ZombieWgoData z = o as ZombieWgoData;
+                    ZombieWgoData z = ZombieRead.Wgo(id) as ZombieWgoData;
                     if (z == null)
                     {
                         // Not a zombie object: either away with the squad or unresolved.
