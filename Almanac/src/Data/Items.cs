@@ -6,7 +6,7 @@ using MelviRix;
 
 namespace Almanac.Data
 {
-    #region Item facts (-> data/Items.cs)
+    #region Item facts
     /// <summary>Which items you know and what is known about each: the ones you have, and the ones the recipes,
     /// traders, fish and surveys could give you. Used by the item list and its filter buttons.</summary>
     internal static class Items
@@ -235,7 +235,7 @@ namespace Almanac.Data
         #endregion
 
         // ----- The Study Table cards -----
-        #region Study-table cards (-> scenes/StudyTable.cs)
+        #region Study-table cards
         /// <summary>The items the Study Table could study, each with the survey that gives it and what that survey
         /// would cost, sorted by item name.</summary>
         internal static List<StudyRow> StudyRows(Snapshot s)

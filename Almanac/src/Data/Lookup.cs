@@ -66,7 +66,7 @@ namespace Almanac.Data
     #endregion
 
     // ----- Reading what an object is called, with what an item earns, at what building, from what a zone has -----
-    #region Names, quality, what a craft makes (-> data/Names.cs)
+    #region Names, quality, what a craft makes
     /// <summary>The names of things, kept apart from the screen that shows them: one place that looks up a craft's
     /// name, a building's, an item's, a zone's, and the icons that go with them.</summary>
     internal static class Names
@@ -94,7 +94,7 @@ namespace Almanac.Data
         #endregion
 
         // ----- Names are localised; a sprite is picked out of the pack by the same id -----
-        #region Names (-> data/Names.cs)
+        #region Names
         /// <summary>One of the game's text icons as a picture: the glyph's slice of the TMP sprite asset that holds it,
         /// copied out as its own sprite and cached, so a caller may hold it. Null when the tag names nothing.</summary>
         internal static Sprite FontSprite(string tag)
@@ -284,7 +284,7 @@ namespace Almanac.Data
         #endregion
 
         // ----- Icons -----
-        #region Icons (-> data/Names.cs)
+        #region Icons
         /// <summary>A sprite from the game's collection by its id, or null.</summary>
         internal static Sprite Sprite(string name)
         {

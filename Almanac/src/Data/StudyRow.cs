@@ -1,7 +1,7 @@
 namespace Almanac.Data
 {
     // ----- The Study Table cards: what the book would offer, set against what is on hand -----
-    #region Study-table cards (-> scenes/StudyTable.cs)
+    #region Study-table cards
     /// <summary>One card at the Study Table: the survey that studies the item, whether it is done, and the science
     /// and faith it costs.</summary>
     internal sealed class StudyRow

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Almanac.Data
 {
-    #region Trader book rows (-> scenes/TraderBook.cs and Catalogues.cs)
+    #region Trader book rows
     /// <summary>
     /// One trader order as the book lists it. String fields start empty, except ItemName and
     /// Deadline, which start null.
