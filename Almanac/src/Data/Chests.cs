@@ -90,7 +90,7 @@ internal static class Chests
             if (here != null && hereName != null)
             {
                 List<WgoData> own = new List<WgoData>();
-                List<WgoData> ranges = new List<WgoData>();
+                List<WgoData> referring = new List<WgoData>();
                 foreach (SGuid guid in here.wgoDataList)
                 {
                     WgoData data = world.GetWgoData(guid);
@@ -99,7 +99,7 @@ internal static class Chests
                     {
                         continue;
                     }
-                    (data.Definition.hasRefToOtherWgoInventory ? ranges : own).Add(data);
+                    (data.Definition.hasRefToOtherWgoInventory ? referring : own).Add(data);
                 }
                 // Plain storages are added before the ones that refer to another inventory.
                 string area = hereName;
@@ -110,7 +110,7 @@ internal static class Chests
                 {
                     AddChest(result, data, here, area, true, sameZone, seen);
                 }
-                foreach (WgoData data in ranges)
+                foreach (WgoData data in referring)
                 {
                     // When the referenced object is missing, the storage's own inventory is read
                     // instead. The seen set drops a second reference to one inventory, and a
