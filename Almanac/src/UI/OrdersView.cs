@@ -203,24 +203,24 @@ namespace Almanac.UI
         private TMP_Text Line(string text, string style, float x, float w, bool wrap = false,
             TextAlignmentOptions align = TextAlignmentOptions.MidlineLeft)
         {
-            var w2 = Widgets.Label(content, "OrderLine", style, wrap ? TextAlignmentOptions.TopLeft : align);
-            parts.Add(w2.gameObject);
-            w2.text = text;
-            float pitch = Lay.Pitch(w2);
-            if (!wrap) { Lay.LineBox(w2, x, y, w, pitch); y += pitch; return w2; }
-            w2.textWrappingMode = TextWrappingModes.Normal;
-            w2.overflowMode = TextOverflowModes.Overflow;
-            float box = Lay.LineOf(w2);
+            var label = Widgets.Label(content, "OrderLine", style, wrap ? TextAlignmentOptions.TopLeft : align);
+            parts.Add(label.gameObject);
+            label.text = text;
+            float pitch = Lay.Pitch(label);
+            if (!wrap) { Lay.LineBox(label, x, y, w, pitch); y += pitch; return label; }
+            label.textWrappingMode = TextWrappingModes.Normal;
+            label.overflowMode = TextOverflowModes.Overflow;
+            float box = Lay.LineOf(label);
             // If measuring fails, the box stays one line tall and the text overflows it instead of
             // stopping the draw.
-            try { box = Mathf.Max(box, Mathf.Ceil(w2.GetPreferredValues(text, w, 0).y)); } catch { }
-            float at = Lay.WrapTop(w2, y, pitch);
-            HubWindowBuilder.Place(w2.rectTransform, x, at, w, box);
+            try { box = Mathf.Max(box, Mathf.Ceil(label.GetPreferredValues(text, w, 0).y)); } catch { }
+            float at = Lay.WrapTop(label, y, pitch);
+            HubWindowBuilder.Place(label.rectTransform, x, at, w, box);
             // The cursor moves one pitch for a one-line text, just as an unwrapped line does, plus
             // any extra wrapped height. When box equals one line height, y ends at the old y plus
             // pitch, whatever offset WrapTop added.
-            y = at + box + (pitch - Lay.LineOf(w2) - (at - y));
-            return w2;
+            y = at + box + (pitch - Lay.LineOf(label) - (at - y));
+            return label;
         }
 
         // Moves the parts from the given index down by dy.
