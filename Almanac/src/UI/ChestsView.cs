@@ -570,9 +570,9 @@ namespace Almanac.UI
                 TMP_Text nl = KeepCard(Widgets.Label(cardView, "ChestNote", "small_font-regular_text_3", TextAlignmentOptions.TopLeft));
                 nl.text = note; Widgets.ClickThrough(nl);
                 nl.textWrappingMode = TextWrappingModes.Normal; nl.overflowMode = TextOverflowModes.Overflow;
-                float nw_ = width - 2 * Pad;
-                float nh = CardWriter.Measure(nl, nw_), pitch = Lay.Pitch(nl), nt = Lay.WrapTop(nl, y, pitch);
-                HubWindowBuilder.Place(nl.rectTransform, Pad, nt, nw_, nh);
+                float nw = width - 2 * Pad;
+                float nh = CardWriter.Measure(nl, nw), pitch = Lay.Pitch(nl), nt = Lay.WrapTop(nl, y, pitch);
+                HubWindowBuilder.Place(nl.rectTransform, Pad, nt, nw, nh);
                 y = nt + nh + (pitch - Lay.LineOf(nl) - (nt - y)) + Gap;
             }
             return y;
