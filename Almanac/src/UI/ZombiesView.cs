@@ -1031,8 +1031,8 @@ namespace Almanac.UI
             {
                 return;
             }
-            var out_ = got.FindAll(c => c.Instance.Empty);
-            out_.Sort((a, c) =>
+            var empty = got.FindAll(c => c.Instance.Empty);
+            empty.Sort((a, c) =>
             {
                 // Sorted by area rank, then area name, then station name.
                 int rank = index.AreaRank(a.Instance.AreaId).CompareTo(index.AreaRank(c.Instance.AreaId));
@@ -1044,10 +1044,10 @@ namespace Almanac.UI
                     StringComparison.CurrentCulture);
                 return area != 0 ? area : string.Compare(a.Name, c.Name, StringComparison.CurrentCulture);
             });
-            Title(CardText.Format("count_title", ZombieText.Get("o_empty"), out_.Count));
+            Title(CardText.Format("count_title", ZombieText.Get("o_empty"), empty.Count));
             var b = BeginBox();
             int row = 0;
-            foreach (var c in out_)
+            foreach (var c in empty)
             {
                 // A row opens the station's blueprint only where a known one exists.
                 var entry = BlueprintEntry(c.StationId);
