@@ -67,13 +67,13 @@ internal sealed class GraveyardBoxes
         t.textWrappingMode = TextWrappingModes.Normal;
         t.overflowMode = TextOverflowModes.Overflow;
         // Starts at one line's height, so a failed measurement still leaves room for a line.
-        float h1 = Lay.LineOf(t);
+        float box = Lay.LineOf(t);
         // Asked over the wrap width, so a text that wraps onto more lines keeps every one
         // of them inside its own box.
-        try { h1 = Mathf.Max(h1, Mathf.Ceil(t.GetPreferredValues(text, w, 0).y)); } catch { }
-        float at2 = Lay.WrapTop(t, Y, lh);
-        HubWindowBuilder.Place(t.rectTransform, x, at2, w, h1);
-        Y = at2 + h1 + (lh - Lay.LineOf(t) - (at2 - Y));
+        try { box = Mathf.Max(box, Mathf.Ceil(t.GetPreferredValues(text, w, 0).y)); } catch { }
+        float at = Lay.WrapTop(t, Y, lh);
+        HubWindowBuilder.Place(t.rectTransform, x, at, w, box);
+        Y = at + box + (lh - Lay.LineOf(t) - (at - Y));
         return t;
     }
 
