@@ -290,8 +290,8 @@ namespace Almanac.UI
             }
 
             // Left and right between the two.
-            var a1 = NavOf(find); var a2 = NavOf(backButton);
-            if (a1 != null && a2 != null) { a1.SetCustomDirectionItem(GUIDirection.Right, a2, false); a2.SetCustomDirectionItem(GUIDirection.Left, a1, false); }
+            var findNav = NavOf(find); var backNav = NavOf(backButton);
+            if (findNav != null && backNav != null) { findNav.SetCustomDirectionItem(GUIDirection.Right, backNav, false); backNav.SetCustomDirectionItem(GUIDirection.Left, findNav, false); }
             // The first button the gamepad lands on: Find, or Back where there is no Find.
             firstCardButton = find ?? backButton;
             cardFindButton = find;
