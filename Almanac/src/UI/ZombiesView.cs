@@ -389,7 +389,7 @@ namespace Almanac.UI
 
             // The first row is laid out before either lay-out is placed, because its height is
             // where both start.
-            float top = Row1();
+            float top = FirstRow();
             if (mode == 1)
             {
                 table.SetShown(false);
@@ -413,7 +413,7 @@ namespace Almanac.UI
         /// The mode switch at the left end of the first row and the counters beside it.
         /// Returns the height used.
         /// </summary>
-        private float Row1()
+        private float FirstRow()
         {
             float switchWidth = 0f;
             if (modeSwitch != null)
