@@ -316,10 +316,10 @@ namespace Almanac.UI
             {
                 // Name column: a floor for its header on one line, and one for its names on two.
                 string head = columns[0].Head();
-                float headicon = Mathf.Max(TextWidth(heads[0].Plain, head), TextWidth(heads[0].Sorted, head));
+                float headW = Mathf.Max(TextWidth(heads[0].Plain, head), TextWidth(heads[0].Sorted, head));
                 // Header text plus the 30-wide icon, two insets and 2 of padding. A 60-wide header
                 // gives 60 + 30 + 8 + 2 = 100.
-                nameHeadLeast = Mathf.Max(NameMin, Mathf.Ceil(headicon) + RowHeight + Inset + Inset + 2f);
+                nameHeadLeast = Mathf.Max(NameMin, Mathf.Ceil(headW) + RowHeight + Inset + Inset + 2f);
                 float words = 0f;
                 foreach (TableRow row in rows)
                     if (row.Cells.Length > 0 && !string.IsNullOrEmpty(row.Cells[0]))
