@@ -808,7 +808,7 @@ namespace Almanac.UI {
       }
       var lineTop = Lay.Mid(y, rowH, line);
       Lay.LineBox(name, textX, lineTop, width - textX - 2 - 6, line);
-      var sense = count != null ? card.Count(name, count, style, lineTop, line) : null;
+      var countLabel = count != null ? card.Count(name, count, style, lineTop, line) : null;
       // The tip joins whichever of the name tip and count tip are non-empty, one per line. With
       // neither it is empty.
       var tip = new Func<string>(() => string.Join("\n",
@@ -833,13 +833,13 @@ namespace Almanac.UI {
         if (nameTip != null || countTip != null) HoverTip.Attach(rowBtn, tip);
         stop = Widgets.Focusable(rowBtn.rectTransform, rowBtn, rowPress, tip);
         Widgets.ClickThrough(name);
-        if (sense != null) Widgets.ClickThrough(sense);
+        if (countLabel != null) Widgets.ClickThrough(countLabel);
         // The chip's own pad stop is turned off, so the row has one stop for its one action rather
         // than two.
         if (chipStop != null) { chipStop.enabled = false; chipStop = null; }
       } else {
         if (nameTip != null) HoverTip.Attach(name, () => nameTip);
-        if (sense != null && countTip != null) HoverTip.Attach(sense, countTip);
+        if (countLabel != null && countTip != null) HoverTip.Attach(countLabel, countTip);
         // With no press but a tip, a non-clickable panel still gives the row a pad stop, so the
         // tip can be reached by gamepad. Its press does nothing.
         if (nameTip != null || countTip != null) {
