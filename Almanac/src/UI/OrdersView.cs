@@ -434,13 +434,13 @@ namespace Almanac.UI
                 int have = stock.Have(id) + Data.Alchemy.Elsewhere(stock, id);
                 // Each good's gratitude is capped by the week's remainder separately. Need 5 at
                 // 0.5 each with 2 left gives min(2.5, 2) = 2.
-                float owned = Mathf.Min(need * per, t.LikesLeft.Value);
+                float gratitude = Mathf.Min(need * per, t.LikesLeft.Value);
                 rows.Add((id, have > 0 ? have.ToString(CultureInfo.CurrentCulture) : "",
-                    need > 0 ? need.ToString(CultureInfo.CurrentCulture) : "", need > 0 ? "+" + Gratitude(owned) : "", per,
+                    need > 0 ? need.ToString(CultureInfo.CurrentCulture) : "", need > 0 ? "+" + Gratitude(gratitude) : "", per,
                     need <= 0));
                 // Only goods still wanted add to the sum. Because each is capped separately, the
                 // sum can pass the cap: two goods worth 2 each with 2 left give 4.
-                if (need > 0) owed += owned;
+                if (need > 0) owed += gratitude;
             }
             string state = OrdersText.Get("ord_done_week");
 
