@@ -227,8 +227,8 @@ namespace Almanac.UI
             List<float> lows = new List<float>();
             List<float> caps = new List<float>();
             List<float> tops = new List<float>();
-            float sumClass = 0f;
-            int countClass = 0;
+            float cjkSum = 0f;
+            int cjkCount = 0;
             for (int i = 0; i < info.characterCount; i++)
             {
                 TMP_CharacterInfo c = info.characterInfo[i];
@@ -236,7 +236,7 @@ namespace Almanac.UI
                 char ch = c.character;
                 // Characters from U+2E80 up count as CJK. Only their own box centres are averaged,
                 // and they stay out of the bottom and cap lists.
-                if (ch >= 0x2E80) { sumClass += (c.topLeft.y + c.bottomLeft.y) / 2f; countClass++; continue; }
+                if (ch >= 0x2E80) { cjkSum += (c.topLeft.y + c.bottomLeft.y) / 2f; cjkCount++; continue; }
                 if (!char.IsLetterOrDigit(ch)) { continue; }
                 lows.Add(c.bottomLeft.y);
                 tops.Add(c.topLeft.y);
@@ -250,11 +250,11 @@ namespace Almanac.UI
                 // and tops are filled together, tops is never empty here.
                 float mid = (Mode(lows) + Mode(caps.Count > 0 ? caps : tops)) / 2f;
                 // CJK glyphs draw the middle toward theirs, in proportion to their count.
-                return (countClass > 0 ? (mid * lows.Count + sumClass) / (lows.Count + countClass) : mid) - t.rectTransform.rect.center.y;
+                return (cjkCount > 0 ? (mid * lows.Count + cjkSum) / (lows.Count + cjkCount) : mid) - t.rectTransform.rect.center.y;
             }
             // A line with only CJK glyphs is centred on their average middle. A line with no
             // counted glyphs gets no shift.
-            return countClass > 0 ? sumClass / countClass - t.rectTransform.rect.center.y : 0f;
+            return cjkCount > 0 ? cjkSum / cjkCount - t.rectTransform.rect.center.y : 0f;
         }
 
         /// <summary>
