@@ -7,7 +7,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Image = UnityEngine.UI.Image;
-using DW = MelviRix.HubWindowBuilder;
 
 namespace Almanac.UI
 {
@@ -77,9 +76,9 @@ namespace Almanac.UI
 
             counters = new Counters(ctx, area, "Achievements");
 
-            content = DW.ScrollList(area, "AlmanacAchievements", 28f, 48f);
+            content = HubWindowBuilder.ScrollList(area, "AlmanacAchievements", 28f, 48f);
             listRect = (RectTransform)content.parent.parent; // THE VIEWPORT
-            DW.FollowFocus(listRect.GetComponent<ScrollRect>(), ctx.Nav);
+            HubWindowBuilder.FollowFocus(listRect.GetComponent<ScrollRect>(), ctx.Nav);
 
             footer = Widgets.Label(area, "AchFooter", "small_font-regular_text_3", TextAlignmentOptions.TopLeft);
             footer.textWrappingMode = TextWrappingModes.Normal;
@@ -293,7 +292,7 @@ namespace Almanac.UI
             {
                 buttonH = showAllButton.NeededHeight(ButtonHeight);
                 buttonW = showAllButton.NeededWidth(120f, width, 20f);
-                DW.Place(showAllButton.Rect, 0f, 0f, buttonW, buttonH);
+                HubWindowBuilder.Place(showAllButton.Rect, 0f, 0f, buttonW, buttonH);
             }
 
             float row = 0f;
@@ -352,7 +351,7 @@ namespace Almanac.UI
                     // it. Example: area 400 high, footer 18 → footer at 382, list bottom 378, list
                     // top 30 → list 348 high.
                     maxBottom = areaHeight - h;
-                    DW.Place(footer.rectTransform, 2f, maxBottom, width - Gap, h);
+                    HubWindowBuilder.Place(footer.rectTransform, 2f, maxBottom, width - Gap, h);
                     maxBottom -= Gap;
                 }
             }
@@ -360,7 +359,7 @@ namespace Almanac.UI
             if (listRect != null)
             {
                 // Clamped at 0 so a tall top line or footer never gives a negative height.
-                DW.Place(listRect, 0f, top, width, Mathf.Max(0f, maxBottom - top));
+                HubWindowBuilder.Place(listRect, 0f, top, width, Mathf.Max(0f, maxBottom - top));
             }
         }
 
@@ -487,7 +486,7 @@ namespace Almanac.UI
             catch
             {
             }
-            DW.Place(p.Name.rectTransform, markLeft, nameTop, nameW, nameH);
+            HubWindowBuilder.Place(p.Name.rectTransform, markLeft, nameTop, nameW, nameH);
             // The status sits on the first name line only, whatever the name wraps to.
             Lay.LineBox(p.Status, statusX, topSlot, statusWidth, topPitch);
 
@@ -499,7 +498,7 @@ namespace Almanac.UI
                 Image dot = Widgets.Panel(content, "AchMark", p.Status.color, false);
                 parts.Add(dot.gameObject);
                 // The mark is centred in the 24-wide mark column: (24 - 6) / 2 = 9.
-                DW.Place(dot.rectTransform, Mathf.Floor((markLeft - MarkSize) / 2f), Lay.Mid(topSlot, topPitch, MarkSize), MarkSize, MarkSize);
+                HubWindowBuilder.Place(dot.rectTransform, Mathf.Floor((markLeft - MarkSize) / 2f), Lay.Mid(topSlot, topPitch, MarkSize), MarkSize, MarkSize);
             }
             else if (ShownInProgress(r))
             {
@@ -528,11 +527,11 @@ namespace Almanac.UI
             // Below the taller of the wrapped name and the first line, plus 1 px, so a short name
             // still leaves the status line clear.
             float descTop = Mathf.Max(nameTop + nameH, topSlot + topPitch) + 1f;
-            DW.Place(p.Desc.rectTransform, markLeft, descTop, descW, descH);
+            HubWindowBuilder.Place(p.Desc.rectTransform, markLeft, descTop, descW, descH);
 
             // Back panel height covers the whole row, and it is the focus and click target.
             float rowBottom = descTop + descH + RowPad;
-            DW.Place(p.Back.rectTransform, 0f, y, width, rowBottom - y);
+            HubWindowBuilder.Place(p.Back.rectTransform, 0f, y, width, rowBottom - y);
 
             RowParts captured = p;
             p.Item = Widgets.Focusable(p.Back.rectTransform, p.Back, () => Select(captured),
@@ -567,7 +566,7 @@ namespace Almanac.UI
             {
                 Image edge = Widgets.Panel(content, "AchMarkEdge", color, false);
                 parts.Add(edge.gameObject);
-                DW.Place(edge.rectTransform, e.x, e.y, e.w, e.h);
+                HubWindowBuilder.Place(edge.rectTransform, e.x, e.y, e.w, e.h);
             }
         }
 
