@@ -179,7 +179,7 @@ namespace Almanac.UI
             // Create turned off raycasts on every copied graphic, so this panel is what catches
             // the pointer. The stretched anchors below make it cover the bar at any size.
             Image hit = Widgets.Panel(root.transform, "Almanac_RepTip", new Color(1f, 1f, 1f, 0f), true);
-            RectTransform rt = (RectTransform)hit.rectTransform;
+            RectTransform rt = hit.rectTransform;
             rt.anchorMin = Vector2.zero;
             rt.anchorMax = Vector2.one;
             rt.offsetMin = Vector2.zero;
