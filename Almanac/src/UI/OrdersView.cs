@@ -1427,7 +1427,7 @@ namespace Almanac.UI
         private float ButtonRow(TraderSheet s, float y0)
         {
             // The button row is at least 26 high.
-            float rowH = Mathf.Max(26f, cardBack?.NeededHeight(26f) ?? 26f);
+            float rowH = Mathf.Max(CardButtonHeight, cardBack?.NeededHeight(CardButtonHeight) ?? CardButtonHeight);
             float avail = width - 4f;
             float backW = 0f;
             if (cardBack != null)
