@@ -391,7 +391,7 @@ internal static class Lay
 		label.textWrappingMode = TextWrappingModes.NoWrap;
 		// The box reaches 4 above and 4 below the line, which is Slack split evenly. For example,
 		// lineTop 100 and pitch 18 give a box from 96, 26 tall.
-		HubWindowBuilder.Place(label.rectTransform, x, lineTop - 4f, width, pitch + 8f);
+		HubWindowBuilder.Place(label.rectTransform, x, lineTop - 4f, width, pitch + Slack);
 	}
 
 	/// <summary>
