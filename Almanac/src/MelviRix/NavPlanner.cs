@@ -357,8 +357,8 @@ internal static class NavPlanner
         var game = Graph(GuideGraph);
         if (game != null && Snap(game, job.From, out var gFrom, BakedMatch) && Snap(game, job.To, out var gTo, BakedMatch)
                 && PathUtilities.IsPathPossible(gFrom, gTo)) {
-            var game_path = SearchOn(GuideGraph, job.From, job.To);
-            if (game_path != null) foreach (var pos in game_path.vectorPath) b.Encapsulate(pos);
+            var guidePath = SearchOn(GuideGraph, job.From, job.To);
+            if (guidePath != null) foreach (var pos in guidePath.vectorPath) b.Encapsulate(pos);
         }
         // Cover: everything this search may have to reach has to be inside the grid's rectangle.
         if (job.Cover != null) foreach (var pos in job.Cover) b.Encapsulate(pos);
