@@ -288,15 +288,15 @@ internal static class NavPlanner
         {
             // Wait until the held objects that should be shown are active, or scan as it is after SettleLimit frames.
             var t = Time.realtimeSinceStartup;
-            int awake = 0;
+            int notReady = 0;
             foreach (var obj in job.HeldByJob)
             {
                 if (obj == null) continue;
                 obj.UpdateChunkVisibility(true);
                 // Counts held objects that should be showing but are still inactive. The scan
                 // waits for this to reach zero.
-                if (obj is Wgo wgo && wgo != null && wgo.Data != null && !wgo.Data.IsHidden && !wgo.gameObject.activeSelf) awake++;
-                else if (obj is Wso wso && wso != null && !wso.gameObject.activeSelf) awake++;
+                if (obj is Wgo wgo && wgo != null && wgo.Data != null && !wgo.Data.IsHidden && !wgo.gameObject.activeSelf) notReady++;
+                else if (obj is Wso wso && wso != null && !wso.gameObject.activeSelf) notReady++;
             }
             Note(job, t, "settle");
             job.SettleFrames++;
@@ -304,14 +304,14 @@ internal static class NavPlanner
             // or SettleLimit frames have passed in all.
             if (--job.Settle <= 0)
             {
-                if (awake == 0 || job.SettleFrames >= SettleLimit)
+                if (notReady == 0 || job.SettleFrames >= SettleLimit)
                 {
                     var scanForced = Time.realtimeSinceStartup;
                     // Pushes moved transforms to physics, so the scan's collision tests see the
                     // objects just activated.
                     Physics.SyncTransforms();
                     job.HeldCount = job.HeldByJob.Count;
-                    job.NotReady = awake;
+                    job.NotReady = notReady;
                     AstarPath.active.Scan(job.Grid);
                     Note(job, scanForced, "scan");
                     var search = Time.realtimeSinceStartup;
