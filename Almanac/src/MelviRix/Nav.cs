@@ -97,9 +97,9 @@ internal static class Nav
         // vector points as source, before the finished path is passed to OnPathCalculated.
         status.SetValue(Enum.Parse(status.GetValueType(), "PathBuilding"));
 
-        Traverse noop = t.Field("wholePath");
-        ABPath host = new ABPath { path = new List<GraphNode>(), vectorPath = new List<Vector3>() };
-        noop.SetValue(host);
+        Traverse wholePath = t.Field("wholePath");
+        ABPath emptyPath = new ABPath { path = new List<GraphNode>(), vectorPath = new List<Vector3>() };
+        wholePath.SetValue(emptyPath);
         t.Field("useVectorPathAsSource").SetValue(true);
 
         // The points are copied, so later changes to the caller's list do not reach the mover.
