@@ -354,7 +354,7 @@ internal static class NavDoors
             (Vector3 pos, string area, NavDoor? via) node = nodes[best];
             var pos = node.pos;
             var area = node.area;
-            var step0 = 0f;
+            var crossCost = 0f;
             // A door node is left from its landing, not its entry, and crossing it adds DoorCost.
             // For example, entry 10 away on m3, landing in r:X, and target 5 from the landing
             // gives 10 + 8 + 5 = 23.
@@ -367,7 +367,7 @@ internal static class NavDoors
 
                 pos = door.Landing;
                 area = landingArea;
-                step0 = DoorCost;
+                crossCost = DoorCost;
             }
 
             // Starting at 1 means the start point is never re-entered. Points in area "?" never
@@ -379,7 +379,7 @@ internal static class NavDoors
                     continue;
                 }
 
-                var alt = dist[best] + step0 + Vector3.Distance(pos, nodes[i].Pos);
+                var alt = dist[best] + crossCost + Vector3.Distance(pos, nodes[i].Pos);
                 if (alt < dist[i])
                 {
                     dist[i] = alt;
