@@ -1045,8 +1045,7 @@ namespace Almanac.Hud
                 WaypointNote.Text.Length > 0 ? HudTopLeft() : Rect.zero);
             report.Screen = screen;
             report.Placed = at;
-            var shown = mode ?? (off ? ModeEdge : ModeOnScreen);
-            report.Mode = shown;
+            report.Mode = mode ?? (off ? ModeEdge : ModeOnScreen);
             return true;
         }
 

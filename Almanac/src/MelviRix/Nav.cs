@@ -408,9 +408,7 @@ internal static class NavDoors
         for (var i = 1; i < chain.Count; i++)
         {
             (Vector3 Pos, string Area, NavDoor? Via) stop = nodes[chain[i]];
-            var target = stop.Pos;
-            var via = stop.Via;
-            legs.Add(new NavLeg { Target = target, Door = chain[i] == 1 ? null : via });
+            legs.Add(new NavLeg { Target = stop.Pos, Door = chain[i] == 1 ? null : stop.Via });
         }
 
         return legs;
