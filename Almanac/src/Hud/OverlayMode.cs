@@ -138,7 +138,7 @@ namespace Almanac.Hud {
                 // Setup and Init.
                 root.SetActive(true);
                 var w = root.AddComponent<PinsQuestsWindow>();
-                w.Setup((RectTransform) work.transform, (RectTransform) pt);
+                w.Setup((RectTransform) work.transform, pt);
                 w.Init();
                 Diag.Log("Pins / Quests window built under " + host.name + ".");
                 return w;

@@ -404,7 +404,7 @@ namespace Almanac.Hud
                         // Diagonal touches do not count.
                         bool rim = !arrow && (In(x - 1, y) || In(x + 1, y) || In(x, y - 1) || In(x, y + 1));
                         // Texture rows start at the bottom, so row (6 - y) puts y = 0 at the top.
-                        pixels[(6 - y) * 7 + x] = arrow ? fill : (rim ? line : (Color32)new Color32(0, 0, 0, 0));
+                        pixels[(6 - y) * 7 + x] = arrow ? fill : (rim ? line : new Color32(0, 0, 0, 0));
                     }
                 texture.SetPixels32(pixels);
                 texture.Apply();
