@@ -31,10 +31,10 @@ namespace Almanac.Hud {
         }
 
         internal static void Init() {
-            Wheel.Add(WheelId, () => HintText.Format("wheel_pq", Almanac.UI.QuestsView.SectionTitle()), icon, Open, Available, false, false);
+            Wheel.Add(WheelId, () => HintText.Format("wheel_pq", Almanac.UI.QuestsView.SectionTitle()), Icon, Open, Available, false, false);
         }
 
-        private static Sprite icon() {
+        private static Sprite Icon() {
             return Almanac.Data.Names.Sprite("default_quest_icon");
         }
 
