@@ -92,7 +92,7 @@ namespace Almanac.Hud {
             // Uses the settings window's layer so the overlay renders where other game windows do.
             root.layer = settings.gameObject.layer;
             root.transform.SetParent(host, false);
-            stretch((RectTransform) root.transform);
+            Stretch((RectTransform) root.transform);
             root.AddComponent<Canvas>();
             root.AddComponent<GraphicRaycaster>();
             root.AddComponent<GamepadNavigationController>().navigationGroupSources = new List<GamepadNavigationController.NavigationGroupSource>();
@@ -101,7 +101,7 @@ namespace Almanac.Hud {
                 // Dim backdrop, sibling of the work area.
                 var dim = new GameObject("Dim", typeof(RectTransform));
                 dim.transform.SetParent(root.transform, false);
-                stretch((RectTransform) dim.transform);
+                Stretch((RectTransform) dim.transform);
                 Image dimImg = dim.AddComponent<Image>();
                 dimImg.color = new Color(0f, 0f, 0f, 0.55f);
                 // The dim catches clicks so they don't reach the game behind the window.
@@ -109,7 +109,7 @@ namespace Almanac.Hud {
 
                 var work = new GameObject("Stops", typeof(RectTransform));
                 work.transform.SetParent(root.transform, false);
-                stretch((RectTransform) work.transform);
+                Stretch((RectTransform) work.transform);
 
                 // Added last, so it draws above the dim and the work area.
                 var plate = new GameObject("TipsPlate", typeof(RectTransform));
@@ -149,7 +149,7 @@ namespace Almanac.Hud {
             }
         }
 
-        private static void stretch(RectTransform r) {
+        private static void Stretch(RectTransform r) {
             r.anchorMin = Vector2.zero;
             r.anchorMax = Vector2.one;
             r.offsetMin = Vector2.zero;
