@@ -397,7 +397,7 @@ namespace Almanac.Hud
         private void Link()
         {
             // Only main stops go into the two columns. A Side stop straight after a main stop in
-            // the same column is attached to its right through glossOf.
+            // the same column is attached to its right through sideOf.
             List<int>[] columns = { new List<int>(), new List<int>() };
 
             GamepadNavigationItem Item(int i) => items[i];
@@ -421,20 +421,20 @@ namespace Almanac.Hud
                 return best;
             }
 
-            Dictionary<int, int> glossOf = new Dictionary<int, int>();
-            Dictionary<int, int> doctrineOf = new Dictionary<int, int>();
-            int prevDoctrine = -1;
+            Dictionary<int, int> sideOf = new Dictionary<int, int>();
+            Dictionary<int, int> mainOf = new Dictionary<int, int>();
+            int prevMain = -1;
             for (int i = 0; i < stops.Count; i++)
             {
-                if (stops[i].Side && prevDoctrine >= 0 && stops[prevDoctrine].Column == stops[i].Column)
+                if (stops[i].Side && prevMain >= 0 && stops[prevMain].Column == stops[i].Column)
                 {
-                    glossOf[prevDoctrine] = i;
-                    doctrineOf[i] = prevDoctrine;
+                    sideOf[prevMain] = i;
+                    mainOf[i] = prevMain;
                 }
                 else
                 {
                     columns[stops[i].Column].Add(i);
-                    prevDoctrine = i;
+                    prevMain = i;
                 }
             }
 
@@ -457,15 +457,15 @@ namespace Almanac.Hud
                     Item(i).SetCustomDirectionItem(GUIDirection.Up, Item(up));
                     Item(i).SetCustomDirectionItem(GUIDirection.Down, Item(down));
 
-                    if (glossOf.TryGetValue(i, out beside))
+                    if (sideOf.TryGetValue(i, out beside))
                     {
                         Item(i).SetCustomDirectionItem(GUIDirection.Right, Item(beside));
                         Item(beside).SetCustomDirectionItem(GUIDirection.Left, Item(i));
-                        int glossUp, glossDown;
+                        int sideUp, sideDown;
                         // A side item moves up and down to its neighbour's side item when there is
                         // one, otherwise to that main stop.
-                        Item(beside).SetCustomDirectionItem(GUIDirection.Up, Item(glossOf.TryGetValue(up, out glossUp) ? glossUp : up));
-                        Item(beside).SetCustomDirectionItem(GUIDirection.Down, Item(glossOf.TryGetValue(down, out glossDown) ? glossDown : down));
+                        Item(beside).SetCustomDirectionItem(GUIDirection.Up, Item(sideOf.TryGetValue(up, out sideUp) ? sideUp : up));
+                        Item(beside).SetCustomDirectionItem(GUIDirection.Down, Item(sideOf.TryGetValue(down, out sideDown) ? sideDown : down));
                         // From column 0, a side item's right move goes to the other column.
                         Item(beside).SetCustomDirectionItem(GUIDirection.Right, Item(c == 0 && across >= 0 ? across : beside));
                     }
