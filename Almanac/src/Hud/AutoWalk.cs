@@ -294,7 +294,7 @@ namespace Almanac.Hud
                     {
                         if (pieceFinal) LegDone(pc);
                         else if (prefetchFailed)
-                        { noWayUntil = UnityEngine.Time.unscaledTime + 3f; Stop("no way found further along"); }
+                        { noWayUntil = UnityEngine.Time.unscaledTime + NoWayShown; Stop("no way found further along"); }
                         else if (now - planStarted > PlanWait) Stop("the next piece took too long");
                         break;
                     }
@@ -304,7 +304,7 @@ namespace Almanac.Hud
                         string what;
                         // A blocked look ahead replans at most once every 3 s. The cast itself
                         // runs every LookEvery seconds.
-                        if (BlockedAhead(pc, out what) && now - lookReplanAt > 3f)
+                        if (BlockedAhead(pc, out what) && now - lookReplanAt > LookReplanGap)
                         {
                             lookReplanAt = now;
                             Diag.Log("AutoWalk: " + what + " blocks the way ahead at " + Show(pc.transform.position) + ", planning anew.");
@@ -326,17 +326,17 @@ namespace Almanac.Hud
                     {
                         NewStep(); break;   // the route moved on past the border
                     }
-                    if (now - crossingAt > 1.5f) Stop("the route doesn't move on past a border");
+                    if (now - crossingAt > CrossingWait) Stop("the route doesn't move on past a border");
                     break;
                 case Phase.Door:
                     if (UnderInteraction(pc, step.Door?.UniqueId)) { UseDoor(pc); break; }
                     // doorSteered grows in Step by one physics step at a time while aiming at the
                     // door or ladder.
-                    if (doorSteered > 2.5f) Stop("the door can't be reached");
+                    if (doorSteered > DoorSteerLimit) Stop("the door can't be reached");
                     break;
                 case Phase.Ladder:
                     if (ladder != null && UnderInteraction(pc, ladder.Geo.Uid)) { UseLadder(pc); break; }
-                    if (doorSteered > 2.5f) Stop("the ladder can't be reached");
+                    if (doorSteered > DoorSteerLimit) Stop("the ladder can't be reached");
                     break;
                 case Phase.Through: break;
             }
@@ -363,7 +363,7 @@ namespace Almanac.Hud
                 case Waypoint.StepKind.Wait:
                     return;
                 case Waypoint.StepKind.Unreachable:
-                    noWayUntil = UnityEngine.Time.unscaledTime + 3f;
+                    noWayUntil = UnityEngine.Time.unscaledTime + NoWayShown;
                     Stop("no route the Keeper can take now");
                     return;
             }
@@ -437,7 +437,7 @@ namespace Almanac.Hud
             long before = Stopwatch.GetTimestamp();
             // ladderList is only filled for a climbing leg, so a level leg never gets a ladder
             // chain.
-            if (ladderList != null) chain = LadderMap.Chain(from, to, ladderList, 1.5f);
+            if (ladderList != null) chain = LadderMap.Chain(from, to, ladderList, LevelMatch);
             deciding = false;
             ladderList = null;
             List<Vector3> way = RouteWay(from, to);
@@ -684,7 +684,7 @@ namespace Almanac.Hud
                 return;
             }
             // For 3 s the hint shows "no way", even if the waypoint is gone.
-            noWayUntil = UnityEngine.Time.unscaledTime + 3f;
+            noWayUntil = UnityEngine.Time.unscaledTime + NoWayShown;
             Stop("no way found to " + (ladder == null ? step.Kind.ToString() : "the ladder " + ladder.Geo.Id));
         }
 
