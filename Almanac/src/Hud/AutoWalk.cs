@@ -441,25 +441,25 @@ namespace Almanac.Hud
             deciding = false;
             ladderList = null;
             List<Vector3> way = RouteWay(from, to);
-            List<Vector3> overpath = way == null ? NavPlanner.GuidePath(from, to) : null;
+            List<Vector3> mapPath = way == null ? NavPlanner.GuidePath(from, to) : null;
             // An empty guide path means the walk map found no way. It is only used to make the
             // walk count longer, never to rule the walk out.
-            bool closed = overpath != null && overpath.Count == 0;
-            List<Vector3> guidePoints = way ?? (overpath != null && overpath.Count >= 2 ? overpath : null);
+            bool closed = mapPath != null && mapPath.Count == 0;
+            List<Vector3> guidePoints = way ?? (mapPath != null && mapPath.Count >= 2 ? mapPath : null);
             // Without a guide, the straight ground distance stands in for the walk. When the walk
             // map answered "no way", it is doubled: 20 m straight counts as 40 m against the
             // ladder chain.
             float walk = guidePoints != null ? Length(guidePoints) : Flat(to - from) * (closed ? 2f : 1f);
             float ms = (Stopwatch.GetTimestamp() - before) * 1000f / Stopwatch.Frequency;
             Diag.Log("AutoWalk decides: " + (way != null ? string.Format("route through {0} link point(s), {1:0.0} m", way.Count - 2, walk)
-                : overpath == null ? string.Format("walk map doesn't cover it, straight {0:0.0} m", walk)
+                : mapPath == null ? string.Format("walk map doesn't cover it, straight {0:0.0} m", walk)
                 : closed ? string.Format("walk map says no way (not trusted), counted {0:0.0} m", walk)
                 : string.Format("walk map {0:0.0} m", walk))
                 + string.Format(", ladders {0} ({1:0.0} ms).",
                     chain == null ? "none" : string.Format("{0:0.0} m, first {1} {2}", chain.Total, chain.Geo.Id, chain.Up ? "up" : "down"), ms));
             // With no route and no walk map, the leg is blind. A climbing blind leg takes the
             // ladder even when the ladder chain is the longer way.
-            bool blind = way == null && overpath == null && Mathf.Abs(to.y - from.y) > LevelChange;
+            bool blind = way == null && mapPath == null && Mathf.Abs(to.y - from.y) > LevelChange;
             if (chain != null && (chain.Total < walk || blind))
             {
                 // altDirect is set only for a blind leg, so that Rescue can fall back to walking
