@@ -318,9 +318,9 @@ namespace Almanac.Hud
             float top = Frame.TopEstimate(topLeft);
             float bottomRoom = LazyInput.IsGamepadActive ? 130f : 4f;
             float room = Mathf.Max(headerHeight + RowHeight * 3f, Frame.Screen.y - top - bottomRoom);
-            float height = Mathf.Max(headerHeight + RowHeight + 4f + 7f, Frame.MaxHeight(room));
-            Frame.MinHeight = headerHeight + RowHeight + 4f + 7f;
-            float rowsRoom = height - headerHeight - 4f - 7f;
+            float height = Mathf.Max(headerHeight + RowHeight + 4f + PanelFrame.GripHeight, Frame.MaxHeight(room));
+            Frame.MinHeight = headerHeight + RowHeight + 4f + PanelFrame.GripHeight;
+            float rowsRoom = height - headerHeight - 4f - PanelFrame.GripHeight;
             // While the frame is stretching, the view takes all the room so the panel follows the
             // grip; otherwise it shrinks to fit the content.
             viewHeight = folded ? 0f : Frame.Stretching ? rowsRoom : Mathf.Min(contentHeight, rowsRoom);
@@ -365,8 +365,8 @@ namespace Almanac.Hud
             grip.gameObject.SetActive(!folded);
             // Folded, the panel is just the header; otherwise it is view plus 4 padding plus the
             // 7-unit grip.
-            float panelHeight = folded ? headerHeight : headerHeight + viewHeight + 4f + 7f;
-            HubWindowBuilder.Place(grip, 0f, panelHeight - 7f, width, 7f);
+            float panelHeight = folded ? headerHeight : headerHeight + viewHeight + 4f + PanelFrame.GripHeight;
+            HubWindowBuilder.Place(grip, 0f, panelHeight - PanelFrame.GripHeight, width, PanelFrame.GripHeight);
             Frame.Apply(width, panelHeight, topLeft);
         }
 

@@ -598,7 +598,7 @@ namespace Almanac.Hud
             float bottom = folded ? head : head + viewHeight + markSize;
             grip.gameObject.SetActive(!folded);
             // The grip spans the whole bottom edge.
-            HubWindowBuilder.Place(grip, 0, bottom - 7, Width, 7);
+            HubWindowBuilder.Place(grip, 0, bottom - PanelFrame.GripHeight, Width, PanelFrame.GripHeight);
             Frame.Apply(Width, bottom, topLeft);
         }
 
