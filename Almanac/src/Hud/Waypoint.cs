@@ -915,7 +915,7 @@ namespace Almanac.Hud
         {
             var hop = r?.Current;
             // A hop with no passes needs no caption.
-            if (r == null || r.Phase != RoutePhase.Clear || !r.BlockerSeen || hop == null || hop.Pass == 0
+            if (r == null || r.Phase != RoutePhase.Clear || !r.BlockerSeen || hop == null || hop.Pass == Pass.Open
                 || r.Needs == null || r.Needs.Lines.Count == 0) return null;
             return RouteText.Format("blocked_short", WaypointGates.Join(r.Needs.Lines, 3));
         }
