@@ -756,9 +756,9 @@ namespace Almanac.Hud
             if (!routeDue && now >= nextSignature)
             {
                 nextSignature = now + SignatureEvery;
-                int sig = WaypointGraph.Signature(out bool door);
+                int sig = WaypointGraph.Signature(out bool doorsChanged);
                 // A change in the doors drops the cached graph, not just the route.
-                if (door) { WaypointGraph.Invalidate(); Due("signature (doors)"); }
+                if (doorsChanged) { WaypointGraph.Invalidate(); Due("signature (doors)"); }
                 else if (sig != routeSignature) Due("signature");
             }
             if (!routeDue && route != null && (route.Phase == RoutePhase.Clear || route.Phase == RoutePhase.None)
@@ -789,11 +789,11 @@ namespace Almanac.Hud
             if (routeDue && PlayerPos() is Vector3 from && TargetGround() is Vector3 to)
             {
                 // Changed doors drop the graph before the route is worked out again.
-                bool door;
+                bool doorsChanged;
                 // The signature is read right before computing, so a door change is caught even
                 // when the route became due for another reason.
-                WaypointGraph.Signature(out door);
-                if (door) WaypointGraph.Invalidate();
+                WaypointGraph.Signature(out doorsChanged);
+                if (doorsChanged) WaypointGraph.Invalidate();
                 Adopt(Compute(from, to), routeCause);
             }
         }
