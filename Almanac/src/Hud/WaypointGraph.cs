@@ -534,11 +534,11 @@ internal static class WaypointGraph
         if (w == null || q.World.GetWgoData(w.UniqueId) == null) { why = "gone"; return Pass.Quest; }
         if (w.IsHidden || !w.IsInteractable)
         {
-            string base_ = (w.IsHidden ? "hidden" : "") + (w.IsHidden && !w.IsInteractable ? ", " : "") + (!w.IsInteractable ? "not interactable" : "");
+            string state = (w.IsHidden ? "hidden" : "") + (w.IsHidden && !w.IsInteractable ? ", " : "") + (!w.IsInteractable ? "not interactable" : "");
             // opened by clearing a blocker that gates it
             if (WaypointGates.GatedBy(n.Id, out string gate) && WaypointGates.Remaining(q.World, gate) > 0)
-            { why = base_ + ", opened by " + gate; return BlockerPass(q, gate, full); }
-            why = base_ + ", by the story"; return Pass.Quest;
+            { why = state + ", opened by " + gate; return BlockerPass(q, gate, full); }
+            why = state + ", by the story"; return Pass.Quest;
         }
         WGODef d = GameBalance.Me.GetDataOrNull<WGODef>(n.Id);
         if (d != null && d.interactionType == WGODef.InteractionType.DelayedTeleport)
