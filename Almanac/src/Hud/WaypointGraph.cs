@@ -802,7 +802,7 @@ internal static class WaypointGraph
                     // nearer the point.
                     h.Kind = HopKind.Blocker; h.Id = l.Key; h.Pos = l.Point; h.NeedsId = l.Key;
                     // the blocker of this class nearest the link's point is the hop
-                    float corner = float.PositiveInfinity;
+                    float bestD = float.PositiveInfinity;
                     List<string> candidates = new List<string>(l.Blockers);
                     if (l.Bridge != null) candidates.Add(l.Bridge);
                     foreach (string bid in candidates)
@@ -810,9 +810,9 @@ internal static class WaypointGraph
                         if (WaypointGates.Remaining(q.World, bid) == 0) continue;
                         if (BlockerPass(q, bid, full) != p) continue;
                         WgoData w2 = Nearest(q.World, bid, l.Point);
-                        if (w2 != null && DistXZ(w2.Position, l.Point) < corner)
+                        if (w2 != null && DistXZ(w2.Position, l.Point) < bestD)
                         {
-                            corner = DistXZ(w2.Position, l.Point);
+                            bestD = DistXZ(w2.Position, l.Point);
                             h.Id = bid; h.Uid = w2.UniqueId; h.Pos = w2.Position; h.NeedsId = bid;
                         }
                     }
