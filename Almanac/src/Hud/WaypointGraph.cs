@@ -642,9 +642,9 @@ internal static class WaypointGraph
                 continue;
             }
             // the whole route, one hop per crossing
-            bool outage = level != Pass.Open;
+            bool full = level != Pass.Open;
             for (int k = 1; k < path.Count; k++)
-                if (crossed[k]) route.All.Add(MakeHop(query, path[k - 1], path[k], outage));
+                if (crossed[k]) route.All.Add(MakeHop(query, path[k - 1], path[k], full));
             route.Cost = cost;
             if (level == Pass.Open) { route.Phase = RoutePhase.Open; route.Hops.AddRange(route.All); return route; }
             // the first hop of this level, else the first that is not open
