@@ -699,13 +699,13 @@ namespace Almanac.Hud
                 foreach (Requirement requirement in stepRow.Reqs)
                 {
                     if (requirement.Kind == ReqKind.Talk) { continue; }
-                    Sprite lightIcon = requirement.Icon == null ? Names.FontSprite(requirement.IconText)
+                    Sprite fontIcon = requirement.Icon == null ? Names.FontSprite(requirement.IconText)
                         : null;
                     // Neither a sprite nor a font glyph: the icon text is drawn centred on an
                     // empty tile.
-                    bool rareTile = requirement.Icon == null && lightIcon == null && !string.IsNullOrEmpty(requirement.IconText);
+                    bool rareTile = requirement.Icon == null && fontIcon == null && !string.IsNullOrEmpty(requirement.IconText);
                     // The tile lands at IconX - 3 + 2 * TileMargin = 8.
-                    Icon(ii++, requirement.Icon ?? lightIcon, IconX - 3, y, rareTile);
+                    Icon(ii++, requirement.Icon ?? fontIcon, IconX - 3, y, rareTile);
                     if (rareTile)
                     {
                         TMPro.TMP_Text rareLabel = Label(li++, requirement.IconText, "small_font-regular_text_1", 0, y, TileSize, wrap: false);
@@ -721,7 +721,7 @@ namespace Almanac.Hud
                     // requirement's label.
                     HubWindowBuilder.Place(number.rectTransform, inner - numberWidth, y - 5, numberWidth, ch + LabelSlack);
                     float textLeft = TextX;                             // the icon's width, so its line is indented
-                    Label(li++, (requirement.Icon == null && lightIcon == null && !rareTile ? requirement.IconText ?? "" : "") + requirement.Label, style, textLeft, y,
+                    Label(li++, (requirement.Icon == null && fontIcon == null && !rareTile ? requirement.IconText ?? "" : "") + requirement.Label, style, textLeft, y,
                         inner - textLeft - numberWidth - 6, wrap: false);
                     y += ch + 3;
                 }
