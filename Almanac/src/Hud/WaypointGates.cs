@@ -519,8 +519,8 @@ namespace Almanac.Hud
             if (RouteText.Has(key)) return RouteText.Get(key);
             // The search goes carried, then here, then areas, then known items, then the generic
             // name.
-            string name = UseCarried(s.Carried, tool) ?? UseCarried(s.Here, tool);
-            foreach (Dictionary<string, int> map in s.Areas.Values) if (name == null) name = UseCarried(map, tool);
+            string name = ToolNameIn(s.Carried, tool) ?? ToolNameIn(s.Here, tool);
+            foreach (Dictionary<string, int> map in s.Areas.Values) if (name == null) name = ToolNameIn(map, tool);
             if (name != null) return name;
             foreach (string id in KnownItems())
             {
@@ -530,7 +530,7 @@ namespace Almanac.Hud
             return RouteText.Get("tool_any");
         }
 
-        private static string UseCarried(Dictionary<string, int> map, ItemType tool)
+        private static string ToolNameIn(Dictionary<string, int> map, ItemType tool)
         {
             foreach (KeyValuePair<string, int> kv in map)
                 if (kv.Value > 0) { ItemDef def = Names.Item(kv.Key); if (def != null && def.type == tool) { string n = Names.ItemName(kv.Key); if (n != null) return n; } }
