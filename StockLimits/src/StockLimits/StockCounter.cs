@@ -282,12 +282,12 @@ internal static class StockCounter
             var zombie = zombieSystem.GetZombie(id);
             if (zombie?.ZombieType != ZombieType.conveyorTransporter)
                 continue;
-            var gnezdo = zombie.AttachedWgoData;
-            if (gnezdo is null || transporterStations.Contains(gnezdo))
+            var station = zombie.AttachedWgoData;
+            if (station is null || transporterStations.Contains(station))
                 continue;
-            transporterStations.Add(gnezdo);
-            if (loggedLinks.Add(gnezdo.UniqueId.Id))
-                Plugin.Log.LogInfo($"Transporter link: {gnezdo.id} in area {gnezdo.WorldZoneData?.id ?? "?"} (transporter in area {zombie.WorldZoneData?.id ?? "?"}) -> storages of area {SupplyStorageArea}.");
+            transporterStations.Add(station);
+            if (loggedLinks.Add(station.UniqueId.Id))
+                Plugin.Log.LogInfo($"Transporter link: {station.id} in area {station.WorldZoneData?.id ?? "?"} (transporter in area {zombie.WorldZoneData?.id ?? "?"}) -> storages of area {SupplyStorageArea}.");
         }
         return transporterStations;
     }
@@ -312,13 +312,13 @@ internal static class StockCounter
             var zombie = zombieSystem.GetZombie(id);
             if (zombie?.ZombieType != ZombieType.workerPorter)
                 continue;
-            var gnezdo = zombie.AttachedWgoData;
-            if (gnezdo is null || stations.Contains(gnezdo))
+            var station = zombie.AttachedWgoData;
+            if (station is null || stations.Contains(station))
                 continue;
-            if (GameBalance.Me.GetDataOrNull<PorterStationDef>(gnezdo.id) is not { } def)
+            if (GameBalance.Me.GetDataOrNull<PorterStationDef>(station.id) is not { } def)
                 continue;
-            stations.Add(gnezdo);
-            LogLinkOnce(gnezdo, "Porter link", def);
+            stations.Add(station);
+            LogLinkOnce(station, "Porter link", def);
         }
         return stations;
     }
