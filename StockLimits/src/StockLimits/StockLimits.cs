@@ -85,18 +85,18 @@ namespace StockLimits
                 return Verdict.Run;
             }
 
-            bool onLimit = false;
+            bool anyUncapped = false;
             PauseReason wanted = default;
             bool wantedSet = false;
             for (int i = 0; i < recipe.Items.Count; i++)
             {
                 OutputInfo item = recipe.Items[i];
                 LimitSetting setting = LimitStore.Get(workplaceKey, item.ItemId);
-                // A missing row reads as default, which is off. onLimit turns true once any output
+                // A missing row reads as default, which is off. anyUncapped turns true once any output
                 // is unlimited or under its cap, and that rules out Surplus.
                 if (!setting.On)
                 {
-                    onLimit = true;
+                    anyUncapped = true;
                     continue;
                 }
 
@@ -104,7 +104,7 @@ namespace StockLimits
                 // A limit of 0 is reached at once, since a stock of 0 is not below 0.
                 if (stock < setting.Limit)
                 {
-                    onLimit = true;
+                    anyUncapped = true;
                     continue;
                 }
 
@@ -126,7 +126,7 @@ namespace StockLimits
             }
 
             // Surplus needs every output capped and trimmable. A recipe with no outputs runs.
-            if (!onLimit && wantedSet)
+            if (!anyUncapped && wantedSet)
             {
                 reason = new PauseReason(wanted.Item, wanted.Stock, wanted.Limit, recipe.Items);
                 return Verdict.Surplus;
