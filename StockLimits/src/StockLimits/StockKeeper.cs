@@ -222,14 +222,14 @@ internal sealed class StockKeeper : MonoBehaviour
             var candidate = candidates[order];
 
             if (!crafts.IsCraftAllowedByAttachedExtensions(candidate.Craft)) continue;
-            var arriving = string.IsNullOrEmpty(candidate.Craft.extensionNeedId) ? 1 : 0;
-            if (arrivingSet != null && !IngredientsArriving(candidate.Craft, workplace, arrivingSet)) arriving += 2;
+            var rank = string.IsNullOrEmpty(candidate.Craft.extensionNeedId) ? 1 : 0;
+            if (arrivingSet != null && !IngredientsArriving(candidate.Craft, workplace, arrivingSet)) rank += 2;
             // The sort key puts the extension rank in the thousands and the given order below it.
             // Extension-needing recipes whose ingredients are arriving come first (0+), then those
             // needing no extension (1000+), then extension recipes short of ingredients (2000+),
             // then the rest (3000+). The third candidate with no extension and everything arriving
             // gets 1002. This holds while a group has fewer than 1000 candidates.
-            ranked.Add((candidate.Craft, candidate.Missing, arriving * 1000 + order));
+            ranked.Add((candidate.Craft, candidate.Missing, rank * 1000 + order));
         }
         ranked.Sort((a, b) => a.Order.CompareTo(b.Order));
         return ranked.ConvertAll(recipe => (recipe.Craft, recipe.Missing));
