@@ -494,9 +494,9 @@ namespace StockLimits
                 UICraftWindow craft = LazyUI.GetWindow<UICraftWindow>();
                 ScrollRect source = craft == null ? null
                     : Traverse.Create(craft).Field("craftScrollRect").GetValue<ScrollRect>();
-                Scrollbar source_ = source?.verticalScrollbar;
-                if (source_ == null) return;
-                Scrollbar copy = UnityEngine.Object.Instantiate(source_, transform, false);
+                Scrollbar sourceBar = source?.verticalScrollbar;
+                if (sourceBar == null) return;
+                Scrollbar copy = UnityEngine.Object.Instantiate(sourceBar, transform, false);
                 copy.name = "StockLimits_Scrollbar";
                 scrollbar = (RectTransform)copy.transform;
                 scrollbarWidth = Mathf.Max(4f, scrollbar.rect.width > 0f ? scrollbar.rect.width
