@@ -244,8 +244,8 @@ internal sealed class PauseIconTracker : MonoBehaviour
             else
                 bounds = r.bounds;
         }
-        UnityEngine.Camera fpsCamera = UnityEngine.Camera.main;
-        UnityEngine.Vector3 view = fpsCamera != null ? fpsCamera.transform.forward
+        UnityEngine.Camera mainCamera = UnityEngine.Camera.main;
+        UnityEngine.Vector3 view = mainCamera != null ? mainCamera.transform.forward
             : UnityEngine.Quaternion.Euler(53.13f, 0f, 0f) * UnityEngine.Vector3.forward;
         // With no matching renderer, the badge sits 0.4 above the station position, and its near
         // face is taken as 0.3 in front of it.
@@ -266,7 +266,7 @@ internal sealed class PauseIconTracker : MonoBehaviour
             badges[key] = icon;
         }
         // Stretch vertically by 1/cos(pitch) so the flat badge reads as a square under the tilted camera.
-        float cosPitch = UnityEngine.Mathf.Cos((fpsCamera != null ? fpsCamera.transform.eulerAngles.x : 53.13f) * UnityEngine.Mathf.Deg2Rad);
+        float cosPitch = UnityEngine.Mathf.Cos((mainCamera != null ? mainCamera.transform.eulerAngles.x : 53.13f) * UnityEngine.Mathf.Deg2Rad);
         // Without a main camera the pitch falls back to 53.13°, whose cosine is about 0.6, giving
         // a scale near 1.667; the same 1.67 is used when the cosine is 0.1 or less, so the scale
         // never exceeds 10.
