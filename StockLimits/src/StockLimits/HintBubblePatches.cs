@@ -230,10 +230,10 @@ internal sealed class PauseIconTracker : MonoBehaviour
         Bounds? bounds = null;
         foreach (UnityEngine.Renderer r in body.GetComponentsInChildren<UnityEngine.Renderer>())
         {
-            string shader = r.sharedMaterial != null ? r.sharedMaterial.name : "";
+            string materialName = r.sharedMaterial != null ? r.sharedMaterial.name : "";
             // Only enabled renderers whose material name starts with one of these prefixes count
             // toward the body; others, and renderers with no material, are skipped.
-            if (!r.enabled || !(shader.StartsWith("3DObject") || shader.StartsWith("VerticalSprite")))
+            if (!r.enabled || !(materialName.StartsWith("3DObject") || materialName.StartsWith("VerticalSprite")))
                 continue;
             if (bounds.HasValue)
             {
