@@ -144,8 +144,8 @@ internal static class StockCounter
         {
             if (GameBalance.Me.GetDataOrNull<PorterStationDef>(lift.id) is not { } def)
                 continue;
-            var kinds = def.items.Exists(n => n != null && n.id == itemId);
-            if (!kinds || lift.GetGameResInt(itemId) != 1)
+            var listsItem = def.items.Exists(n => n != null && n.id == itemId);
+            if (!listsItem || lift.GetGameResInt(itemId) != 1)
                 continue;
             if (lift.WorldZoneData is null || lift.WorldZoneData.id != zone.id)
                 continue;
