@@ -674,10 +674,10 @@ namespace MelviRix
             this.button = button;
             Title = title;
             // OnEnter/OnExit are not public, so the delegates are bound once per tab.
-            MethodInfo methodInfo = AccessTools.Method(typeof(CharPageTabButton), "OnEnter");
-            MethodInfo methodInfo2 = AccessTools.Method(typeof(CharPageTabButton), "OnExit");
-            enter = methodInfo != null ? (Action)Delegate.CreateDelegate(typeof(Action), button, methodInfo) : null;
-            exit = methodInfo2 != null ? (Action)Delegate.CreateDelegate(typeof(Action), button, methodInfo2) : null;
+            MethodInfo onEnter = AccessTools.Method(typeof(CharPageTabButton), "OnEnter");
+            MethodInfo onExit = AccessTools.Method(typeof(CharPageTabButton), "OnExit");
+            enter = onEnter != null ? (Action)Delegate.CreateDelegate(typeof(Action), button, onEnter) : null;
+            exit = onExit != null ? (Action)Delegate.CreateDelegate(typeof(Action), button, onExit) : null;
         }
 
         internal string Title { get; }
