@@ -369,19 +369,19 @@ namespace MelviRix
                         || !item.transform.IsChildOf(content)) return;
                     Vector3[] corners = new Vector3[4];
                     (item.transform as RectTransform).GetWorldCorners(corners);
-                    // corners[1] is the item's top-left, so `bottom` holds its top edge and `top`
-                    // holds its bottom edge, both in content space.
-                    float bottom = content.InverseTransformPoint(corners[1]).y;
-                    float top = content.InverseTransformPoint(corners[0]).y;
+                    // corners[1] is the item's top-left and corners[0] its bottom-left, so these
+                    // are its top and bottom edges, both in content space.
+                    float topEdge = content.InverseTransformPoint(corners[1]).y;
+                    float bottomEdge = content.InverseTransformPoint(corners[0]).y;
                     float height = viewport.rect.height;
                     float desired = content.anchoredPosition.y;
                     // The item's lower edge plus 6 px is scrolled into view. For example, a
                     // 300-high viewport at offset 0 with the item spanning -400..-440 gives 446 >
                     // 300, so the offset becomes 146.
-                    if (-top + 6 > desired + height) desired = -top + 6 - height;
+                    if (-bottomEdge + 6 > desired + height) desired = -bottomEdge + 6 - height;
                     // This check runs second, so an item taller than the viewport ends up with its
                     // top 28 px into view.
-                    if (-bottom - 28 < desired) desired = -bottom - 28;
+                    if (-topEdge - 28 < desired) desired = -topEdge - 28;
                     // Max(0) covers content shorter than the viewport, which then stays at 0.
                     desired = Mathf.Clamp(desired, 0, Mathf.Max(0, content.rect.height - height));
                     if (!Mathf.Approximately(desired, content.anchoredPosition.y))
