@@ -252,12 +252,10 @@ namespace MelviRix
             {
                 try
                 {
-                    bool ok;
                     // The result comes from IsActivePage, not from SelectPage, so it reports where
                     // the window actually ended up.
                     if (window.SelectPage(page)) window.FocusActivePage(page, arg);
-                    ok = window.IsActivePage(page);
-                    return ok;
+                    return window.IsActivePage(page);
                 }
                 catch (Exception e) { Fail("open at a page", e); return false; }
             }
