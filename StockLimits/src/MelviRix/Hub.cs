@@ -118,7 +118,7 @@ namespace MelviRix
                     if (!row.TryGetValue("get", out var get) || !(get is Func<bool> getter)
                         || !row.TryGetValue("set", out var set) || !(set is Action<bool> setter)) continue;
                     view.Switches.Add(new HubSwitchView(row.TryGetValue("key", out var key) ? key as string ?? "" : "", row.TryGetValue("label", out var label) ? label as Func<string> : null, getter, setter,
-                        row.TryGetValue("group", out var group) ? group as string : null, row.TryGetValue("icon", out var query) ? query as Func<Sprite> : null,
+                        row.TryGetValue("group", out var group) ? group as string : null, row.TryGetValue("icon", out var icon) ? icon as Func<Sprite> : null,
                         row.TryGetValue("section", out var page) ? page as Func<string> : null));
                 }
 
