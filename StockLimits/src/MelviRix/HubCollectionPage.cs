@@ -161,8 +161,7 @@ namespace MelviRix
             // The text column leaves room for two buttons, their gap and 12 units of margin. A
             // width of 500 gives 500 - 200 - 6 - 12 = 282.
             var textWidth = width - ButtonWidth * 2f - ButtonGap - 12f;
-            var plugin0 = plugin ?? duplicate;
-            var guid = plugin0?.Metadata.GUID ?? "";
+            var guid = (plugin ?? duplicate)?.Metadata.GUID ?? "";
             // The mod's own description is used only when a loaded plugin with a GUID matches a
             // hub entry. Otherwise the collection's subtitle is shown.
             var view = guid.Length > 0 ? Hub.All().Find(m => m.Guid == guid) : null;
