@@ -167,8 +167,8 @@ namespace MelviRix
             var view = guid.Length > 0 ? Hub.All().Find(m => m.Guid == guid) : null;
             var description = view != null && view.Description().Length > 0 ? view.Description() : item.Subtitle;
             Text(item.Name, NameStyle, Pad, y, textWidth, NameHeight);
-            var description0 = Text(description, TextStyle, Pad, y + NameHeight, textWidth, LineHeight);
-            var descriptionHeight = Wrap(description0, description, Pad, y + NameHeight, textWidth);
+            var descriptionLabel = Text(description, TextStyle, Pad, y + NameHeight, textWidth, LineHeight);
+            var descriptionHeight = Wrap(descriptionLabel, description, Pad, y + NameHeight, textWidth);
             Text(state, StateStyle, Pad, y + NameHeight + descriptionHeight, textWidth, LineHeight);
             var height = NameHeight + descriptionHeight + LineHeight;
             // Buttons are centred on the row. A row 50 high puts them at y + 12.
@@ -204,10 +204,10 @@ namespace MelviRix
 
         private TMP_Text Text(string text, string style, float x, float y, float width, float height)
         {
-            var text0 = HubWindowBuilder.Label(content, "GK2Hub_Text", style, sample, TextAlignmentOptions.TopLeft);
-            text0.text = text;
-            HubWindowBuilder.Place(text0.transform as RectTransform, x, y, width, height);
-            return text0;
+            var label = HubWindowBuilder.Label(content, "GK2Hub_Text", style, sample, TextAlignmentOptions.TopLeft);
+            label.text = text;
+            HubWindowBuilder.Place(label.transform as RectTransform, x, y, width, height);
+            return label;
         }
 
         /// <summary>
