@@ -190,8 +190,8 @@ namespace MelviRix {
         internal static List<WheelEntryView> All() {
             var all = new List<WheelEntryView>();
             foreach (var pair in Hub.ModEntries()) {
-                if (!pair.Value.TryGetValue(Field, out var framed) ||
-                    !(framed is List<Dictionary<string, object>> entries)) continue;
+                if (!pair.Value.TryGetValue(Field, out var raw) ||
+                    !(raw is List<Dictionary<string, object>> entries)) continue;
                 // Without a title delegate the entry shows the mod's name, or "" when the name is
                 // missing too.
                 var title = pair.Value.TryGetValue("title", out var t) ? t as Func<string> : null;
