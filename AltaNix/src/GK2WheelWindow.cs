@@ -383,26 +383,26 @@ namespace MelviRix
                 ?? throw new InvalidOperationException("UIPrefabsPooler not found");
             // The cell's art children are remembered as paths relative to the
             // cell, so they can be found again in the copy.
-            UIItemCell published = pool.GetElementFromPool<UIItemCell>(parent);
+            UIItemCell cell = pool.GetElementFromPool<UIItemCell>(parent);
             try
             {
-                Traverse t = Traverse.Create(published);
+                Traverse t = Traverse.Create(cell);
                 // Stored as paths, not references, because these images belong to the pooled cell,
                 // not to the copy.
-                string iconPath = PathOf(published.transform, t.Field("icon").GetValue<Image>());
-                string selectionPath = PathOf(published.transform, t.Field("selection").GetValue<Image>());
-                string disabledPath = PathOf(published.transform, t.Field("nonInteractableItemImg").GetValue<Image>());
+                string iconPath = PathOf(cell.transform, t.Field("icon").GetValue<Image>());
+                string selectionPath = PathOf(cell.transform, t.Field("selection").GetValue<Image>());
+                string disabledPath = PathOf(cell.transform, t.Field("nonInteractableItemImg").GetValue<Image>());
                 var hidePaths = new List<string>
                 {
-                    PathOf(published.transform, t.Field("starIcon").GetValue<Image>()),
-                    PathOf(published.transform, t.Field("iconLabelPlaceholder").GetValue<TextMeshProUGUI>()),
-                    PathOf(published.transform, t.Field("selectionNonInteractable").GetValue<Image>()),
-                    PathOf(published.transform, t.Field("countLabel").GetValue<TextMeshProUGUI>()),
-                    PathOf(published.transform, t.Field("priceLabel").GetValue<TextMeshProUGUI>()),
-                    PathOf(published.transform, t.Field("statusIcon").GetValue<Image>()),
+                    PathOf(cell.transform, t.Field("starIcon").GetValue<Image>()),
+                    PathOf(cell.transform, t.Field("iconLabelPlaceholder").GetValue<TextMeshProUGUI>()),
+                    PathOf(cell.transform, t.Field("selectionNonInteractable").GetValue<Image>()),
+                    PathOf(cell.transform, t.Field("countLabel").GetValue<TextMeshProUGUI>()),
+                    PathOf(cell.transform, t.Field("priceLabel").GetValue<TextMeshProUGUI>()),
+                    PathOf(cell.transform, t.Field("statusIcon").GetValue<Image>()),
                 };
 
-                GameObject go = HubHost.InstantiateQuiet(published.gameObject, parent, "fenvera_wheel_slot", copy =>
+                GameObject go = HubHost.InstantiateQuiet(cell.gameObject, parent, "fenvera_wheel_slot", copy =>
                 {
                     // The copy is plain art: no cell logic, no selectables, no
                     // gamepad navigation.
@@ -436,7 +436,7 @@ namespace MelviRix
                 go.SetActive(false);
                 return slot;
             }
-            finally { pool.ReleaseElementToPool(published); }
+            finally { pool.ReleaseElementToPool(cell); }
         }
 
         // A second slot copied off this one, for the rest of the ring.
