@@ -314,8 +314,8 @@ namespace MelviRix
                 float target = slotScale * (i == Highlighted ? PointedScale : 1f);
                 // On the first frame the pointed slot jumps straight to its enlarged size rather
                 // than growing from its previous scale.
-                float change = Mathf.Lerp(first ? slotScale : rt.localScale.x, target, ease);
-                rt.localScale = new Vector3(change, change, 1f);
+                float scale = Mathf.Lerp(first ? slotScale : rt.localScale.x, target, ease);
+                rt.localScale = new Vector3(scale, scale, 1f);
             }
 
             if (glow != null)
