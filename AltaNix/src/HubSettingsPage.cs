@@ -721,18 +721,18 @@ namespace MelviRix
                 }
 
                 // A plain switch: a check box row with the switch's label.
-                UISwitchButton row2 = SwitchRow(source, content, "GK2Hub_Switch_" + mod.Name + "_" + index,
+                UISwitchButton switchRow = SwitchRow(source, content, "GK2Hub_Switch_" + mod.Name + "_" + index,
                     DescriptionHeight, height, width - Indent, DescriptionStyle, sample, out TMP_Text name);
-                Action check = MakeCheckbox(row2, sw);
-                if (check != null && row2.transform.Find("Back") is RectTransform nameBack)
+                Action check = MakeCheckbox(switchRow, sw);
+                if (check != null && switchRow.transform.Find("Back") is RectTransform nameBack)
                 {
                     // The name then takes width − 12 − 24 − 16, i.e. width − 52.
                     nameBack.anchoredPosition = new Vector2(-16, 0);
                     HubWindowBuilder.Place((RectTransform) name.transform, 0, 0,
                         width - Indent - CheckBoxSize - DescriptionHeight, RowHeight);
                 }
-                Bind(row2, sw, () => sw.Label(sw.Key), name, check);
-                lines.Add(ItemsOf(new[] { (RectTransform) row2.transform }));
+                Bind(switchRow, sw, () => sw.Label(sw.Key), name, check);
+                lines.Add(ItemsOf(new[] { (RectTransform) switchRow.transform }));
                 modalSections[modalSections.Count - 1].AddRange(lines[lines.Count - 1]);
                 height += RowHeight;
             }
