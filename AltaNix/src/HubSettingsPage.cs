@@ -318,12 +318,12 @@ namespace MelviRix
         /// </summary>
         private void AddIcon(UISwitchButton row, HubSwitchView sw)
         {
-            var label = new GameObject("GK2Hub_SwitchIcon", typeof(RectTransform));
-            label.transform.SetParent(row.transform, false);
-            Image image = label.AddComponent<Image>();
+            var icon = new GameObject("GK2Hub_SwitchIcon", typeof(RectTransform));
+            icon.transform.SetParent(row.transform, false);
+            Image image = icon.AddComponent<Image>();
             image.raycastTarget = false;
             image.preserveAspect = true;
-            RectTransform rect = (RectTransform) label.transform;
+            RectTransform rect = (RectTransform) icon.transform;
             rect.anchorMax = rect.anchorMin = new Vector2(0.5f, 1);
             rect.pivot = new Vector2(0.5f, 0.5f);
             // The icon's centre is 15 below the cell's top, and the box's centre is 12.5 above its
