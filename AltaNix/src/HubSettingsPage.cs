@@ -426,11 +426,11 @@ namespace MelviRix
             // gamepad reaches it through the row's GamepadNavigationItem.
             button.navigation = new Navigation { mode = Navigation.Mode.None };
             // The box's own image takes the clicks.
-            Image tag = back.GetComponent<Image>();
-            if (tag != null)
+            Image backImage = back.GetComponent<Image>();
+            if (backImage != null)
             {
-                tag.raycastTarget = true;
-                button.targetGraphic = tag;
+                backImage.raycastTarget = true;
+                button.targetGraphic = backImage;
             }
             UnityAction toggle = () =>
             {
