@@ -93,13 +93,13 @@ namespace MelviRix
             contentRect.anchorMax = new Vector2(1, 1);
             contentRect.pivot = new Vector2(0.5f, 1);
             contentRect.anchoredPosition = Vector2.zero;
-            ScrollRect scrolls = scroll.AddComponent<ScrollRect>();
-            scrolls.viewport = viewportRect;
-            scrolls.content = contentRect;
-            scrolls.horizontal = false;
-            scrolls.movementType = ScrollRect.MovementType.Clamped;
-            scrolls.scrollSensitivity = RowHeight; // mouse wheel steps match the list's entry height
-            scrolls.inertia = false;
+            ScrollRect scrollRect = scroll.AddComponent<ScrollRect>();
+            scrollRect.viewport = viewportRect;
+            scrollRect.content = contentRect;
+            scrollRect.horizontal = false;
+            scrollRect.movementType = ScrollRect.MovementType.Clamped;
+            scrollRect.scrollSensitivity = RowHeight; // mouse wheel steps match the list's entry height
+            scrollRect.inertia = false;
             page.contentRect = contentRect;
             page.scrollRoot = scroll;
 
