@@ -102,8 +102,8 @@ namespace MelviRix
             float pw, ph;
             // The swatch is twice the sprite's size, with its height capped at 66 and rounded to
             // whole pixels. For example, a 40×40 sprite becomes 80×80, then 66×66.
-            Vector2 preview0 = PixelSize(view, out ph);
-            pw = Mathf.Round(preview0.x);
+            Vector2 swatch = PixelSize(view, out ph);
+            pw = Mathf.Round(swatch.x);
             // With a 66 px swatch, this is 18 + 160 + 6 + max(118, 66) = 302.
             float width = SideGap + SquareWidth + 2 * Border
                 + Mathf.Max(ButtonWidth, pw);
