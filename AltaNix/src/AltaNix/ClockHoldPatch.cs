@@ -235,7 +235,7 @@ internal sealed class ContinueDayButton : UnityEngine.MonoBehaviour
         // The old sprites are destroyed only after the image points at the new ones.
         PixelIcon.Destroy(oldPause);
         PixelIcon.Destroy(oldPlay);
-        MelviRix.Diag.Log("Pause symbol drawn in " + (PauseColor.Entry != null ? PauseColor.Entry.Value : "#CA8A50") + ".");
+        MelviRix.Diag.Log("Pause symbol drawn in " + (PauseColor.Entry != null ? PauseColor.Entry.Value : PauseColor.Default) + ".");
     }
 
     private void OnDestroy()
