@@ -1724,7 +1724,6 @@ namespace Almanac.UI
             }
             y += 4f;
             HubWindowBuilder.Place(box.rectTransform, Pad, boxTop, w, y - boxTop);
-            box.transform.SetSiblingIndex(headShade.transform.GetSiblingIndex() - 1);
             y += SectionGap;
         }
 
